@@ -56,7 +56,7 @@ namespace Talrolor.ERechnung.Programm
             }
             if (b.Fundstelle != null)
                 _fundstelle = Fliesstext.Einfach(b.Fundstelle, g.Schrift(11f, Gewicht.Normal), Farben.Text2, innen, 1.35f);
-            _chip = Darstellung.Reparaturchip(b.Reparatur);
+            _chip = Darstellung.Reparaturchip(b.Reparatur ?? Reparatur.Keine);
             if (_chip != null) _chipGroesse = Zeichnen.ChipMessen(g, _chip.Item1, false, 11f);
             // The height comes from the same routine that paints, run with no Graphics. Measuring
             // and painting therefore cannot drift apart; any new step in Berechnen adds to Hoehe
@@ -296,9 +296,9 @@ namespace Talrolor.ERechnung.Programm
             if (_ergebnis == null) yield break;
             if (_ergebnis.Befunde.Count == 0)
             {
-                // An empty finding list is shown as a success card only for the Ehrlich verdict.
+                // An empty finding list is shown as a success card only for the Gueltig verdict.
                 // For any other verdict the list stays empty.
-                if (_ergebnis.Urteil != Urteil.Ehrlich) yield break;
+                if (_ergebnis.Urteil != Urteil.Gueltig) yield break;
                 var erwartet = "Keine Fehler, keine Hinweise";
                 string gruende = _ergebnis.Grundlage != null ? " Geprüft nach " + _ergebnis.Grundlage + "." : "";
                 // The non-null second item marks this success card, so Setzen draws it with a tick

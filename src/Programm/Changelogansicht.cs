@@ -138,7 +138,7 @@ sealed class Changelogansicht : Rollflaeche
         var nummer = "Version " + e.Nummer.ToString(3);
         var tag    = e.Datum.Length > 0 ? e.Datum : null;
         var chip   = neu ? "neu" : installiert ? "installiert" : null;
-        var ton    = neu ? Ton.Rot : Ton.Blau;
+        var ton    = neu ? Ton.Warn : Ton.Info;
         // The header row is as tall as the larger of heading font and chip, so both can be centred
         // vertically in it.
         var hoehe  = Math.Max(kopf.Height, chip is null ? 0 : Zeichnen.ChipMessen(G, chip).Height);

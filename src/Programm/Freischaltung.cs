@@ -138,19 +138,19 @@ namespace Talrolor.ERechnung.Programm
             {
                 case Lizenzzustand.UhrZurueckgestellt:
                     // Nicht abgelaufen, die Uhr geht nach. Eine Verlängerung brächte nichts.
-                    return new Sperre(TitelUhr, TextUhr, erlaubtVerlaengern: false, erlaubtRechnerLoesen: true);
+                    return new Sperre(TitelUhr, TextUhr, kaufen: false, aktualisieren: true);
 
                 case Lizenzzustand.Abgelaufen:
                     return new Sperre(TitelAbgelaufen,
                         $"Sie galt bis {Datum(ergebnis.GueltigBis)}. "
                         + $"Mit einer Verlängerung reparierst du wieder ohne Grenze. "
                         + $"Hast du schon verlängert, dann tipp auf „Lizenz aktualisieren“.",
-                        erlaubtVerlaengern: true, erlaubtRechnerLoesen: true);
+                        kaufen: true, aktualisieren: true);
 
                 case Lizenzzustand.Test:
                     return new Sperre(TitelAufgebraucht,
                         $"Du hast alle {ergebnis.ReparaturenFrei} kostenlosen Reparaturen genutzt. {TextJahreslizenz}",
-                        erlaubtVerlaengern: true, erlaubtRechnerLoesen: false);
+                        kaufen: true, aktualisieren: false);
 
                 // This covers states without a test licence. A block follows only once an address
                 // is confirmed, meaning the free repairs were already used elsewhere.
@@ -158,7 +158,7 @@ namespace Talrolor.ERechnung.Programm
                     // Ohne bestätigte Adresse sperrt das Kontingent noch nicht.
                     if (!bestaetigt) return null;
                     return new Sperre(TitelKeineMehr, $"{TextTestGenutzt} {TextJahreslizenz}",
-                        erlaubtVerlaengern: true, erlaubtRechnerLoesen: false);
+                        kaufen: true, aktualisieren: false);
             }
         }
 

@@ -1105,7 +1105,7 @@ namespace Talrolor.ERechnung.Programm
             catch (Exception e) when (Reparaturablage.IstSpeicherfehler(e))
             {
                 Protokoll.Fehler("Reparierte Rechnung nicht gespeichert", e);
-                _reparatur.ZeigeErgebnis(a, null, vorschau: true, speicherFehler: true);
+                _reparatur.ZeigeErgebnis(a, null, vorschau: true, nichtGespeichert: true);
                 _reparatur.Frei(MeldungSpeichern, warnung: true);
                 _vorschau = (v, ein, a);
                 return;

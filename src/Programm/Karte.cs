@@ -38,7 +38,7 @@ sealed class Karte : Flaeche, IBaustein
     int _breite = -1;
 
     public bool Rahmen { get; set; } = true;
-    public Ton Ton { get; set; } = Programm.Ton.Info;
+    public Ton Ton { get; set; } = Ton.Info;
 
     public Karte(Gestaltung g) : base(g) => BackColor = Color.White;
 

@@ -231,7 +231,7 @@ static class Kartenbau
                 // trim removes the loose space.
                 string grund = Php.Trim(zz.Befreiungscode + " " + zz.Befreiung);
                 if (grund.Length > 0)
-                    z.Add(new Kartenzeile("Befreiung", Kartenformat.Sauber(grund), Teil: true));
+                    z.Add(new Kartenzeile("Befreiung", Kartenformat.Sauber(grund), absatz: true));
             }
         }
     }
@@ -267,7 +267,7 @@ static class Kartenbau
         {
             string b = Bedingungen(p.Bedingungen, waehrung);
             if (b.Length > 0)
-                z.Add(new Kartenzeile("Bedingungen", b, Teil: true));
+                z.Add(new Kartenzeile("Bedingungen", b, absatz: true));
         }
 
         return z;

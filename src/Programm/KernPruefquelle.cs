@@ -272,7 +272,7 @@ namespace Talrolor.ERechnung.Programm
                 Grundlage = r.Szenario == null ? null : stand.Grundlage(r.Profil),
                 Hinweis = Satz(r),
                 Befunde = Befundgruppen.Bilden(r.Befunde, r.Xml == null ? 0 : Zeilenversatz(r.Xml),
-                    aufPdf: ausPdf, fix: plan == null ? null : b => Reparaturbau.Klasse(plan, b)),
+                    imAnhang: ausPdf, klasse: plan == null ? null : b => Reparaturbau.Klasse(plan, b)),
                 Reparaturstand = plan == null ? null :
                     Reparaturbau.Stand(plan, plan.IstReparierbar ? Erstelleradresse.AusRechnung(plan) : null),
                 Rechnung = daten == null ? null : Kartenbau.Bauen(daten, r.Befunde.Select(b => b.Code), r.Profil, ausPdf),

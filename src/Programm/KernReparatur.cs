@@ -288,15 +288,15 @@ namespace Talrolor.ERechnung.Programm
                     ?? "Es wurde nichts geändert: Keine Reparatur war automatisch möglich, bestätigt oder mit deinen Angaben ausführbar."),
                 Aenderungen = Reparaturbau.Zeilen(liste),
                 Nicht = Reparaturbau.Nicht(liste),
-                Verbleibend = ergebnis.VerbleibendeBefunde.Where(b => b.Schwere != Schwere.Info).GroupBy(b => b.Code + "\0" + Reparaturbau.Titel(b))
+                Verbleibend = ergebnis.VerbleibendeBefunde.Where(b => b.Schwere != Kern.Schwere.Info).GroupBy(b => b.Code + "\0" + Reparaturbau.Titel(b))
                     .Select(g => new Reparaturposten(Reparaturbau.Titel(g.First()), null)
                     {
                         Code = g.First().Code,
                         Anzahl = g.Count()
                     }).ToList(),
                 Gueltig = ergebnis.Erfolgreich && ergebnis.Gueltig,
-                Fehler = ergebnis.Danach?.Befunde.Count(b => b.Schwere == Schwere.Fehler) ?? 0,
-                Hinweise = ergebnis.Danach?.Befunde.Count(b => b.Schwere == Schwere.Warnung) ?? 0,
+                Fehler = ergebnis.Danach?.Befunde.Count(b => b.Schwere == Kern.Schwere.Fehler) ?? 0,
+                Hinweise = ergebnis.Danach?.Befunde.Count(b => b.Schwere == Kern.Schwere.Warnung) ?? 0,
                 HatNachberechnete = liste.Eintraege.Any(x => x.Herkunft == Aenderungsherkunft.Nachberechnet),
                 NurWarnungen = s.NurWarnungen,
                 Bytes = ergebnis.Erfolgreich ? ergebnis.NeueDateiBytes : Array.Empty<byte>(),

@@ -44,14 +44,14 @@ namespace Talrolor.ERechnung.Programm
             }
         }
 
-        private Font Schrift { get { return G.Schrift(Schriftgroesse, Art == Knopfart.Sonst || Art == Knopfart.Haupt ? Gewicht.Normal : Gewicht.Fett); } }
+        private Font Schrift { get { return G.Schrift(Schriftgroesse, Art == Knopfart.Normal || Art == Knopfart.Haupt ? Gewicht.Normal : Gewicht.Fett); } }
 
         public override Size GetPreferredSize(Size proposedSize)
         {
             Size t = Zeichnen.Messen(Text, Schrift);
             // Outlined and filled kinds get one extra pixel on each side for the 1-pixel border;
             // at factor 1 and 6F padding the height is the font height plus 12, plus 2.
-            int r = Art == Knopfart.Sonst || Art == Knopfart.Haupt || Art == Knopfart.Orange ? 1 : 0;
+            int r = Art == Knopfart.Normal || Art == Knopfart.Haupt || Art == Knopfart.Orange ? 1 : 0;
             return new Size(t.Width + G.Px(24F) + 2 * r, Schrift.Height + 2 * G.Px(Innen) + 2 * r);
         }
 
@@ -77,8 +77,8 @@ namespace Talrolor.ERechnung.Programm
             {
                 // On hover, outlined kinds switch to a quiet background, while filled kinds are
                 // darkened by 8 percent, and by 16 percent while pressed.
-                flaeche = Art == Knopfart.Sonst || Art == Knopfart.Hell ? Farben.Leise : Farben.Mischen(flaeche, Color.Black, _gedrueckt ? 0.16F : 0.08F);
-                if (Art == Knopfart.Sonst)
+                flaeche = Art == Knopfart.Normal || Art == Knopfart.Hell ? Farben.Leise : Farben.Mischen(flaeche, Color.Black, _gedrueckt ? 0.16F : 0.08F);
+                if (Art == Knopfart.Normal)
                 {
                     linie = Farben.Ablagerand;
                 }

@@ -93,10 +93,10 @@ namespace Talrolor.ERechnung.Programm
             Neu();
 
             bool gueltig = stand.Zustand == Lizenzzustand.Jahr;
-            Kopf(Titel,
+            Kopf(Titel, null,
                 gueltig ? Zeichen.Haken
                     : stand.Zustand == Lizenzzustand.UhrZurueckgestellt ? Zeichen.Ausrufe : (Zeichen?)null,
-                gueltig ? Ton.Gut : Ton.Mahnung)
+                gueltig ? Ton.Gut : Ton.Warn)
                 .Absatz(Standsatz(stand), Farben.Text);
 
             var eingabe = Karte("Lizenz eingeben", Zeichen.Info);
@@ -189,7 +189,7 @@ namespace Talrolor.ERechnung.Programm
             // closed without pressing Fertig.
             Geaendert = true;
             Neu();
-            Kopf(titel, Zeichen.Haken, Ton.Gut)
+            Kopf(titel, null, Zeichen.Haken, Ton.Gut)
                 .Absatz($"Deine Jahreslizenz gilt bis {Freischaltung.Datum(bis)}. Du reparierst ohne Grenze.");
             _haupt = Fussknopf(TextFertig, Knopfart.Haupt, () => { DialogResult = DialogResult.OK; Close(); });
             // The old controls are no longer shown; clearing the references makes Schluessel

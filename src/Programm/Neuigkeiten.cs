@@ -20,7 +20,7 @@ namespace Talrolor.ERechnung.Programm
         public const string TextNichtGeladen = "Die Neuigkeiten ließen sich gerade nicht laden. Prüf bitte deine Internetverbindung und versuch es später noch einmal.";
 
         private readonly Gestaltung _g;
-        private readonly Aktualisierung.Aktualisierung _aktualisierung;
+        private readonly Aktualisierung _aktualisierung;
         private readonly Version _installiert;
 
         private readonly Kopf _kopf;
@@ -47,13 +47,13 @@ namespace Talrolor.ERechnung.Programm
 
         internal Changelogansicht Liste => _liste;
 
-        public Neuigkeiten(float faktor, Aktualisierung.Aktualisierung aktualisierung, Version installiert = null)
+        public Neuigkeiten(float faktor, Aktualisierung aktualisierung, Version installiert = null)
         {
             _g = new Gestaltung(faktor);
             _aktualisierung = aktualisierung;
             // An explicit version wins, then the one the updater reports, then the program's own
             // version.
-            _installiert = installiert ?? aktualisierung?.Installiert ?? Aktualisierung.Aktualisierung.EigeneVersion;
+            _installiert = installiert ?? aktualisierung?.Installiert ?? Aktualisierung.EigeneVersion;
 
             Text = "Neuigkeiten und Updates";
             // Sizes come from the scaling factor through _g.Px, so Windows Forms must not scale
@@ -146,7 +146,7 @@ namespace Talrolor.ERechnung.Programm
 
         // --- Die Anzeige ------------------------------------------------------
 
-        private bool Neuer(Version v) => Aktualisierung.Aktualisierung.Vergleichbar(v) > Aktualisierung.Aktualisierung.Vergleichbar(_installiert);
+        private bool Neuer(Version v) => Aktualisierung.Vergleichbar(v) > Aktualisierung.Vergleichbar(_installiert);
 
         /// <summary>
         /// Zeigt den geprüften Stand und die Änderungen.
@@ -173,7 +173,7 @@ namespace Talrolor.ERechnung.Programm
             // Entries newer than the installed version and the entry for the installed version
             // itself are marked separately.
             _liste.Zeigen(liste ?? Array.Empty<ChangelogEintrag>(), Neuer,
-                v => Aktualisierung.Aktualisierung.Vergleichbar(v) == Aktualisierung.Aktualisierung.Vergleichbar(_installiert));
+                v => Aktualisierung.Vergleichbar(v) == Aktualisierung.Vergleichbar(_installiert));
         }
 
         protected override void Dispose(bool disposing)

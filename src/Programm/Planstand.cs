@@ -18,7 +18,7 @@ namespace Talrolor.ERechnung.Programm
             Kunde = kunde;
             NurWarnungen = nurWarnungen;
             // Geschützte Vorschläge und Untervorschläge bleiben außen vor.
-            Vorstufen = plan.Vorstufen.Where(v => v.Klasse != Vorschlagsklasse.Geschuetzt && v.Hauptvorschlag == null).ToList();
+            Vorstufen = plan.Vorstufen.Where(v => v.Klasse != Reparaturklasse.Automatisch && v.Hauptvorschlag == null).ToList();
             Bestaetigen = plan.Bestaetigen.Where(v => v.Hauptvorschlag == null).ToList();
         }
 

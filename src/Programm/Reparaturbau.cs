@@ -98,7 +98,7 @@ namespace Talrolor.ERechnung.Programm
         }
 
         private static bool NurInfo(IEnumerable<Vorschlag> v) =>
-            v.All(x => x.Befund.Schwere == Schwere.Info);
+            v.All(x => x.Befund.Schwere == Kern.Schwere.Info);
 
         public static Reparaturstand Stand(Reparaturplan plan, string ersteller)
         {
@@ -107,7 +107,7 @@ namespace Talrolor.ERechnung.Programm
                 Reparierbar = plan.IstReparierbar,
                 NurAutomatisch = NurAutomatisch(plan, ersteller),
                 NurWarnungen = plan.NurWarnungen,
-                NurInfo = !plan.Grundlage.Befunde.Any(b => b.Schwere != Schwere.Info),
+                NurInfo = !plan.Grundlage.Befunde.Any(b => b.Schwere != Kern.Schwere.Info),
                 Ersteller = ersteller
             };
         }
@@ -223,7 +223,7 @@ namespace Talrolor.ERechnung.Programm
                 // field falls back to Merkart.Keine.
                 var merken = f.MerkenEbene == Talrolor.ERechnung.Reparatur.Merkebene.Absender
                     && Merkliste.IstMerkbaresFeld(f.Bt)
-                    ? Merkart.Haus
+                    ? Merkart.Absender
                     : f.MerkenEbene == Talrolor.ERechnung.Reparatur.Merkebene.Kunde
                       && s.Kunde != null
                       && Merkliste.IstMerkbaresFeld(f.Bt)
@@ -406,7 +406,7 @@ namespace Talrolor.ERechnung.Programm
             {
                 Aenderungsart.ElementEntfernt => new Aenderungszeile(titel + " entfernt", alt, null, null)
                     { Roh = Anzeigewert.Roh(f.Alt, null, alt, null) },
-                Aenderungsart.Umsortiert => new Aenderungszeile(titel + " an die richtige Stelle gerückt", null, null, null),
+                Aenderungsart.Verschoben => new Aenderungszeile(titel + " an die richtige Stelle gerückt", null, null, null),
                 _ => new Aenderungszeile(titel, alt, neu, null)
                     { Roh = Anzeigewert.Roh(f.Alt, f.Neu, alt, neu) },
             };

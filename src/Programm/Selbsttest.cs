@@ -50,7 +50,7 @@ namespace Talrolor.ERechnung.Programm
                 var bestandteile = new[] {
                     ("Talrolor.ERechnung.Kern", typeof(Pruefkern).Assembly),
                     ("Talrolor.ERechnung.Texte", typeof(Erklaerungen).Assembly),
-                    ("Talrolor.ERechnung.Reparatur", typeof(Reparatur.Reparaturkatalog).Assembly),
+                    ("Talrolor.ERechnung.Reparatur", typeof(ERechnung.Reparatur.Reparaturkatalog).Assembly),
                     ("Talrolor.ERechnung.Lizenz", typeof(Lizenzstand).Assembly) };
                 foreach (var (name, a) in bestandteile)
                     aus.Add("geladen: " + name + " " + a.GetName().Version + (a == exe || a.Location.Length == 0
@@ -79,7 +79,7 @@ namespace Talrolor.ERechnung.Programm
                 }
 
                 // An empty repair catalogue fails the test even when everything else is present.
-                var eintraege = Reparatur.Reparaturkatalog.Lade().Eintraege.Count;
+                var eintraege = ERechnung.Reparatur.Reparaturkatalog.Lade().Eintraege.Count;
                 if (eintraege == 0)
                     return Fehler(aus, "Reparaturkatalog leer");
                 aus.Add("Reparaturkatalog: " + eintraege + " Einträge");
@@ -115,9 +115,9 @@ namespace Talrolor.ERechnung.Programm
                     aus.Add(quelle.Regelstand);
                     var v = quelle.Pruefe(pfad);
                     aus.Add("Beispielrechnung: " + Darstellung.Titel(v.Urteil) + (v.Profil != null ? " (" + v.Profil + ")" : ""));
-                    // Only a verdict of Rechnung passes; every finding is listed in the error
+                    // Only a verdict of Gueltig passes; every finding is listed in the error
                     // line.
-                    if (v.Urteil != Urteil.Rechnung)
+                    if (v.Urteil != Urteil.Gueltig)
                         return Fehler(aus, "Beispielrechnung nicht gültig: " + string.Join("; ", v.Befunde.Select(b => b.Code + " " + b.Titel)));
                 }
                 finally

@@ -270,7 +270,7 @@ namespace Talrolor.ERechnung.Programm
                 {
                     k.Punkt(z.Titel, z.Nachberechnet ? Zeichen.Ausrufe : Zeichen.Haken,
                         z.Nachberechnet ? Ton.Warn : Ton.Gut, z.Alt, z.Neu, z.Zusatz, z.Roh);
-                    foreach (Aenderungszeile e in z.Einzelheiten) k.Wechsel(e.Alt, e.Neu, e.Titel, e.Roh, indentiert: true);
+                    foreach (Aenderungszeile e in z.Einzelheiten) k.Wechsel(e.Alt, e.Neu, e.Titel, e.Roh, einzug: true);
                 }
             }
             // Leftover findings are only listed after a successful repair.
@@ -564,7 +564,7 @@ namespace Talrolor.ERechnung.Programm
             {
                 Karte k = Karte(p.Titel, Zeichen.Info, Ton.Info)
                     .Absatz(p.Erklaerung, null, 12.5f, Gewicht.Normal);
-                if (p.Alt != null || p.Neu != null) k.Wechsel(p.Alt, p.Neu, "Kennung (BT-24)", indentiert: false);
+                if (p.Alt != null || p.Neu != null) k.Wechsel(p.Alt, p.Neu, "Kennung (BT-24)", einzug: false);
                 Knopfreihe reihe = k.Kind(new Knopfreihe(_g));
                 Knopf b = reihe.Dazu(new Knopf(_g, p.Titel, Knopfart.Haupt));
                 int nr = p.Nummer;
@@ -603,9 +603,9 @@ namespace Talrolor.ERechnung.Programm
                 if (beschreibung != null) k.Absatz(beschreibung, null, 12.5f, Gewicht.Normal);
                 if (einzel.Count > 0)
                 {
-                    foreach (Aenderungszeile z in einzel) k.Wechsel(z.Alt, z.Neu, z.Titel, z.Roh, indentiert: false);
+                    foreach (Aenderungszeile z in einzel) k.Wechsel(z.Alt, z.Neu, z.Titel, z.Roh, einzug: false);
                 }
-                else if (p.Alt != null || p.Neu != null) k.Wechsel(p.Alt, p.Neu, null, null, indentiert: false);
+                else if (p.Alt != null || p.Neu != null) k.Wechsel(p.Alt, p.Neu, null, null, einzug: false);
                 if (v.IstPdf) k.Absatz(PdfHinweis, Farben.Info, 12f, Gewicht.Halbfett);
 
                 if (p.Alternativen.Count == 0)
@@ -667,7 +667,7 @@ namespace Talrolor.ERechnung.Programm
                 k.Kind(teil.Meldung);
                 if (p.Gemerkt) k.Absatz("Aus deinen gemerkten Angaben vorbelegt.", Farben.Gut, 11.5f);
                 // No remember option for locked fields.
-                if (p.Merken != Merkart.Nein && !p.Gesperrt)
+                if (p.Merken != Merkart.Keine && !p.Gesperrt)
                 {
                     teil.Merken = k.Kind(new Haken(_g, p.Merken == Merkart.Absender ? "für diesen Absender merken" : "für diesen Kunden merken"));
                 }

@@ -33,7 +33,7 @@ namespace Talrolor.ERechnung.Reparatur
         /// </summary>
         public string Text => Bezeichnung
             + (Art == Aenderungsart.ElementEntfernt ? " entfernt"
-             : Art == Aenderungsart.Umsortiert ? " umsortiert"
+             : Art == Aenderungsart.Verschoben ? " umsortiert"
              : ": " + (string.IsNullOrEmpty(Alt) ? "–" : Kurz(Alt)) + " → " + (string.IsNullOrEmpty(Neu) ? "–" : Kurz(Neu)));
 
         private static string Kurz(string s)

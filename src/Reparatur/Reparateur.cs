@@ -431,10 +431,10 @@ namespace Talrolor.ERechnung.Reparatur
 				var alt = p.Alt;
 				var neu = p.Neu;
 				if (p.Herkunft == Aenderungsherkunft.Nachgetragen && alt == null)
-					alt = gitter.FirstOrDefault(x => x.Art == Aenderungsart.TextGesetzt && !string.IsNullOrEmpty(x.Alt))?.Alt;
+					alt = gitter.FirstOrDefault(x => x.Art == Aenderungsart.WertGesetzt && !string.IsNullOrEmpty(x.Alt))?.Alt;
 				// A single text or attribute change is enough to fill in both the old and the new
 				// value.
-				if (alt == null && neu == null && gitter.Count == 1 && (gitter[0].Art == Aenderungsart.TextGesetzt || gitter[0].Art == Aenderungsart.AttributGesetzt))
+				if (alt == null && neu == null && gitter.Count == 1 && (gitter[0].Art == Aenderungsart.WertGesetzt || gitter[0].Art == Aenderungsart.AttributGesetzt))
 				{
 					alt = gitter[0].Alt;
 					neu = gitter[0].Neu;

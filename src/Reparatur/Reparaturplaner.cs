@@ -259,9 +259,9 @@ public sealed class Reparaturplaner
             .Select(b => new Vorschlag(b, b.Code, Reparaturklasse.Nicht, "Keine", grund))
             .ToList();
         return new Reparaturplan(e, datei, xml, grundlage, xml,
-            vorstufe: leer, automatisch: leer, bestaetigen: leer, nachtragen: leer,
-            angaben: Array.Empty<Angabefeld>(), nicht: nicht, sperre: grund,
-            hinweise: new[] { grund }, signiert: false);
+            vorstufen: leer, automatisch: leer, bestaetigen: leer, nachtragen: leer,
+            angaben: Array.Empty<Angabefeld>(), nicht: nicht, sperrgrund: grund,
+            hinweise: new[] { grund }, pdfSigniert: false);
     }
 
     private enum Abschnitt { Vorstufe, Automatisch, Bestaetigen, Nachtragen, Nicht }
@@ -351,14 +351,14 @@ public sealed class Reparaturplaner
         if (signiert) hinweise.Add("Die PDF-Datei ist digital signiert. Wird die Rechnung repariert, ist die Signatur danach ungültig.");
 
         return new Reparaturplan(ausgang, datei, xml, grundlage, grundlageBytes,
-            vorstufe: Sparte(Abschnitt.Vorstufe),
+            vorstufen: Sparte(Abschnitt.Vorstufe),
             automatisch: Sparte(Abschnitt.Automatisch),
             bestaetigen: bestaetigen,
             nachtragen: nachtragen,
             angaben: angaben,
             nicht: nicht,
-            hinweise: hinweise,
-            signiert: signiert);
+            sperrgrund: null, hinweise: hinweise,
+            pdfSigniert: signiert);
     }
 
     /// <summary>

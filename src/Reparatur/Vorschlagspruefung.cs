@@ -241,7 +241,7 @@ namespace Talrolor.ERechnung.Reparatur
                     a.Aenderungen = Aenderungen(k, a.Operationen, abbruch);
                 // Ein Vorschlag, der Beträge oder Steuerangaben ändert, wird nie
                 // stillschweigend ausgeführt.
-                if (x.Klasse == Reparaturklasse.Ohne
+                if (x.Klasse == Reparaturklasse.Automatisch
                     || (x.Klasse == Reparaturklasse.Bestaetigen && !IstRechnen(x)))
                     if (x.Aenderungen.Any(f => f.Betragsartig))
                         x = Ersetze(ersetzt, v, x.MitKlasse(Reparaturklasse.Bestaetigen,

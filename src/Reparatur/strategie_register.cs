@@ -171,7 +171,7 @@ namespace Talrolor.ERechnung.Reparatur
             if (vorschlag is null) return Vorschlag.Nicht(befund, eintrag, "Der richtige Wert lässt sich aus der Rechnung nicht eindeutig ableiten.");
             // With bei_betrag=bestaetigen, a change that touches an amount element or one of its
             // descendants is only put forward for confirmation, never applied silently.
-            if (vorschlag.Klasse == Reparaturklasse.Aendern && eintrag.Parameterwert("bei_betrag") == "bestaetigen" && BetrifftBetrag(kontext, vorschlag))
+            if (vorschlag.Klasse == Reparaturklasse.Automatisch && eintrag.Parameterwert("bei_betrag") == "bestaetigen" && BetrifftBetrag(kontext, vorschlag))
                 vorschlag = vorschlag.MitKlasse(Reparaturklasse.Bestaetigen);
             // A flat addition from a strategy other than Nachtragen is handed on to the Nachtragen
             // strategy when the entry yields a path; a null result keeps the flat proposal.

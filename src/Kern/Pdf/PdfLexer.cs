@@ -107,7 +107,7 @@ namespace Talrolor.ERechnung.Kern.Pdf
         }
 
         // Objekt ab der aktuellen Stelle. Kommentare und Leerraum davor sind erlaubt.
-        public PdfObjekt LeseObjekt(int tiefe)
+        public PdfObjekt LeseObjekt(int tiefe = 0)
         {
             if (tiefe > MaxTiefe) throw new PdfGrenzFehler("zu tief verschachtelt");
             // Each object counts toward the node budget, so a file wide but not deep is also

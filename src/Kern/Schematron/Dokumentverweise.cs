@@ -29,7 +29,7 @@ internal static class Dokumentverweise
             || f.Name.Namespace != "http://www.w3.org/2005/xpath-functions"
             || f.Argumente.Count != 1) continue;
         if (f.Argumente[0] is not Literal l
-            || l.Art != Literalart.Zeichenkette) continue;
+            || l.Art != LiteralArt.Zeichenkette) continue;
         // List lookup keeps first-seen order; the cost grows with the number of distinct
         // references.
         if (!gefunden.Contains(l.Wert)) gefunden.Add(l.Wert);

@@ -39,10 +39,10 @@ namespace Talrolor.ERechnung.Kern.Schematron
           case "output":
             continue;
           case "param":
-            globaleVariablen.Add(l.Variable(oben, istParameter: true, nurWerte: false));
+            globaleVariablen.Add(l.Variable(oben, parameter: true));
             continue;
           case "variable":
-            globaleVariablen.Add(l.Variable(oben, istParameter: false, nurWerte: false));
+            globaleVariablen.Add(l.Variable(oben, parameter: false));
             continue;
           case "template":
             break;
@@ -185,7 +185,7 @@ namespace Talrolor.ERechnung.Kern.Schematron
         {
           if (pruefungen.Count > 0)
             throw l.Fehler(e, "Variable nach einer Prüfung in " + wo);
-          variablen.Add(l.Variable(e, istParameter: false, nurWerte: false));
+          variablen.Add(l.Variable(e, parameter: false));
         }
         else if (XsltLesen.IstXsl(e, "choose"))
           pruefungen.Add(LiesAssert(e, wo));

@@ -110,8 +110,8 @@ public sealed class ElementEntfernenStrategie : IStrategie
                 // In UBL the delivery date counts only when it has non-blank text; in CII any
                 // OccurrenceDateTime element counts, even an empty one.
                 bool vorhanden = Hilfe.IstUbl(k)
-                    ? k.Alle("ActualDeliveryDate", Ns.Cbc).Any(e => Hilfe.Getrimmt(k, e).Length > 0)
-                    : k.Alle("OccurrenceDateTime", Ns.Ram).Any();
+                    ? k.Alle("ActualDeliveryDate", Hilfe.Cbc).Any(e => Hilfe.Getrimmt(k, e).Length > 0)
+                    : k.Alle("OccurrenceDateTime", Hilfe.Ram).Any();
                 if (!vorhanden)
                     return Eskaliere(befund, eintrag, leer[0]);
                 break;
@@ -205,7 +205,7 @@ public sealed class ElementEntfernenStrategie : IStrategie
             return null;
 
         if (ubl
-            && e.Lokal == "ID" && e.Ns == Ns.Cbc
+            && e.Lokal == "ID" && e.Ns == Hilfe.Cbc
             && eltern.Lokal == "TaxScheme" && eltern.Eltern is { } gruppe)
         {
             // Das Steuerschema ergibt sich aus der Gruppe oder aus der Art der
@@ -230,13 +230,13 @@ public sealed class ElementEntfernenStrategie : IStrategie
         }
 
         if (!(ubl
-            ? e.Lokal == "ID" && e.Ns == Ns.Cbc && eltern.Lokal is "ClassifiedTaxCategory" or "TaxCategory"
-            : e.Lokal == "CategoryCode" && e.Ns == Ns.Ram
+            ? e.Lokal == "ID" && e.Ns == Hilfe.Cbc && eltern.Lokal is "ClassifiedTaxCategory" or "TaxCategory"
+            : e.Lokal == "CategoryCode" && e.Ns == Hilfe.Ram
                 && eltern.Lokal is "ApplicableTradeTax" or "CategoryTradeTax"))
             return null;
         // Die Kategorie bestimmt die Rechenstrategie aus dem Satz mit gleichem Steuersatz.
         Katalogeintrag st = new(eintrag.Code, Reparaturklasse.Bestaetigen, "SteuerNeuBerechnen",
-            new Dictionary<string, string> { ["quelle"] = "Kategorie-gleicher-Satz" }, "BT-151");
+            new Dictionary<string, string> { ["quelle"] = "Kategorie-gleicher-Satz" }, "BT-151", null);
         return new Rechnen.RechenStrategie().Plane(kx, befund, st);
     }
 
@@ -246,9 +246,9 @@ public sealed class ElementEntfernenStrategie : IStrategie
     private static bool IstBt23(XmlKarte k, KartenElement e)
     {
         if (Hilfe.IstUbl(k))
-            return e.Lokal == "ProfileID" && e.Ns == Ns.Cbc && ReferenceEquals(e.Eltern, k.Wurzel);
+            return e.Lokal == "ProfileID" && e.Ns == Hilfe.Cbc && ReferenceEquals(e.Eltern, k.Wurzel);
         KartenElement? zw = e.Eltern;
-        return e.Lokal == "ID" && e.Ns == Ns.Ram
+        return e.Lokal == "ID" && e.Ns == Hilfe.Ram
             && zw != null && zw.Lokal == "BusinessProcessSpecifiedDocumentContextParameter"
             && zw.Eltern != null && zw.Eltern.Lokal == "ExchangedDocumentContext"
             && ReferenceEquals(zw.Eltern.Eltern, k.Wurzel);
@@ -409,11 +409,11 @@ public sealed class ElementEntfernenStrategie : IStrategie
     {
         XmlKarte k = kx.Karte;
         bool ubl = Hilfe.IstUbl(k);
-        List<KartenElement> leer = k.Alle(ubl ? "TaxPointDate" : "TaxPointDate", ubl ? Ns.Cbc : Ns.Ram).ToList();
+        List<KartenElement> leer = k.Alle(ubl ? "TaxPointDate" : "TaxPointDate", ubl ? Hilfe.Cbc : Hilfe.Ram).ToList();
         // In UBL only the DescriptionCode of an InvoicePeriod directly under the root is counted;
         // line-level periods are ignored.
-        List<KartenElement> code = (ubl ? k.Alle("DescriptionCode", Ns.Cbc).Where(e => e.Eltern?.Lokal == "InvoicePeriod" && e.Eltern.Eltern?.Eltern == null)
-            : k.Alle("DueDateTypeCode", Ns.Ram)).ToList();
+        List<KartenElement> code = (ubl ? k.Alle("DescriptionCode", Hilfe.Cbc).Where(e => e.Eltern?.Lokal == "InvoicePeriod" && e.Eltern.Eltern?.Eltern == null)
+            : k.Alle("DueDateTypeCode", Hilfe.Ram)).ToList();
         // Both the date and the code must be present for there to be a conflict to resolve.
         if (leer.Count == 0 || code.Count == 0)
             return null;
