@@ -509,7 +509,7 @@ namespace Talrolor.ERechnung.Programm
             var ecke = new RectangleF(r.Right + G.Pxf(14f) - eck, r.Bottom + G.Pxf(14f) - eck, eck, eck);
             using (var zarter = new SolidBrush(Color.White))
                 g.FillEllipse(zarter, RectangleF.Inflate(ecke, G.Pxf(5f), G.Pxf(5f)));
-            Zeichnen.Rundsymbol(g, _stoerung == null ? Zeichen.Haken : Zeichen.Achtung,
+            Zeichnen.Rundsymbol(g, _stoerung == null ? Zeichen.Haken : Zeichen.Ausrufe,
                 ecke, _stoerung == null ? Farben.Gut : Farben.Schlecht, Color.White);
             g.Transform = alt;
         }
