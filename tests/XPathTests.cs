@@ -26,6 +26,8 @@ namespace Talrolor.ERechnung.Tests
 
         [Theory]
         [InlineData("//a/@n", "1|2")]
+        [InlineData("(//a/text() | //a/@n)/string()", "1|x|2|y")]
+        [InlineData("count(//b/namespace::* | //namespace::*)", "12")]
         [InlineData("count(//@*)", "3")]
         [InlineData("(//c | //a)/local-name()", "a|a|c|c")]
         [InlineData("/r/b/a/preceding::a", "x")]

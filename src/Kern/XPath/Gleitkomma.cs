@@ -68,20 +68,18 @@ namespace Talrolor.ERechnung.Kern.XPath
             return sb.ToString();
         }
 
-        /// <summary>Die kürzesten Ziffern, die d wiedergeben, ohne Nullen am Ende; d = 0,z₁z₂… · 10^(exponent+1).</summary>
+        /// <summary>Die kürzesten Ziffern (15 bis 17), die d &gt; 0 wiedergeben, ohne Nullen am Ende; d = z₁,z₂… · 10^exponent.</summary>
         private static void Ziffern(double d, out string ziffern, out int exponent)
         {
-            string r = d.ToString("R", CultureInfo.InvariantCulture);
-            int e = r.IndexOfAny(new[] { 'E', 'e' });
-            int hoch = e < 0 ? 0 : int.Parse(r.Substring(e + 1), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
-            string mantisse = e < 0 ? r : r.Substring(0, e);
-            int punkt = mantisse.IndexOf('.');
-            string alle = punkt < 0 ? mantisse : mantisse.Remove(punkt, 1);
-            int vorKomma = punkt < 0 ? mantisse.Length : punkt;
-            int fuehrend = 0;
-            while (alle[fuehrend] == '0') fuehrend++;
-            ziffern = alle.Substring(fuehrend).TrimEnd('0');
-            exponent = vorKomma - fuehrend - 1 + hoch;
+            string r = null;
+            for (int stellen = 15; stellen <= 17; stellen++)
+            {
+                r = d.ToString("E" + (stellen - 1), CultureInfo.InvariantCulture);
+                if (double.TryParse(r, NumberStyles.Float, CultureInfo.InvariantCulture, out double zurueck) && zurueck == d) break;
+            }
+            int e = r.IndexOf('E');
+            exponent = int.Parse(r.Substring(e + 1), NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture);
+            ziffern = (r[0] + r.Substring(2, e - 2)).TrimEnd('0');
         }
 
         /// <summary>Der Bruch zaehler/nenner (beide ≥ 0, nenner &gt; 0), korrekt gerundet (halbe zur geraden).</summary>
