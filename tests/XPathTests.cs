@@ -46,9 +46,11 @@ namespace Talrolor.ERechnung.Tests
         public void KnotenZweierDokumenteInFesterReihenfolge()
         {
             // Das zweite Dokument entsteht vor dem Rechnungsknoten in Werte und steht daher vorn.
-            var zweites = Knoten.Aus(XmlLaden.Lade("<x>z</x>").CreateNavigator());
+            var leser = System.Xml.XmlReader.Create(new System.IO.StringReader("<x>z</x>"), null, "file:///regeln/liste.xml");
+            var zweites = Knoten.Aus(new XPathDocument(leser).CreateNavigator());
             Assert.Equal("z|x|y", Werte("$d/x | //a", zweites));
             Assert.Equal("z|x|y", Werte("//a | $d//text()", zweites));
+            Assert.Equal("file:///regeln/liste.xml|", Werte("document-uri($d), string(document-uri(/))", zweites));
         }
 
         [Theory]

@@ -23,8 +23,8 @@ namespace Talrolor.ERechnung.Kern.XPath
         }
 
         /// <summary>Ein Knoten in einem neuen Dokument; der Navigator geht in seinen Besitz über.</summary>
-        public static Knoten Aus(XPathNavigator navigator, string uri = null)
-            => new Knoten(navigator, new KnotenDokument(navigator, uri));
+        public static Knoten Aus(XPathNavigator navigator)
+            => new Knoten(navigator, new KnotenDokument(navigator));
 
         public XPathNodeType Art => navigator.NodeType;
         public XPathNavigator Navigator => navigator;
@@ -82,8 +82,9 @@ namespace Talrolor.ERechnung.Kern.XPath
     }
 
     /// <summary>
-    /// Das Dokument hinter den Knoten: seine URI (null beim geprüften Dokument) und der Index, der
-    /// jedem Knoten seine Stelle in Dokumentreihenfolge gibt.
+    /// Das Dokument hinter den Knoten: seine URI (die Basis-URI, mit der es gelesen wurde; null beim
+    /// geprüften Dokument, das ohne gelesen wird) und der Index, der jedem Knoten seine Stelle in
+    /// Dokumentreihenfolge gibt.
     /// </summary>
     internal sealed class KnotenDokument
     {
@@ -94,11 +95,11 @@ namespace Talrolor.ERechnung.Kern.XPath
         private readonly XPathNavigator wurzel;
         private XPathNavigator[] index;
 
-        public KnotenDokument(XPathNavigator navigator, string uri)
+        public KnotenDokument(XPathNavigator navigator)
         {
             wurzel = navigator.Clone();
             wurzel.MoveToRoot();
-            Uri = uri;
+            Uri = wurzel.BaseURI.Length > 0 ? wurzel.BaseURI : null;
             Nummer = Interlocked.Increment(ref zaehler);
         }
 
