@@ -41,8 +41,10 @@ namespace Talrolor.ERechnung.Kern.XPath
         {
             get
             {
-                if (ordnung < 0) ordnung = Dokument.Ordnung(navigator);
-                return ordnung;
+                // Knoten werden zwischen Threads geteilt; Interlocked hält den Wert auch ohne 64 Bit ganz.
+                long o = Interlocked.Read(ref ordnung);
+                if (o < 0) Interlocked.Exchange(ref ordnung, o = Dokument.Ordnung(navigator));
+                return o;
             }
         }
 
