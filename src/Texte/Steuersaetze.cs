@@ -131,9 +131,8 @@ namespace Talrolor.ERechnung.Texte
                 // entries must already use GR and FR.
                 if (!(gesucht.Contains(Text(eintrag, "land") ?? ""))) continue;
                 if (!(Plausibilitaet.Normalisiere(Text(eintrag, "satz")) == satz)) continue;
-                // A missing "von" is open at the start, but a missing "bis" becomes "", which
-                // sorts before every date, so the entry never matches.
-                string von = Text(eintrag, "von") ?? "", bis = Text(eintrag, "bis") ?? "";
+                // A missing "von" is open at the start, a missing "bis" open at the end.
+                string von = Text(eintrag, "von") ?? "", bis = Text(eintrag, "bis") ?? "9999-12-31";
                 foreach (KeyValuePair<string, string> z in zeitraeume)
                     if (string.CompareOrdinal(von, z.Value) <= 0 && string.CompareOrdinal(bis, z.Key) >= 0)
                     { string hin = Text(eintrag, "hinweis") ?? ""; if (!hinweise.Contains(hin)) hinweise.Add(hin); break; }
