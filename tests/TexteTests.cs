@@ -176,15 +176,18 @@ namespace Talrolor.ERechnung.Tests
         [Fact]
         public void RegelcodeWirdErklaert()
         {
-            var t = Erklaerungen.Erklaere(new Befund("BR-DE-15", Schwere.Fehler, "[BR-DE-15] Das Element „Buyer reference“ (BT-10) muss übermittelt werden."));
-            Assert.True(t.Bekannt);
-            Assert.Equal("Käuferreferenz (Leitweg-ID) fehlt", t.Titel);
-            Assert.NotEqual("", t.Loesung);
-            // An unknown code keeps the rule's own message and offers no fix.
-            var u = Erklaerungen.Erklaere(new Befund("BR-99", Schwere.Fehler, "[BR-99]-Etwas fehlt."));
-            Assert.False(u.Bekannt);
-            Assert.Equal("[BR-99]-Etwas fehlt.", u.Erklaerung);
-            Assert.Equal("", u.Loesung);
+            // As the result view builds its cards: equal codes make one card, an unknown code
+            // keeps the rule's own message and offers no fix.
+            const string meldung = "[BR-DE-15] Das Element „Buyer reference“ (BT-10) muss übermittelt werden.";
+            var karten = Talrolor.ERechnung.Programm.Befundgruppen.Bilden(new[] {
+                new Befund("BR-DE-15", Schwere.Fehler, meldung), new Befund("BR-DE-15", Schwere.Fehler, meldung),
+                new Befund("BR-99", Schwere.Fehler, "[BR-99]-Etwas fehlt.") });
+            Assert.Equal(2, karten.Count);
+            Assert.Equal("Käuferreferenz (Leitweg-ID) fehlt (2×)", karten[0].Titel);
+            Assert.StartsWith("Eine XRechnung braucht eine Käuferreferenz (BT-10).", karten[0].Erklaerung);
+            Assert.NotNull(karten[0].Loesung);
+            Assert.Equal("[BR-99]-Etwas fehlt.", karten[1].Erklaerung);
+            Assert.Null(karten[1].Loesung);
         }
 
         [Fact]
