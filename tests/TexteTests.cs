@@ -77,9 +77,6 @@ namespace Talrolor.ERechnung.Tests
         // As KernPruefquelle reads the invoice for the card.
         static Rechnungsdaten Lies(string xml) => Rechnungsdaten.Lies(XmlLaden.Lade(xml).CreateNavigator());
 
-        static Pruefergebnis Gueltig(params Befund[] befunde) => new Pruefergebnis("gueltig", true, "ubl", "xrechnung", "3.0",
-            null, "XRechnung", true, "xml", Ubl, null, null, befunde);
-
         [Fact]
         public void UblRechnungWirdGelesen()
         {
@@ -116,17 +113,21 @@ namespace Talrolor.ERechnung.Tests
         [Fact]
         public void FalscherSteuersatzGibtHinweis()
         {
-            var d = Lies(Ubl.Replace("<cbc:Percent>19</cbc:Percent>", "<cbc:Percent>20</cbc:Percent>"));
-            var r = Plausibilitaet.Ergaenze(Gueltig(), d);
-            Assert.Equal("gueltig_hinweise", r.Ergebnis);
+            // As the program turns a check result into its view: the invoice is read, the note
+            // added, and the verdict lowered to "Hinweise".
+            var xml = Ubl.Replace("<cbc:Percent>19</cbc:Percent>", "<cbc:Percent>20</cbc:Percent>");
+            var r = new Pruefergebnis("gueltig", true, "ubl", "xrechnung", "3.0", null, "XRechnung", true, "xml", xml, null, null, new Befund[0]);
+            var ansicht = Talrolor.ERechnung.Programm.KernPruefquelle.Umsetzen("re.xml", r, Talrolor.ERechnung.Programm.Regelangaben.Lesen(""));
+            Assert.Equal(Talrolor.ERechnung.Programm.Urteil.Hinweise, ansicht.Urteil);
+            Assert.Equal("Müller Haustechnik GmbH", ansicht.Partner);
             // A German seller, a German buyer and no delivery address: the foreign rate lacks its
             // delivery country.
-            var b = Assert.Single(r.Befunde);
-            Assert.Equal(Plausibilitaet.LieferlandFehlt, b.Code);
-            Assert.Equal(Schwere.Warnung, b.Schwere);
-            Assert.Equal("Steuersatz 20 % (Kategorie S), keine Lieferanschrift, Käuferland DE.", b.Meldung);
+            var karte = Assert.Single(ansicht.Befunde);
+            Assert.Equal(Plausibilitaet.LieferlandFehlt, karte.Code);
+            Assert.Equal("Lieferland fehlt beim ausländischen Steuersatz", karte.Titel);
+            Assert.StartsWith("Steuersatz 20 % (Kategorie S), keine Lieferanschrift, Käuferland DE.", karte.Erklaerung);
             // The invoice with its right rate stays as it is.
-            var richtig = Gueltig();
+            var richtig = new Pruefergebnis("gueltig", true, "ubl", "xrechnung", "3.0", null, "XRechnung", true, "xml", Ubl, null, null, new Befund[0]);
             Assert.Same(richtig, Plausibilitaet.Ergaenze(richtig, Lies(Ubl)));
         }
 
