@@ -14,7 +14,7 @@ internal static class Fundstelle
   /// SchXSLT-Fundstelle, sonst Skeleton-Fundstelle.
   /// </summary>
   public static string Von(Fundstellenart art, Knoten knoten) =>
-    art == Fundstellenart.SchematronXml
+    art == Fundstellenart.SchXslt
       ? EigeneFunktionen.SchXsltFundstelle(knoten)
       : Skeleton(knoten);
 

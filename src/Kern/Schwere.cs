@@ -1,0 +1,5 @@
+namespace Talrolor.ERechnung.Kern
+{
+    /// <summary>Schwere eines Befunds.</summary>
+    public enum Schwere { Fehler, Warnung, Info }
+}
