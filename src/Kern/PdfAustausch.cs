@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Talrolor.ERechnung.Kern.Pdf;
@@ -62,8 +63,8 @@ namespace Talrolor.ERechnung.Kern
             if (pdf.Info != null) trailer.Append("/Info ").Append(Verweis(pdf.Info));
             // The first ID stays; the second marks the new version of the file.
             if (pdf.IdErstes != null)
-                using (var md5 = MD5.Create())
-                    trailer.Append("/ID [<").Append(PdfFakten.Hex(pdf.IdErstes)).Append("><").Append(PdfFakten.Hex(md5.ComputeHash(xml))).Append(">]");
+                using (var sha = SHA256.Create())
+                    trailer.Append("/ID [<").Append(PdfFakten.Hex(pdf.IdErstes)).Append("><").Append(PdfFakten.Hex(sha.ComputeHash(xml).Take(16).ToArray())).Append(">]");
             // An xref stream is an object itself and takes the number after the new stream.
             int size = pdf.XrefArt == XrefArt.Stream ? neu + 2 : neu + 1;
             return nachtrag.Schliesse(pdf.XrefArt, size, trailer.ToString(), pdf.Startxref, neu + 1);
