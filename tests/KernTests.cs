@@ -135,6 +135,8 @@ namespace Talrolor.ERechnung.Tests
             // Die Xref-Kette trägt ohne Suchlauf, sonst wäre ein zweiter Austausch gesperrt.
             Assert.False(nachher.Pdf.XrefNeuAufgebaut);
             Assert.Equal(new byte[] { 1, 2 }, nachher.Pdf.IdErstes);
+            // Die Fakten der alten Datei passen nicht mehr zur neuen.
+            Assert.Throws<PdfNichtErsetzbar>(() => PdfAustausch.Ersetze(aus, xml, vorher.Pdf, false));
         }
 
         [Fact]
