@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.Text;
@@ -21,7 +22,9 @@ namespace Talrolor.ERechnung.Programm
                         ?? throw new InvalidDataException("JSON enthält kein " + typeof(T).Name);
                 }
             }
-            catch (System.Exception e) when (e is SerializationException || e is XmlException)
+            // Mono reports a value of the wrong type as XmlException inside TargetInvocationException.
+            catch (System.Exception e) when (e is SerializationException || e is XmlException
+                                             || e is TargetInvocationException && e.InnerException is XmlException)
             {
                 throw new InvalidDataException("JSON unlesbar: " + e.Message, e);
             }
