@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using Talrolor.ERechnung.Kern;
+
+namespace Talrolor.ERechnung.Reparatur.Nachtragen
+{
+    /// <summary>
+    /// Wo ein BT in der Rechnung steht: der Pfad ab der Wurzel in UBL (Invoice) und in CII,
+    /// in der Schreibweise, die <see cref="Eintragen"/> liest und schreibt.
+    /// </summary>
+    public static class BtPfade
+    {
+        // UBL-Teilstücke
+        private const string Vk = "cac:AccountingSupplierParty/cac:Party/";
+        private const string Kf = "cac:AccountingCustomerParty/cac:Party/";
+        private const string Sv = "cac:TaxRepresentativeParty/";
+        private const string Lf = "cac:Delivery/cac:DeliveryLocation/cac:Address/";
+        private const string Zm = "cac:PaymentMeans/";
+        private const string Pz = "cac:InvoiceLine!/";
+        private const string UstU = "cac:PartyTaxScheme[cac:TaxScheme/cbc:ID='VAT']/cbc:CompanyID";
+
+        // CII-Teilstücke
+        private const string Ve = "rsm:SupplyChainTradeTransaction/ram:ApplicableHeaderTradeAgreement/";
+        private const string Li = "rsm:SupplyChainTradeTransaction/ram:ApplicableHeaderTradeDelivery/";
+        private const string Ab = "rsm:SupplyChainTradeTransaction/ram:ApplicableHeaderTradeSettlement/";
+        private const string VkC = Ve + "ram:SellerTradeParty/";
+        private const string KfC = Ve + "ram:BuyerTradeParty/";
+        private const string SvC = Ve + "ram:SellerTaxRepresentativeTradeParty/";
+        private const string LfC = Li + "ram:ShipToTradeParty/";
+        private const string ZmC = Ab + "ram:SpecifiedTradeSettlementPaymentMeans/";
+        private const string PzC = "rsm:SupplyChainTradeTransaction/ram:IncludedSupplyChainTradeLineItem!/";
+        private const string UstC = "ram:SpecifiedTaxRegistration[ram:ID/@schemeID='VA']/ram:ID";
+        private const string Datum = "/udt:DateTimeString[@format='102']";
+
+        /// <summary>(BT, UBL, CII); null, wo die Syntax das Feld nicht kennt. Wo zwei Pfade dasselbe Element
+        /// treffen, steht der engere zuerst (<see cref="FeldAn"/> nimmt den ersten).</summary>
+        private static readonly (string Bt, string Ubl, string Cii)[] Tabelle =
+        {
+            ("BT-1", "cbc:ID", "rsm:ExchangedDocument/ram:ID"),
+            ("BT-2", "cbc:IssueDate", "rsm:ExchangedDocument/ram:IssueDateTime" + Datum),
+            ("BT-3", "cbc:InvoiceTypeCode", "rsm:ExchangedDocument/ram:TypeCode"),
+            ("BT-5", "cbc:DocumentCurrencyCode", Ab + "ram:InvoiceCurrencyCode"),
+            ("BT-6", "cbc:TaxCurrencyCode", Ab + "ram:TaxCurrencyCode"),
+            // In CII ein udt:DateString, das Eintragen nicht umformt: dort kein Pfad.
+            ("BT-7", "cbc:TaxPointDate", null),
+            ("BT-9", "cbc:DueDate", Ab + "ram:SpecifiedTradePaymentTerms/ram:DueDateDateTime" + Datum),
+            ("BT-10", "cbc:BuyerReference", Ve + "ram:BuyerReference"),
+            ("BT-12", "cac:ContractDocumentReference/cbc:ID", Ve + "ram:ContractReferencedDocument/ram:IssuerAssignedID"),
+            ("BT-13", "cac:OrderReference/cbc:ID", Ve + "ram:BuyerOrderReferencedDocument/ram:IssuerAssignedID"),
+            ("BT-17", "cac:OriginatorDocumentReference/cbc:ID", Ve + "ram:AdditionalReferencedDocument[ram:TypeCode='50']/ram:IssuerAssignedID"),
+            ("BT-19", "cbc:AccountingCost", Ab + "ram:ReceivableSpecifiedTradeAccountingAccount/ram:ID"),
+            ("BT-20", "cac:PaymentTerms/cbc:Note", Ab + "ram:SpecifiedTradePaymentTerms/ram:Description"),
+            ("BT-23", "cbc:ProfileID", "rsm:ExchangedDocumentContext/ram:BusinessProcessSpecifiedDocumentContextParameter/ram:ID"),
+            ("BT-24", "cbc:CustomizationID", "rsm:ExchangedDocumentContext/ram:GuidelineSpecifiedDocumentContextParameter/ram:ID"),
+            ("BT-25", "cac:BillingReference/cac:InvoiceDocumentReference/cbc:ID", Ab + "ram:InvoiceReferencedDocument/ram:IssuerAssignedID"),
+            ("BT-27", Vk + "cac:PartyLegalEntity/cbc:RegistrationName", VkC + "ram:Name"),
+            ("BT-28", Vk + "cac:PartyName/cbc:Name", VkC + "ram:SpecifiedLegalOrganization/ram:TradingBusinessName"),
+            // Die Gläubiger-ID steht in UBL ebenfalls in einer PartyIdentification des Verkäufers.
+            ("BT-90", Vk + "cac:PartyIdentification[cbc:ID/@schemeID='SEPA']/cbc:ID", Ab + "ram:CreditorReferenceID"),
+            ("BT-29", Vk + "cac:PartyIdentification/cbc:ID", VkC + "ram:ID"),
+            ("BT-30", Vk + "cac:PartyLegalEntity/cbc:CompanyID", VkC + "ram:SpecifiedLegalOrganization/ram:ID"),
+            ("BT-31", Vk + UstU, VkC + UstC),
+            ("BT-32", Vk + "cac:PartyTaxScheme[cac:TaxScheme/cbc:ID='FC']/cbc:CompanyID", VkC + "ram:SpecifiedTaxRegistration[ram:ID/@schemeID='FC']/ram:ID"),
+            ("BT-33", Vk + "cac:PartyLegalEntity/cbc:CompanyLegalForm", VkC + "ram:Description"),
+            ("BT-34", Vk + "cbc:EndpointID", VkC + "ram:URIUniversalCommunication/ram:URIID"),
+            ("BT-34-1", Vk + "cbc:EndpointID/@schemeID", VkC + "ram:URIUniversalCommunication/ram:URIID/@schemeID"),
+            ("BT-35", Vk + "cac:PostalAddress/cbc:StreetName", VkC + "ram:PostalTradeAddress/ram:LineOne"),
+            ("BT-36", Vk + "cac:PostalAddress/cbc:AdditionalStreetName", VkC + "ram:PostalTradeAddress/ram:LineTwo"),
+            ("BT-162", Vk + "cac:PostalAddress/cac:AddressLine/cbc:Line", VkC + "ram:PostalTradeAddress/ram:LineThree"),
+            ("BT-37", Vk + "cac:PostalAddress/cbc:CityName", VkC + "ram:PostalTradeAddress/ram:CityName"),
+            ("BT-38", Vk + "cac:PostalAddress/cbc:PostalZone", VkC + "ram:PostalTradeAddress/ram:PostcodeCode"),
+            ("BT-39", Vk + "cac:PostalAddress/cbc:CountrySubentity", VkC + "ram:PostalTradeAddress/ram:CountrySubDivisionName"),
+            ("BT-40", Vk + "cac:PostalAddress/cac:Country/cbc:IdentificationCode", VkC + "ram:PostalTradeAddress/ram:CountryID"),
+            ("BT-41", Vk + "cac:Contact/cbc:Name", VkC + "ram:DefinedTradeContact/ram:PersonName"),
+            ("BT-42", Vk + "cac:Contact/cbc:Telephone", VkC + "ram:DefinedTradeContact/ram:TelephoneUniversalCommunication/ram:CompleteNumber"),
+            ("BT-43", Vk + "cac:Contact/cbc:ElectronicMail", VkC + "ram:DefinedTradeContact/ram:EmailURIUniversalCommunication/ram:URIID"),
+            ("BT-44", Kf + "cac:PartyLegalEntity/cbc:RegistrationName", KfC + "ram:Name"),
+            ("BT-45", Kf + "cac:PartyName/cbc:Name", KfC + "ram:SpecifiedLegalOrganization/ram:TradingBusinessName"),
+            ("BT-46", Kf + "cac:PartyIdentification/cbc:ID", KfC + "ram:ID"),
+            ("BT-47", Kf + "cac:PartyLegalEntity/cbc:CompanyID", KfC + "ram:SpecifiedLegalOrganization/ram:ID"),
+            ("BT-48", Kf + UstU, KfC + UstC),
+            ("BT-49", Kf + "cbc:EndpointID", KfC + "ram:URIUniversalCommunication/ram:URIID"),
+            ("BT-49-1", Kf + "cbc:EndpointID/@schemeID", KfC + "ram:URIUniversalCommunication/ram:URIID/@schemeID"),
+            ("BT-50", Kf + "cac:PostalAddress/cbc:StreetName", KfC + "ram:PostalTradeAddress/ram:LineOne"),
+            ("BT-51", Kf + "cac:PostalAddress/cbc:AdditionalStreetName", KfC + "ram:PostalTradeAddress/ram:LineTwo"),
+            ("BT-163", Kf + "cac:PostalAddress/cac:AddressLine/cbc:Line", KfC + "ram:PostalTradeAddress/ram:LineThree"),
+            ("BT-52", Kf + "cac:PostalAddress/cbc:CityName", KfC + "ram:PostalTradeAddress/ram:CityName"),
+            ("BT-53", Kf + "cac:PostalAddress/cbc:PostalZone", KfC + "ram:PostalTradeAddress/ram:PostcodeCode"),
+            ("BT-54", Kf + "cac:PostalAddress/cbc:CountrySubentity", KfC + "ram:PostalTradeAddress/ram:CountrySubDivisionName"),
+            ("BT-55", Kf + "cac:PostalAddress/cac:Country/cbc:IdentificationCode", KfC + "ram:PostalTradeAddress/ram:CountryID"),
+            ("BT-56", Kf + "cac:Contact/cbc:Name", KfC + "ram:DefinedTradeContact/ram:PersonName"),
+            ("BT-57", Kf + "cac:Contact/cbc:Telephone", KfC + "ram:DefinedTradeContact/ram:TelephoneUniversalCommunication/ram:CompleteNumber"),
+            ("BT-58", Kf + "cac:Contact/cbc:ElectronicMail", KfC + "ram:DefinedTradeContact/ram:EmailURIUniversalCommunication/ram:URIID"),
+            ("BT-59", "cac:PayeeParty/cac:PartyName/cbc:Name", Ab + "ram:PayeeTradeParty/ram:Name"),
+            ("BT-60", "cac:PayeeParty/cac:PartyIdentification/cbc:ID", Ab + "ram:PayeeTradeParty/ram:ID"),
+            ("BT-61", "cac:PayeeParty/cac:PartyLegalEntity/cbc:CompanyID", Ab + "ram:PayeeTradeParty/ram:SpecifiedLegalOrganization/ram:ID"),
+            ("BT-62", Sv + "cac:PartyName/cbc:Name", SvC + "ram:Name"),
+            ("BT-63", Sv + UstU, SvC + UstC),
+            ("BT-64", Sv + "cac:PostalAddress/cbc:StreetName", SvC + "ram:PostalTradeAddress/ram:LineOne"),
+            ("BT-65", Sv + "cac:PostalAddress/cbc:AdditionalStreetName", SvC + "ram:PostalTradeAddress/ram:LineTwo"),
+            ("BT-164", Sv + "cac:PostalAddress/cac:AddressLine/cbc:Line", SvC + "ram:PostalTradeAddress/ram:LineThree"),
+            ("BT-66", Sv + "cac:PostalAddress/cbc:CityName", SvC + "ram:PostalTradeAddress/ram:CityName"),
+            ("BT-67", Sv + "cac:PostalAddress/cbc:PostalZone", SvC + "ram:PostalTradeAddress/ram:PostcodeCode"),
+            ("BT-68", Sv + "cac:PostalAddress/cbc:CountrySubentity", SvC + "ram:PostalTradeAddress/ram:CountrySubDivisionName"),
+            ("BT-69", Sv + "cac:PostalAddress/cac:Country/cbc:IdentificationCode", SvC + "ram:PostalTradeAddress/ram:CountryID"),
+            ("BT-70", "cac:Delivery/cac:DeliveryParty/cac:PartyName/cbc:Name", LfC + "ram:Name"),
+            ("BT-71", "cac:Delivery/cac:DeliveryLocation/cbc:ID", LfC + "ram:ID"),
+            ("BT-72", "cac:Delivery/cbc:ActualDeliveryDate", Li + "ram:ActualDeliverySupplyChainEvent/ram:OccurrenceDateTime" + Datum),
+            ("BT-73", "cac:InvoicePeriod/cbc:StartDate", Ab + "ram:BillingSpecifiedPeriod/ram:StartDateTime" + Datum),
+            ("BT-74", "cac:InvoicePeriod/cbc:EndDate", Ab + "ram:BillingSpecifiedPeriod/ram:EndDateTime" + Datum),
+            ("BT-75", Lf + "cbc:StreetName", LfC + "ram:PostalTradeAddress/ram:LineOne"),
+            ("BT-76", Lf + "cbc:AdditionalStreetName", LfC + "ram:PostalTradeAddress/ram:LineTwo"),
+            ("BT-165", Lf + "cac:AddressLine/cbc:Line", LfC + "ram:PostalTradeAddress/ram:LineThree"),
+            ("BT-77", Lf + "cbc:CityName", LfC + "ram:PostalTradeAddress/ram:CityName"),
+            ("BT-78", Lf + "cbc:PostalZone", LfC + "ram:PostalTradeAddress/ram:PostcodeCode"),
+            ("BT-79", Lf + "cbc:CountrySubentity", LfC + "ram:PostalTradeAddress/ram:CountrySubDivisionName"),
+            ("BT-80", Lf + "cac:Country/cbc:IdentificationCode", LfC + "ram:PostalTradeAddress/ram:CountryID"),
+            ("BT-81", Zm + "cbc:PaymentMeansCode", ZmC + "ram:TypeCode"),
+            ("BT-82", Zm + "cbc:PaymentMeansCode/@name", ZmC + "ram:Information"),
+            ("BT-83", Zm + "cbc:PaymentID", Ab + "ram:PaymentReference"),
+            ("BT-84", Zm + "cac:PayeeFinancialAccount/cbc:ID", ZmC + "ram:PayeePartyCreditorFinancialAccount/ram:IBANID"),
+            ("BT-85", Zm + "cac:PayeeFinancialAccount/cbc:Name", ZmC + "ram:PayeePartyCreditorFinancialAccount/ram:AccountName"),
+            ("BT-86", Zm + "cac:PayeeFinancialAccount/cac:FinancialInstitutionBranch/cbc:ID", ZmC + "ram:PayeeSpecifiedCreditorFinancialInstitution/ram:BICID"),
+            ("BT-87", Zm + "cac:CardAccount/cbc:PrimaryAccountNumberID", ZmC + "ram:ApplicableTradeSettlementFinancialCard/ram:ID"),
+            ("BT-88", Zm + "cac:CardAccount/cbc:HolderName", ZmC + "ram:ApplicableTradeSettlementFinancialCard/ram:CardholderName"),
+            ("BT-89", Zm + "cac:PaymentMandate/cbc:ID", Ab + "ram:SpecifiedTradePaymentTerms/ram:DirectDebitMandateID"),
+            ("BT-91", Zm + "cac:PaymentMandate/cac:PayerFinancialAccount/cbc:ID", ZmC + "ram:PayerPartyDebtorFinancialAccount/ram:IBANID"),
+            // Nachlässe und Zuschläge: nur an einem vorhandenen; welcher, sagt der Anker.
+            ("BT-97", "cac:AllowanceCharge![cbc:ChargeIndicator='false']/cbc:AllowanceChargeReason",
+                Ab + "ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='false']/ram:Reason"),
+            ("BT-98", "cac:AllowanceCharge![cbc:ChargeIndicator='false']/cbc:AllowanceChargeReasonCode",
+                Ab + "ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='false']/ram:ReasonCode"),
+            ("BT-104", "cac:AllowanceCharge![cbc:ChargeIndicator='true']/cbc:AllowanceChargeReason",
+                Ab + "ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='true']/ram:Reason"),
+            ("BT-105", "cac:AllowanceCharge![cbc:ChargeIndicator='true']/cbc:AllowanceChargeReasonCode",
+                Ab + "ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='true']/ram:ReasonCode"),
+            ("BT-111", "cac:TaxTotal[cbc:TaxAmount/@currencyID='{BT-6}']/cbc:TaxAmount[@currencyID='{BT-6}']",
+                Ab + "ram:SpecifiedTradeSettlementHeaderMonetarySummation/ram:TaxTotalAmount[@currencyID='{BT-6}']"),
+            ("BT-120", "cac:TaxTotal/cac:TaxSubtotal!/cac:TaxCategory/cbc:TaxExemptionReason", Ab + "ram:ApplicableTradeTax!/ram:ExemptionReason"),
+            ("BT-121", "cac:TaxTotal/cac:TaxSubtotal!/cac:TaxCategory/cbc:TaxExemptionReasonCode", Ab + "ram:ApplicableTradeTax!/ram:ExemptionReasonCode"),
+            ("BT-122", "cac:AdditionalDocumentReference!/cbc:ID", Ve + "ram:AdditionalReferencedDocument![ram:TypeCode='916']/ram:IssuerAssignedID"),
+            ("BT-124", "cac:AdditionalDocumentReference!/cac:Attachment/cac:ExternalReference/cbc:URI",
+                Ve + "ram:AdditionalReferencedDocument![ram:TypeCode='916']/ram:URIID"),
+            // Positionen
+            ("BT-126", Pz + "cbc:ID", PzC + "ram:AssociatedDocumentLineDocument/ram:LineID"),
+            ("BT-129", Pz + "cbc:InvoicedQuantity", PzC + "ram:SpecifiedLineTradeDelivery/ram:BilledQuantity"),
+            ("BT-130", Pz + "cbc:InvoicedQuantity/@unitCode", PzC + "ram:SpecifiedLineTradeDelivery/ram:BilledQuantity/@unitCode"),
+            ("BT-134", Pz + "cac:InvoicePeriod/cbc:StartDate", PzC + "ram:SpecifiedLineTradeSettlement/ram:BillingSpecifiedPeriod/ram:StartDateTime" + Datum),
+            ("BT-135", Pz + "cac:InvoicePeriod/cbc:EndDate", PzC + "ram:SpecifiedLineTradeSettlement/ram:BillingSpecifiedPeriod/ram:EndDateTime" + Datum),
+            ("BT-139", Pz + "cac:AllowanceCharge![cbc:ChargeIndicator='false']/cbc:AllowanceChargeReason",
+                PzC + "ram:SpecifiedLineTradeSettlement/ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='false']/ram:Reason"),
+            ("BT-140", Pz + "cac:AllowanceCharge![cbc:ChargeIndicator='false']/cbc:AllowanceChargeReasonCode",
+                PzC + "ram:SpecifiedLineTradeSettlement/ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='false']/ram:ReasonCode"),
+            ("BT-144", Pz + "cac:AllowanceCharge![cbc:ChargeIndicator='true']/cbc:AllowanceChargeReason",
+                PzC + "ram:SpecifiedLineTradeSettlement/ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='true']/ram:Reason"),
+            ("BT-145", Pz + "cac:AllowanceCharge![cbc:ChargeIndicator='true']/cbc:AllowanceChargeReasonCode",
+                PzC + "ram:SpecifiedLineTradeSettlement/ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='true']/ram:ReasonCode"),
+            ("BT-153", Pz + "cac:Item/cbc:Name", PzC + "ram:SpecifiedTradeProduct/ram:Name"),
+            ("BT-154", Pz + "cac:Item/cbc:Description", PzC + "ram:SpecifiedTradeProduct/ram:Description"),
+            ("BT-155", Pz + "cac:Item/cac:SellersItemIdentification/cbc:ID", PzC + "ram:SpecifiedTradeProduct/ram:SellerAssignedID"),
+            ("BT-158", Pz + "cac:Item/cac:CommodityClassification/cbc:ItemClassificationCode",
+                PzC + "ram:SpecifiedTradeProduct/ram:DesignatedProductClassification/ram:ClassCode"),
+            ("BT-158-1", Pz + "cac:Item/cac:CommodityClassification/cbc:ItemClassificationCode/@listID",
+                PzC + "ram:SpecifiedTradeProduct/ram:DesignatedProductClassification/ram:ClassCode/@listID"),
+            ("BT-160", Pz + "cac:Item/cac:AdditionalItemProperty!/cbc:Name", PzC + "ram:SpecifiedTradeProduct/ram:ApplicableProductCharacteristic!/ram:Description"),
+            ("BT-161", Pz + "cac:Item/cac:AdditionalItemProperty!/cbc:Value", PzC + "ram:SpecifiedTradeProduct/ram:ApplicableProductCharacteristic!/ram:Value"),
+            // Drittzahlung (XRechnung-Erweiterung), nur UBL.
+            ("BT-DEX-001", "cac:PrepaidPayment!/cbc:ID", null),
+            ("BT-DEX-002", "cac:PrepaidPayment!/cbc:PaidAmount[@currencyID='{BT-5}']", null),
+            ("BT-DEX-003", "cac:PrepaidPayment!/cbc:InstructionID", null),
+        };
+
+        private static readonly Dictionary<string, (string Ubl, string Cii)> Nach =
+            Tabelle.ToDictionary(t => t.Bt, t => (t.Ubl, t.Cii), StringComparer.Ordinal);
+
+        /// <summary>Alle BTs mit einem Pfad, in der Reihenfolge der Tabelle.</summary>
+        public static IReadOnlyCollection<string> Felder { get; } = Tabelle.Select(t => t.Bt).ToList();
+
+        /// <summary>Der Pfad des BT in UBL (Invoice) oder CII; null, wenn er unbekannt ist.</summary>
+        public static string Pfad(string bt, bool ubl, string code)
+        {
+            if (bt == null || !Nach.TryGetValue(bt, out var p)) return null;
+            return ubl ? p.Ubl : p.Cii;
+        }
+
+        private static readonly (Regex Muster, string Ersatz)[] Gutschrift =
+        {
+            (new Regex(@"^cbc:DueDate$"), "cac:PaymentMeans/cbc:PaymentDueDate"),
+            (new Regex(@"\bcac:InvoiceLine\b"), "cac:CreditNoteLine"),
+            (new Regex(@"\bcbc:InvoicedQuantity\b"), "cbc:CreditedQuantity"),
+            (new Regex(@"\bcbc:InvoiceTypeCode\b"), "cbc:CreditNoteTypeCode"),
+        };
+
+        /// <summary>Ein UBL-Invoice-Pfad, umgeschrieben für eine CreditNote.</summary>
+        public static string FuerGutschrift(string pfad)
+        {
+            if (pfad == null) return null;
+            foreach (var (muster, ersatz) in Gutschrift) pfad = muster.Replace(pfad, ersatz);
+            return pfad;
+        }
+
+        /// <summary>Der erste BT aus <paramref name="felder"/>, dessen Pfad (mit dem Element als Anker) auf das Element führt.</summary>
+        public static string FeldAn(XmlKarte karte, KartenElement element, bool ubl, IEnumerable<string> felder)
+        {
+            bool gutschrift = ubl && karte.Wurzel.Lokal == "CreditNote";
+            foreach (var bt in felder)
+            {
+                string pfad = Pfad(bt, ubl, null);
+                if (pfad == null) continue;
+                if (gutschrift) pfad = FuerGutschrift(pfad);
+                var ziel = Eintragen.Finde(karte, pfad, element, ubl);
+                if (ziel != null && ziel.Start == element.Start) return bt;
+            }
+            return null;
+        }
+    }
+}
