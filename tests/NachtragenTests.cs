@@ -180,6 +180,10 @@ namespace Talrolor.ERechnung.Tests
             Assert.Equal("3", Vorbelegung.Wert(gutschrift, "BT-129", zweite, true));
             Assert.Equal("KGM", Vorbelegung.Wert(gutschrift, "BT-130", zweite, true));
             Assert.Null(BtPfade.Pfad("BT-999", true, null));
+            // Jeder Pfad der Tabelle ist in der Schreibweise, die Eintragen zerlegt.
+            foreach (var bt in BtPfade.Felder)
+                foreach (var pfad in new[] { BtPfade.Pfad(bt, true, null), BtPfade.FuerGutschrift(BtPfade.Pfad(bt, true, null)), BtPfade.Pfad(bt, false, null) })
+                    if (pfad != null) Assert.NotEmpty(Eintragen.Zerlege(pfad));
         }
 
         [Fact]

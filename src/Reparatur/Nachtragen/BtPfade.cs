@@ -34,9 +34,15 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
         private const string UstC = "ram:SpecifiedTaxRegistration[ram:ID/@schemeID='VA']/ram:ID";
         private const string Datum = "/udt:DateTimeString[@format='102']";
 
+        // Vor der Tabelle, die sie beim Anlegen schon braucht.
+        private static readonly string[] AnschriftUbl = { "cbc:StreetName", "cbc:AdditionalStreetName", "cac:AddressLine/cbc:Line",
+            "cbc:CityName", "cbc:PostalZone", "cbc:CountrySubentity", "cac:Country/cbc:IdentificationCode" };
+        private static readonly string[] AnschriftCii = { "ram:LineOne", "ram:LineTwo", "ram:LineThree",
+            "ram:CityName", "ram:PostcodeCode", "ram:CountrySubDivisionName", "ram:CountryID" };
+
         /// <summary>(BT, UBL, CII); null, wo die Syntax das Feld nicht kennt. Wo zwei Pfade dasselbe Element
         /// treffen, steht der engere zuerst (<see cref="FeldAn"/> nimmt den ersten).</summary>
-        private static readonly (string Bt, string Ubl, string Cii)[] Tabelle =
+        private static readonly (string Bt, string Ubl, string Cii)[] Tabelle = new (string, string, string)[]
         {
             ("BT-1", "cbc:ID", "rsm:ExchangedDocument/ram:ID"),
             ("BT-2", "cbc:IssueDate", "rsm:ExchangedDocument/ram:IssueDateTime" + Datum),
@@ -66,13 +72,6 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
             ("BT-33", Vk + "cac:PartyLegalEntity/cbc:CompanyLegalForm", VkC + "ram:Description"),
             ("BT-34", Vk + "cbc:EndpointID", VkC + "ram:URIUniversalCommunication/ram:URIID"),
             ("BT-34-1", Vk + "cbc:EndpointID/@schemeID", VkC + "ram:URIUniversalCommunication/ram:URIID/@schemeID"),
-            ("BT-35", Vk + "cac:PostalAddress/cbc:StreetName", VkC + "ram:PostalTradeAddress/ram:LineOne"),
-            ("BT-36", Vk + "cac:PostalAddress/cbc:AdditionalStreetName", VkC + "ram:PostalTradeAddress/ram:LineTwo"),
-            ("BT-162", Vk + "cac:PostalAddress/cac:AddressLine/cbc:Line", VkC + "ram:PostalTradeAddress/ram:LineThree"),
-            ("BT-37", Vk + "cac:PostalAddress/cbc:CityName", VkC + "ram:PostalTradeAddress/ram:CityName"),
-            ("BT-38", Vk + "cac:PostalAddress/cbc:PostalZone", VkC + "ram:PostalTradeAddress/ram:PostcodeCode"),
-            ("BT-39", Vk + "cac:PostalAddress/cbc:CountrySubentity", VkC + "ram:PostalTradeAddress/ram:CountrySubDivisionName"),
-            ("BT-40", Vk + "cac:PostalAddress/cac:Country/cbc:IdentificationCode", VkC + "ram:PostalTradeAddress/ram:CountryID"),
             ("BT-41", Vk + "cac:Contact/cbc:Name", VkC + "ram:DefinedTradeContact/ram:PersonName"),
             ("BT-42", Vk + "cac:Contact/cbc:Telephone", VkC + "ram:DefinedTradeContact/ram:TelephoneUniversalCommunication/ram:CompleteNumber"),
             ("BT-43", Vk + "cac:Contact/cbc:ElectronicMail", VkC + "ram:DefinedTradeContact/ram:EmailURIUniversalCommunication/ram:URIID"),
@@ -83,13 +82,6 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
             ("BT-48", Kf + UstU, KfC + UstC),
             ("BT-49", Kf + "cbc:EndpointID", KfC + "ram:URIUniversalCommunication/ram:URIID"),
             ("BT-49-1", Kf + "cbc:EndpointID/@schemeID", KfC + "ram:URIUniversalCommunication/ram:URIID/@schemeID"),
-            ("BT-50", Kf + "cac:PostalAddress/cbc:StreetName", KfC + "ram:PostalTradeAddress/ram:LineOne"),
-            ("BT-51", Kf + "cac:PostalAddress/cbc:AdditionalStreetName", KfC + "ram:PostalTradeAddress/ram:LineTwo"),
-            ("BT-163", Kf + "cac:PostalAddress/cac:AddressLine/cbc:Line", KfC + "ram:PostalTradeAddress/ram:LineThree"),
-            ("BT-52", Kf + "cac:PostalAddress/cbc:CityName", KfC + "ram:PostalTradeAddress/ram:CityName"),
-            ("BT-53", Kf + "cac:PostalAddress/cbc:PostalZone", KfC + "ram:PostalTradeAddress/ram:PostcodeCode"),
-            ("BT-54", Kf + "cac:PostalAddress/cbc:CountrySubentity", KfC + "ram:PostalTradeAddress/ram:CountrySubDivisionName"),
-            ("BT-55", Kf + "cac:PostalAddress/cac:Country/cbc:IdentificationCode", KfC + "ram:PostalTradeAddress/ram:CountryID"),
             ("BT-56", Kf + "cac:Contact/cbc:Name", KfC + "ram:DefinedTradeContact/ram:PersonName"),
             ("BT-57", Kf + "cac:Contact/cbc:Telephone", KfC + "ram:DefinedTradeContact/ram:TelephoneUniversalCommunication/ram:CompleteNumber"),
             ("BT-58", Kf + "cac:Contact/cbc:ElectronicMail", KfC + "ram:DefinedTradeContact/ram:EmailURIUniversalCommunication/ram:URIID"),
@@ -98,25 +90,11 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
             ("BT-61", "cac:PayeeParty/cac:PartyLegalEntity/cbc:CompanyID", Ab + "ram:PayeeTradeParty/ram:SpecifiedLegalOrganization/ram:ID"),
             ("BT-62", Sv + "cac:PartyName/cbc:Name", SvC + "ram:Name"),
             ("BT-63", Sv + UstU, SvC + UstC),
-            ("BT-64", Sv + "cac:PostalAddress/cbc:StreetName", SvC + "ram:PostalTradeAddress/ram:LineOne"),
-            ("BT-65", Sv + "cac:PostalAddress/cbc:AdditionalStreetName", SvC + "ram:PostalTradeAddress/ram:LineTwo"),
-            ("BT-164", Sv + "cac:PostalAddress/cac:AddressLine/cbc:Line", SvC + "ram:PostalTradeAddress/ram:LineThree"),
-            ("BT-66", Sv + "cac:PostalAddress/cbc:CityName", SvC + "ram:PostalTradeAddress/ram:CityName"),
-            ("BT-67", Sv + "cac:PostalAddress/cbc:PostalZone", SvC + "ram:PostalTradeAddress/ram:PostcodeCode"),
-            ("BT-68", Sv + "cac:PostalAddress/cbc:CountrySubentity", SvC + "ram:PostalTradeAddress/ram:CountrySubDivisionName"),
-            ("BT-69", Sv + "cac:PostalAddress/cac:Country/cbc:IdentificationCode", SvC + "ram:PostalTradeAddress/ram:CountryID"),
             ("BT-70", "cac:Delivery/cac:DeliveryParty/cac:PartyName/cbc:Name", LfC + "ram:Name"),
             ("BT-71", "cac:Delivery/cac:DeliveryLocation/cbc:ID", LfC + "ram:ID"),
             ("BT-72", "cac:Delivery/cbc:ActualDeliveryDate", Li + "ram:ActualDeliverySupplyChainEvent/ram:OccurrenceDateTime" + Datum),
             ("BT-73", "cac:InvoicePeriod/cbc:StartDate", Ab + "ram:BillingSpecifiedPeriod/ram:StartDateTime" + Datum),
             ("BT-74", "cac:InvoicePeriod/cbc:EndDate", Ab + "ram:BillingSpecifiedPeriod/ram:EndDateTime" + Datum),
-            ("BT-75", Lf + "cbc:StreetName", LfC + "ram:PostalTradeAddress/ram:LineOne"),
-            ("BT-76", Lf + "cbc:AdditionalStreetName", LfC + "ram:PostalTradeAddress/ram:LineTwo"),
-            ("BT-165", Lf + "cac:AddressLine/cbc:Line", LfC + "ram:PostalTradeAddress/ram:LineThree"),
-            ("BT-77", Lf + "cbc:CityName", LfC + "ram:PostalTradeAddress/ram:CityName"),
-            ("BT-78", Lf + "cbc:PostalZone", LfC + "ram:PostalTradeAddress/ram:PostcodeCode"),
-            ("BT-79", Lf + "cbc:CountrySubentity", LfC + "ram:PostalTradeAddress/ram:CountrySubDivisionName"),
-            ("BT-80", Lf + "cac:Country/cbc:IdentificationCode", LfC + "ram:PostalTradeAddress/ram:CountryID"),
             ("BT-81", Zm + "cbc:PaymentMeansCode", ZmC + "ram:TypeCode"),
             ("BT-82", Zm + "cbc:PaymentMeansCode/@name", ZmC + "ram:Information"),
             ("BT-83", Zm + "cbc:PaymentID", Ab + "ram:PaymentReference"),
@@ -127,15 +105,6 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
             ("BT-88", Zm + "cac:CardAccount/cbc:HolderName", ZmC + "ram:ApplicableTradeSettlementFinancialCard/ram:CardholderName"),
             ("BT-89", Zm + "cac:PaymentMandate/cbc:ID", Ab + "ram:SpecifiedTradePaymentTerms/ram:DirectDebitMandateID"),
             ("BT-91", Zm + "cac:PaymentMandate/cac:PayerFinancialAccount/cbc:ID", ZmC + "ram:PayerPartyDebtorFinancialAccount/ram:IBANID"),
-            // Nachlässe und Zuschläge: nur an einem vorhandenen; welcher, sagt der Anker.
-            ("BT-97", "cac:AllowanceCharge![cbc:ChargeIndicator='false']/cbc:AllowanceChargeReason",
-                Ab + "ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='false']/ram:Reason"),
-            ("BT-98", "cac:AllowanceCharge![cbc:ChargeIndicator='false']/cbc:AllowanceChargeReasonCode",
-                Ab + "ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='false']/ram:ReasonCode"),
-            ("BT-104", "cac:AllowanceCharge![cbc:ChargeIndicator='true']/cbc:AllowanceChargeReason",
-                Ab + "ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='true']/ram:Reason"),
-            ("BT-105", "cac:AllowanceCharge![cbc:ChargeIndicator='true']/cbc:AllowanceChargeReasonCode",
-                Ab + "ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='true']/ram:ReasonCode"),
             ("BT-111", "cac:TaxTotal[cbc:TaxAmount/@currencyID='{BT-6}']/cbc:TaxAmount[@currencyID='{BT-6}']",
                 Ab + "ram:SpecifiedTradeSettlementHeaderMonetarySummation/ram:TaxTotalAmount[@currencyID='{BT-6}']"),
             ("BT-120", "cac:TaxTotal/cac:TaxSubtotal!/cac:TaxCategory/cbc:TaxExemptionReason", Ab + "ram:ApplicableTradeTax!/ram:ExemptionReason"),
@@ -149,14 +118,6 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
             ("BT-130", Pz + "cbc:InvoicedQuantity/@unitCode", PzC + "ram:SpecifiedLineTradeDelivery/ram:BilledQuantity/@unitCode"),
             ("BT-134", Pz + "cac:InvoicePeriod/cbc:StartDate", PzC + "ram:SpecifiedLineTradeSettlement/ram:BillingSpecifiedPeriod/ram:StartDateTime" + Datum),
             ("BT-135", Pz + "cac:InvoicePeriod/cbc:EndDate", PzC + "ram:SpecifiedLineTradeSettlement/ram:BillingSpecifiedPeriod/ram:EndDateTime" + Datum),
-            ("BT-139", Pz + "cac:AllowanceCharge![cbc:ChargeIndicator='false']/cbc:AllowanceChargeReason",
-                PzC + "ram:SpecifiedLineTradeSettlement/ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='false']/ram:Reason"),
-            ("BT-140", Pz + "cac:AllowanceCharge![cbc:ChargeIndicator='false']/cbc:AllowanceChargeReasonCode",
-                PzC + "ram:SpecifiedLineTradeSettlement/ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='false']/ram:ReasonCode"),
-            ("BT-144", Pz + "cac:AllowanceCharge![cbc:ChargeIndicator='true']/cbc:AllowanceChargeReason",
-                PzC + "ram:SpecifiedLineTradeSettlement/ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='true']/ram:Reason"),
-            ("BT-145", Pz + "cac:AllowanceCharge![cbc:ChargeIndicator='true']/cbc:AllowanceChargeReasonCode",
-                PzC + "ram:SpecifiedLineTradeSettlement/ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='true']/ram:ReasonCode"),
             ("BT-153", Pz + "cac:Item/cbc:Name", PzC + "ram:SpecifiedTradeProduct/ram:Name"),
             ("BT-154", Pz + "cac:Item/cbc:Description", PzC + "ram:SpecifiedTradeProduct/ram:Description"),
             ("BT-155", Pz + "cac:Item/cac:SellersItemIdentification/cbc:ID", PzC + "ram:SpecifiedTradeProduct/ram:SellerAssignedID"),
@@ -170,7 +131,27 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
             ("BT-DEX-001", "cac:PrepaidPayment!/cbc:ID", null),
             ("BT-DEX-002", "cac:PrepaidPayment!/cbc:PaidAmount[@currencyID='{BT-5}']", null),
             ("BT-DEX-003", "cac:PrepaidPayment!/cbc:InstructionID", null),
-        };
+        }
+            .Concat(Anschrift(Vk + "cac:PostalAddress/", VkC + "ram:PostalTradeAddress/", "BT-35", "BT-36", "BT-162", "BT-37", "BT-38", "BT-39", "BT-40"))
+            .Concat(Anschrift(Kf + "cac:PostalAddress/", KfC + "ram:PostalTradeAddress/", "BT-50", "BT-51", "BT-163", "BT-52", "BT-53", "BT-54", "BT-55"))
+            .Concat(Anschrift(Sv + "cac:PostalAddress/", SvC + "ram:PostalTradeAddress/", "BT-64", "BT-65", "BT-164", "BT-66", "BT-67", "BT-68", "BT-69"))
+            .Concat(Anschrift(Lf, LfC + "ram:PostalTradeAddress/", "BT-75", "BT-76", "BT-165", "BT-77", "BT-78", "BT-79", "BT-80"))
+            .Concat(Nachlass("", Ab, "BT-97", "BT-98", "BT-104", "BT-105"))
+            .Concat(Nachlass(Pz, PzC + "ram:SpecifiedLineTradeSettlement/", "BT-139", "BT-140", "BT-144", "BT-145"))
+            .ToArray();
+
+        /// <summary>Die sieben Felder einer Anschrift, in der Reihenfolge von <see cref="AnschriftUbl"/>.</summary>
+        private static IEnumerable<(string, string, string)> Anschrift(string ubl, string cii, params string[] bts) =>
+            bts.Select((bt, i) => (bt, ubl + AnschriftUbl[i], cii + AnschriftCii[i]));
+
+        /// <summary>Grund und Code eines Nachlasses, dann eines Zuschlags: nur an einem vorhandenen, welchem, sagt der Anker.</summary>
+        private static IEnumerable<(string, string, string)> Nachlass(string ubl, string cii, params string[] bts) =>
+            bts.Select((bt, i) =>
+            {
+                string zuschlag = i < 2 ? "false" : "true";
+                return (bt, ubl + "cac:AllowanceCharge![cbc:ChargeIndicator='" + zuschlag + "']/cbc:AllowanceChargeReason" + (i % 2 == 1 ? "Code" : ""),
+                    cii + "ram:SpecifiedTradeAllowanceCharge![ram:ChargeIndicator/udt:Indicator='" + zuschlag + "']/ram:Reason" + (i % 2 == 1 ? "Code" : ""));
+            });
 
         private static readonly Dictionary<string, (string Ubl, string Cii)> Nach =
             Tabelle.ToDictionary(t => t.Bt, t => (t.Ubl, t.Cii), StringComparer.Ordinal);
