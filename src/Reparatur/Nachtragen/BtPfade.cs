@@ -39,6 +39,14 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
             "cbc:CityName", "cbc:PostalZone", "cbc:CountrySubentity", "cac:Country/cbc:IdentificationCode" };
         private static readonly string[] AnschriftCii = { "ram:LineOne", "ram:LineTwo", "ram:LineThree",
             "ram:CityName", "ram:PostcodeCode", "ram:CountrySubDivisionName", "ram:CountryID" };
+        private static readonly string[] ParteiUbl = { "cac:PartyLegalEntity/cbc:RegistrationName", "cac:PartyName/cbc:Name",
+            "cac:PartyIdentification/cbc:ID", "cac:PartyLegalEntity/cbc:CompanyID", UstU, "cbc:EndpointID", "cbc:EndpointID/@schemeID",
+            "cac:Contact/cbc:Name", "cac:Contact/cbc:Telephone", "cac:Contact/cbc:ElectronicMail" };
+        private static readonly string[] ParteiCii = { "ram:Name", "ram:SpecifiedLegalOrganization/ram:TradingBusinessName",
+            "ram:ID", "ram:SpecifiedLegalOrganization/ram:ID", UstC, "ram:URIUniversalCommunication/ram:URIID",
+            "ram:URIUniversalCommunication/ram:URIID/@schemeID", "ram:DefinedTradeContact/ram:PersonName",
+            "ram:DefinedTradeContact/ram:TelephoneUniversalCommunication/ram:CompleteNumber",
+            "ram:DefinedTradeContact/ram:EmailURIUniversalCommunication/ram:URIID" };
 
         /// <summary>(BT, UBL, CII); null, wo die Syntax das Feld nicht kennt. Wo zwei Pfade dasselbe Element
         /// treffen, steht der engere zuerst (<see cref="FeldAn"/> nimmt den ersten).</summary>
@@ -61,30 +69,10 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
             ("BT-23", "cbc:ProfileID", "rsm:ExchangedDocumentContext/ram:BusinessProcessSpecifiedDocumentContextParameter/ram:ID"),
             ("BT-24", "cbc:CustomizationID", "rsm:ExchangedDocumentContext/ram:GuidelineSpecifiedDocumentContextParameter/ram:ID"),
             ("BT-25", "cac:BillingReference/cac:InvoiceDocumentReference/cbc:ID", Ab + "ram:InvoiceReferencedDocument/ram:IssuerAssignedID"),
-            ("BT-27", Vk + "cac:PartyLegalEntity/cbc:RegistrationName", VkC + "ram:Name"),
-            ("BT-28", Vk + "cac:PartyName/cbc:Name", VkC + "ram:SpecifiedLegalOrganization/ram:TradingBusinessName"),
             // Die Gläubiger-ID steht in UBL ebenfalls in einer PartyIdentification des Verkäufers.
             ("BT-90", Vk + "cac:PartyIdentification[cbc:ID/@schemeID='SEPA']/cbc:ID", Ab + "ram:CreditorReferenceID"),
-            ("BT-29", Vk + "cac:PartyIdentification/cbc:ID", VkC + "ram:ID"),
-            ("BT-30", Vk + "cac:PartyLegalEntity/cbc:CompanyID", VkC + "ram:SpecifiedLegalOrganization/ram:ID"),
-            ("BT-31", Vk + UstU, VkC + UstC),
             ("BT-32", Vk + "cac:PartyTaxScheme[cac:TaxScheme/cbc:ID='FC']/cbc:CompanyID", VkC + "ram:SpecifiedTaxRegistration[ram:ID/@schemeID='FC']/ram:ID"),
             ("BT-33", Vk + "cac:PartyLegalEntity/cbc:CompanyLegalForm", VkC + "ram:Description"),
-            ("BT-34", Vk + "cbc:EndpointID", VkC + "ram:URIUniversalCommunication/ram:URIID"),
-            ("BT-34-1", Vk + "cbc:EndpointID/@schemeID", VkC + "ram:URIUniversalCommunication/ram:URIID/@schemeID"),
-            ("BT-41", Vk + "cac:Contact/cbc:Name", VkC + "ram:DefinedTradeContact/ram:PersonName"),
-            ("BT-42", Vk + "cac:Contact/cbc:Telephone", VkC + "ram:DefinedTradeContact/ram:TelephoneUniversalCommunication/ram:CompleteNumber"),
-            ("BT-43", Vk + "cac:Contact/cbc:ElectronicMail", VkC + "ram:DefinedTradeContact/ram:EmailURIUniversalCommunication/ram:URIID"),
-            ("BT-44", Kf + "cac:PartyLegalEntity/cbc:RegistrationName", KfC + "ram:Name"),
-            ("BT-45", Kf + "cac:PartyName/cbc:Name", KfC + "ram:SpecifiedLegalOrganization/ram:TradingBusinessName"),
-            ("BT-46", Kf + "cac:PartyIdentification/cbc:ID", KfC + "ram:ID"),
-            ("BT-47", Kf + "cac:PartyLegalEntity/cbc:CompanyID", KfC + "ram:SpecifiedLegalOrganization/ram:ID"),
-            ("BT-48", Kf + UstU, KfC + UstC),
-            ("BT-49", Kf + "cbc:EndpointID", KfC + "ram:URIUniversalCommunication/ram:URIID"),
-            ("BT-49-1", Kf + "cbc:EndpointID/@schemeID", KfC + "ram:URIUniversalCommunication/ram:URIID/@schemeID"),
-            ("BT-56", Kf + "cac:Contact/cbc:Name", KfC + "ram:DefinedTradeContact/ram:PersonName"),
-            ("BT-57", Kf + "cac:Contact/cbc:Telephone", KfC + "ram:DefinedTradeContact/ram:TelephoneUniversalCommunication/ram:CompleteNumber"),
-            ("BT-58", Kf + "cac:Contact/cbc:ElectronicMail", KfC + "ram:DefinedTradeContact/ram:EmailURIUniversalCommunication/ram:URIID"),
             ("BT-59", "cac:PayeeParty/cac:PartyName/cbc:Name", Ab + "ram:PayeeTradeParty/ram:Name"),
             ("BT-60", "cac:PayeeParty/cac:PartyIdentification/cbc:ID", Ab + "ram:PayeeTradeParty/ram:ID"),
             ("BT-61", "cac:PayeeParty/cac:PartyLegalEntity/cbc:CompanyID", Ab + "ram:PayeeTradeParty/ram:SpecifiedLegalOrganization/ram:ID"),
@@ -132,6 +120,8 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
             ("BT-DEX-002", "cac:PrepaidPayment!/cbc:PaidAmount[@currencyID='{BT-5}']", null),
             ("BT-DEX-003", "cac:PrepaidPayment!/cbc:InstructionID", null),
         }
+            .Concat(Partei(Vk, VkC, "BT-27", "BT-28", "BT-29", "BT-30", "BT-31", "BT-34", "BT-34-1", "BT-41", "BT-42", "BT-43"))
+            .Concat(Partei(Kf, KfC, "BT-44", "BT-45", "BT-46", "BT-47", "BT-48", "BT-49", "BT-49-1", "BT-56", "BT-57", "BT-58"))
             .Concat(Anschrift(Vk + "cac:PostalAddress/", VkC + "ram:PostalTradeAddress/", "BT-35", "BT-36", "BT-162", "BT-37", "BT-38", "BT-39", "BT-40"))
             .Concat(Anschrift(Kf + "cac:PostalAddress/", KfC + "ram:PostalTradeAddress/", "BT-50", "BT-51", "BT-163", "BT-52", "BT-53", "BT-54", "BT-55"))
             .Concat(Anschrift(Sv + "cac:PostalAddress/", SvC + "ram:PostalTradeAddress/", "BT-64", "BT-65", "BT-164", "BT-66", "BT-67", "BT-68", "BT-69"))
@@ -139,6 +129,10 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
             .Concat(Nachlass("", Ab, "BT-97", "BT-98", "BT-104", "BT-105"))
             .Concat(Nachlass(Pz, PzC + "ram:SpecifiedLineTradeSettlement/", "BT-139", "BT-140", "BT-144", "BT-145"))
             .ToArray();
+
+        /// <summary>Die Felder, die Verkäufer und Käufer gleich haben, in der Reihenfolge von <see cref="ParteiUbl"/>.</summary>
+        private static IEnumerable<(string, string, string)> Partei(string ubl, string cii, params string[] bts) =>
+            bts.Select((bt, i) => (bt, ubl + ParteiUbl[i], cii + ParteiCii[i]));
 
         /// <summary>Die sieben Felder einer Anschrift, in der Reihenfolge von <see cref="AnschriftUbl"/>.</summary>
         private static IEnumerable<(string, string, string)> Anschrift(string ubl, string cii, params string[] bts) =>

@@ -22,7 +22,7 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
 
         public Merkliste(string pfad)
         {
-            this.pfad = pfad ?? throw new ArgumentNullException(nameof(pfad));
+            this.pfad = pfad;
         }
 
         /// <summary>Die Angaben des Erstellers, darüber die des Kunden (der stärkste Schlüssel zuletzt, er gilt).</summary>
@@ -45,7 +45,6 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
         public void Merke(string ersteller, Kundenkennung kunde, Nachtragefeld feld, string wert)
         {
             if (string.IsNullOrWhiteSpace(ersteller)) throw new ArgumentException("Ohne Ersteller lässt sich nichts merken.", nameof(ersteller));
-            if (feld == null) throw new ArgumentNullException(nameof(feld));
             if (wert == null || feld.MerkenEbene == Merkebene.Keine || !IstMerkbaresFeld(feld.Bt)) return;
             if (feld.MerkenEbene == Merkebene.Kunde && kunde == null)
                 throw new InvalidOperationException("Ohne erkannten Kunden lässt sich " + feld.Bt + " nicht kundenbezogen merken.");
