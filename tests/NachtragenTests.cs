@@ -115,15 +115,16 @@ namespace Talrolor.ERechnung.Tests
             string Import(string ns) => "<xs:import namespace='" + ns + "'/>";
             string Folge(string name, params string[] kinder) =>
                 "<xs:element name='" + name + "'><xs:complexType><xs:sequence>"
-                + string.Concat(kinder.Select(k => "<xs:element ref='" + k + "' minOccurs='0'/>")) + "</xs:sequence></xs:complexType></xs:element>";
+                + string.Concat(kinder.Select(k => "<xs:element ref='" + k + "' minOccurs='0' maxOccurs='unbounded'/>")) + "</xs:sequence></xs:complexType></xs:element>";
             var set = new XmlSchemaSet();
             foreach (var text in new[]
             {
-                Xsd(Cbc, "", "<xs:element name='ID' type='xs:string'/><xs:element name='Name' type='xs:string'/>"
+                Xsd(Cbc, "", "<xs:element name='ID' type='xs:string'/><xs:element name='Name' type='xs:string'/><xs:element name='CompanyID' type='xs:string'/>"
                     + "<xs:element name='Telephone' type='xs:string'/><xs:element name='ElectronicMail' type='xs:string'/>"
                     + "<xs:element name='EndpointID'><xs:complexType><xs:simpleContent><xs:extension base='xs:string'>"
                     + "<xs:attribute name='schemeID' type='xs:string'/></xs:extension></xs:simpleContent></xs:complexType></xs:element>"),
-                Xsd(Cac, Import(Cbc), Folge("AccountingSupplierParty", "cac:Party") + Folge("Party", "cbc:EndpointID", "cac:Contact")
+                Xsd(Cac, Import(Cbc), Folge("AccountingSupplierParty", "cac:Party") + Folge("Party", "cbc:EndpointID", "cac:PartyTaxScheme", "cac:Contact")
+                    + Folge("PartyTaxScheme", "cbc:CompanyID", "cac:TaxScheme") + Folge("TaxScheme", "cbc:ID")
                     + Folge("Contact", "cbc:Name", "cbc:Telephone", "cbc:ElectronicMail")),
                 Xsd(Inv, Import(Cbc) + Import(Cac), Folge("Invoice", "cbc:ID", "cac:AccountingSupplierParty")),
             })
@@ -138,19 +139,24 @@ namespace Talrolor.ERechnung.Tests
             var ed = new XmlEditor(Encoding.UTF8.GetBytes(
                 "<Invoice xmlns='" + Inv + "' xmlns:cac='" + Cac + "' xmlns:cbc='" + Cbc + "'>\n"
                 + "  <cbc:ID>R1</cbc:ID>\n  <cac:AccountingSupplierParty>\n    <cac:Party>\n"
+                + "      <cac:PartyTaxScheme><cbc:CompanyID>201/113/40209</cbc:CompanyID><cac:TaxScheme><cbc:ID>FC</cbc:ID></cac:TaxScheme></cac:PartyTaxScheme>\n"
                 + "      <cac:Contact>\n        <cbc:Name>Eva</cbc:Name>\n      </cac:Contact>\n"
                 + "    </cac:Party>\n  </cac:AccountingSupplierParty>\n</Invoice>"));
             var pos = UblPositionen();
             Assert.True(Eintragen.Schreibe(ed, BtPfade.Pfad("BT-43", true, null), "eva@firma.de", null, pos, true));
             Assert.True(Eintragen.Schreibe(ed, BtPfade.Pfad("BT-34-1", true, null), "EM", null, pos, true));
             Assert.True(Eintragen.Schreibe(ed, BtPfade.Pfad("BT-34", true, null), "eva@firma.de", null, pos, true));
+            // Die USt-IdNr. bekommt ein eigenes PartyTaxScheme; die Steuernummer bleibt.
+            Assert.True(Eintragen.Schreibe(ed, BtPfade.Pfad("BT-31", true, null), "DE123456789", null, pos, true));
 
             var karte = ed.Karte;
             Assert.Equal("eva@firma.de", Vorbelegung.Wert(karte, "BT-43", null, true));
             Assert.Equal("EM", Vorbelegung.Wert(karte, "BT-34-1", null, true));
             // Kontakt: Name vor E-Mail, der Endpunkt vor dem Kontakt.
             var party = karte.Erstes("Party", Cac);
-            Assert.Equal(new[] { "EndpointID", "Contact" }, party.Kinder.Select(k => k.Lokal));
+            Assert.Equal(new[] { "EndpointID", "PartyTaxScheme", "PartyTaxScheme", "Contact" }, party.Kinder.Select(k => k.Lokal));
+            Assert.Equal("DE123456789", Vorbelegung.Wert(karte, "BT-31", null, true));
+            Assert.Equal("201/113/40209", Vorbelegung.Wert(karte, "BT-32", null, true));
             Assert.Equal("BT-43", BtPfade.FeldAn(karte, karte.Erstes("ElectronicMail", Cbc), true, BtPfade.Felder));
             Assert.Equal("BT-34", BtPfade.FeldAn(karte, karte.Erstes("EndpointID", Cbc), true, BtPfade.Felder));
         }
