@@ -66,6 +66,36 @@ namespace Talrolor.ERechnung.Tests
             }
         }
 
+        // J1-J3: das Fenster mit der echten Quelle aus Main (Regeln neben der EXE) prüft einen ganzen Ordner;
+        // die gültige PDF zeigt Urteil und Rechnungskarte, die fehlerhaften Dateien Befunde.
+        [Fact]
+        public void EchteRegelnPruefenEinenOrdner()
+        {
+            var quelle = Regelquelle.Erzeugen();
+            Assert.Null(quelle.Stoerung);
+            var daten = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten");
+            using (var f = new Hauptfenster(Startoptionen.Lesen(new string[0]), quelle, 1f))
+            {
+                f.Show();
+                f.Hinzufuegen(new[] { daten });
+                int anzahl = Directory.GetFiles(daten).Length;
+                Warten(() => f.Liste.Eintraege.Count == anzahl && !f.PruefungLaeuft);
+
+                Ansichtsergebnis Datei(string name) => f.Liste.Eintraege.Single(e => e.Name == name);
+                Assert.Equal(Urteil.Gueltig, Datei("cii-gueltig.xml").Urteil);
+                Assert.Equal(Urteil.Ungueltig, Datei("ubl-regelfehler.xml").Urteil);
+                Assert.Equal(Urteil.Ungueltig, Datei("ubl-schemafehler.xml").Urteil);
+
+                f.Liste.Auswahl = f.Liste.Eintraege.ToList().IndexOf(Datei("cii-gueltig.pdf"));
+                Assert.Equal(Urteil.Gueltig, f.Urteilskopf.Ergebnis.Urteil);
+                Assert.NotNull(f.Karte.Angaben);
+
+                var fehler = Datei("cii-regelfehler.xml");
+                Assert.Equal(Urteil.Ungueltig, fehler.Urteil);
+                Assert.Contains(fehler.Befunde, b => b.Schwere == Schwere.Fehler && b.Code != null);
+            }
+        }
+
         // Die Einstellungen gehen über JsonDaten hin und zurück; eine kaputte Datei gibt die Vorgaben.
         [Fact]
         public void EinstellungenUeberstehenSpeichernUndKaputteDatei()
