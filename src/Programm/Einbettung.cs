@@ -7,7 +7,7 @@ namespace Talrolor.ERechnung.Programm
     internal static class Einbettung
     {
         /// <summary>Name des Regelpakets in der EXE; nur der Paketbau bettet es ein.</summary>
-        public const string RegelZipName = "regeln.zip";
+        private const string RegelZipName = "regeln.zip";
 
         private static Assembly Exe => typeof(Einbettung).Assembly;
 

@@ -10,12 +10,13 @@ namespace Talrolor.ERechnung.Programm
     /// </summary>
     internal sealed class Urteilskopf : Flaeche
     {
-        public const string BerichtText = "Prüfbericht speichern";
+        private const string BerichtText = "Prüfbericht speichern";
 
         private Ansichtsergebnis _ergebnis;
         private Fliesstext _titel;
         private Fliesstext _zusammenfassung;
         private Fliesstext _selbst;
+        private int _textHoehe;
         // Visible of a child reads false while the window is hidden, so the state is kept here.
         private bool _reparierbar;
 
@@ -71,7 +72,7 @@ namespace Talrolor.ERechnung.Programm
             int breite = Math.Max(G.Px(80), Width - textLinks - knoepfe - G.Px(16) - Seite);
 
             _titel = _zusammenfassung = _selbst = null;
-            int text = 0;
+            _textHoehe = 0;
             if (_ergebnis != null)
             {
                 _titel = Fliesstext.Einfach(Darstellung.Titel(_ergebnis.Urteil), G.Schrift(19, Gewicht.Halbfett), Farben.IcBlau, breite, 1.3f);
@@ -79,10 +80,10 @@ namespace Talrolor.ERechnung.Programm
                 var selbst = Darstellung.Selbsthinweis(_ergebnis);
                 if (selbst != null)
                     _selbst = Fliesstext.Einfach(selbst, G.Schrift(12, Gewicht.Halbfett), Farben.Warn, breite, 1.4f);
-                text = _titel.Hoehe + G.Px(2) + _zusammenfassung.Hoehe + (_selbst == null ? 0 : G.Px(4) + _selbst.Hoehe);
+                _textHoehe = _titel.Hoehe + G.Px(2) + _zusammenfassung.Hoehe + (_selbst == null ? 0 : G.Px(4) + _selbst.Hoehe);
             }
 
-            int innen = Math.Max(Math.Max(Symbolgroesse, text), bericht.Height);
+            int innen = Math.Max(Math.Max(Symbolgroesse, _textHoehe), bericht.Height);
             int hoehe = G.Px(20) + innen + G.Px(18) + 1;
             if (Height != hoehe) Height = hoehe;
 
@@ -107,9 +108,8 @@ namespace Talrolor.ERechnung.Programm
                 Farben.Symbolgrund(Darstellung.TonFuer(u)), Color.White);
 
             int x = Seite + Symbolgroesse + G.Px(14);
-            int text = _titel.Hoehe + G.Px(2) + _zusammenfassung.Hoehe + (_selbst == null ? 0 : G.Px(4) + _selbst.Hoehe);
             // A short text block is centred on the symbol; a longer one starts at its top.
-            int y = oben + Math.Max(0, (Symbolgroesse - text) / 2);
+            int y = oben + Math.Max(0, (Symbolgroesse - _textHoehe) / 2);
             _titel.Malen(g, x, y);
             y += _titel.Hoehe + G.Px(2);
             _zusammenfassung.Malen(g, x, y);
