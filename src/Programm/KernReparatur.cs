@@ -297,7 +297,7 @@ namespace Talrolor.ERechnung.Programm
                 Gueltig = ergebnis.Erfolgreich && ergebnis.Gueltig,
                 Fehler = ergebnis.Danach?.Befunde.Count(b => b.Schwere == Kern.Schwere.Fehler) ?? 0,
                 Hinweise = ergebnis.Danach?.Befunde.Count(b => b.Schwere == Kern.Schwere.Warnung) ?? 0,
-                HatNachberechnete = liste.Eintraege.Any(x => x.Herkunft == Aenderungsherkunft.Nachberechnet),
+                HatNachberechnete = liste.Eintraege.Any(x => x.Herkunft == Aenderungsherkunft.BestaetigtNachgezeigt),
                 NurWarnungen = s.NurWarnungen,
                 Bytes = ergebnis.Erfolgreich ? ergebnis.NeueDateiBytes : Array.Empty<byte>(),
                 Text = (name, zeit) => liste.AlsText(name, zeit, titel, ergebnis.Erfolgreich && ergebnis.Gueltig),

@@ -454,10 +454,10 @@ namespace Talrolor.ERechnung.Programm
             var titel = Zeilentitel(e);
             // Only recalculated entries are flagged, so the view can point out that their old
             // value changed because of other edits.
-            var mitAlt = e.Herkunft == Talrolor.ERechnung.Reparatur.Aenderungsherkunft.Nachberechnet;
+            var mitAlt = e.Herkunft == Talrolor.ERechnung.Reparatur.Aenderungsherkunft.BestaetigtNachgezeigt;
             var herkunft = e.Herkunft switch
             {
-                Talrolor.ERechnung.Reparatur.Aenderungsherkunft.Nachberechnet => "Nach deiner Bestätigung neu "
+                Talrolor.ERechnung.Reparatur.Aenderungsherkunft.BestaetigtNachgezeigt => "Nach deiner Bestätigung neu "
                     + "berechnet, weil sich vorher andere Werte geändert haben.",
                 Talrolor.ERechnung.Reparatur.Aenderungsherkunft.Bestaetigt => "Von dir bestätigt.",
                 Talrolor.ERechnung.Reparatur.Aenderungsherkunft.Nachgetragen => "Von dir nachgetragen.",
