@@ -71,6 +71,9 @@ namespace Talrolor.ERechnung.Tests
 
         private static Befund B(string code, string pfad = null) => new Befund(code, Schwere.Fehler, "[" + code + "] Meldung", null, null, null, pfad);
 
+        private static Pruefergebnis Ergebnis(Befund befund, byte[] xml = null) =>
+            new Pruefergebnis("ungueltig", true, "ubl", null, null, null, null, false, "xml", null, null, null, new[] { befund }, xml);
+
         [Fact]
         public void KatalogLaedtAusDerRessourceUndNenntNurUmgesetzteStrategien()
         {
@@ -98,8 +101,7 @@ namespace Talrolor.ERechnung.Tests
             Assert.Empty(folge.NichtRepariert);
 
             // BR-CO-10 ist in der letzten Prüfung weg, BR-16 steht noch da.
-            liste.NurNochOffene(new Pruefergebnis("ungueltig", true, "ubl", null, null, null, null, false, "xml", null, null, null,
-                new[] { B("BR-16", "/a") }));
+            liste.NurNochOffene(Ergebnis(B("BR-16", "/a")));
             Assert.Equal(new[] { "BR-16" }, liste.NichtRepariert.Select(n => n.Befund.Code));
 
             var zeilen = liste.AlsText("r.xml", new DateTime(2025, 3, 14, 9, 5, 0), c => c == "BR-16" ? "Keine Position" : null, false)
@@ -121,21 +123,18 @@ namespace Talrolor.ERechnung.Tests
             Assert.Same(zeile, Pfade.Elemente(karte, zeile, "").Single());
         }
 
-        [Fact]
-        public void WaehrungsnameWirdZumCodeDerRegelliste()
+        [Theory]
+        [InlineData("Euro", Reparaturklasse.Automatisch)]
+        // „Dollar“ steht für mehrere Codes der Liste: kein Code geraten, die Währung der Beträge wird vorgeschlagen.
+        [InlineData("Dollar", Reparaturklasse.Bestaetigen)]
+        public void WaehrungsnameWirdZumCodeDerRegelliste(string name, Reparaturklasse klasse)
         {
-            var planer = Planer.Value;
-            byte[] xml = Datei().ToArray();
-            xml = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(xml).Replace(">EUR</cbc:DocumentCurrencyCode>", ">Euro</cbc:DocumentCurrencyCode>"));
+            byte[] xml = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(Datei()).Replace(">EUR</cbc:DocumentCurrencyCode>", ">" + name + "</cbc:DocumentCurrencyCode>"));
             var pfad = new XmlEditor(xml).Karte.Wurzel.Kinder.First(k => k.Lokal == "DocumentCurrencyCode").Knotenpfad;
-            var ergebnis = new Pruefergebnis("ungueltig", true, "ubl", null, null, null, null, false, "xml", null, null, null,
-                new[] { B("BR-CL-04", pfad) }, xml);
-            var v = Strategieregister.Standard.Plane(planer.Kontext(ergebnis, xml), ergebnis.Befunde[0]);
+            var ergebnis = Ergebnis(B("BR-CL-04", pfad), xml);
+            var v = Strategieregister.Standard.Plane(Planer.Value.Kontext(ergebnis, xml), ergebnis.Befunde[0]);
             Assert.Equal("EUR", v.Neu);
-            // Ein Name mehrerer Währungen ist nur eindeutig, wenn die Regelliste genau eine davon kennt.
-            xml = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(xml).Replace(">Euro<", ">Krone<"));
-            ergebnis = new Pruefergebnis("ungueltig", true, "ubl", null, null, null, null, false, "xml", null, null, null, new[] { B("BR-CL-04", pfad) }, xml);
-            Assert.Equal(Reparaturklasse.Nicht, Strategieregister.Standard.Plane(planer.Kontext(ergebnis, xml), ergebnis.Befunde[0]).Klasse);
+            Assert.Equal(klasse, v.Klasse);
         }
 
         [Fact]
@@ -155,9 +154,20 @@ namespace Talrolor.ERechnung.Tests
             Assert.True(ergebnis.Erfolgreich, ergebnis.Meldung);
             Assert.DoesNotContain(ergebnis.Danach.Befunde, b => b.Code == "BR-CO-10" || b.Code == "BR-DE-15");
             Assert.Contains(">680.00</cbc:LineExtensionAmount>\n    <cbc:TaxExclusiveAmount", Encoding.UTF8.GetString(ergebnis.NeueXmlBytes));
-            Assert.Equal(new[] { Aenderungsherkunft.Bestaetigt, Aenderungsherkunft.Nachgetragen },
-                ergebnis.Aenderungen.Eintraege.Select(e => e.Herkunft).OrderBy(h => h));
-            Assert.StartsWith("Änderungen an der Rechnung", ergebnis.Aenderungen.AlsText("r.xml", DateTime.Now, c => null, ergebnis.Gueltig));
+            Assert.Equal("Bestaetigt Nachgetragen", string.Join(" ", ergebnis.Aenderungen.Eintraege.Select(e => e.Herkunft).OrderBy(h => h)));
+            var text = ergebnis.Aenderungen.AlsText("r.xml", DateTime.Now, c => null, ergebnis.Gueltig);
+            Assert.StartsWith("Änderungen an der Rechnung", text);
+            Assert.Contains("- Summe der Nettobeträge der Positionen (BT-106): 690.00 → 680.00 (von dir bestätigt)", text);
+        }
+
+        [Fact]
+        public void DoctypeFaelltVorDemPlanen()
+        {
+            var plan = Planer.Value.Plane(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(Datei()).Replace("?>", "?>\n<!DOCTYPE ubl:Invoice>")), default);
+            Assert.Equal(Reparaturklasse.Automatisch, plan.Vorstufen.Single(v => v.Code == "IC-XML-DOCTYPE").Klasse);
+            Assert.DoesNotContain("DOCTYPE", Encoding.UTF8.GetString(plan.GrundlageBytes));
+            // Die übrigen Befunde kommen aus der Prüfung ohne DOCTYPE.
+            Assert.Contains(plan.Bestaetigen, v => v.Code == "BR-CO-10");
         }
 
         /// <summary>Setzt das Land des Verkäufers auf einen Code, den die Regeln nicht kennen.</summary>

@@ -33,7 +33,15 @@ namespace Talrolor.ERechnung.Reparatur
         public string Neu { get; }
         public string Beschreibung { get; }
         /// <summary>Der Name des Feldes; das Feld selbst, wenn es keinen Namen hat.</summary>
-        public string Bezeichnung => Feld == null ? null : BtNamen.Name(Feld);
+        public string Bezeichnung => Feld == null ? null : BtNamen.Bekannt(Feld) ? BtNamen.Name(Feld) : Betragsname(Feld);
+
+        // Die Namen der Beträge führt die Rechenstrategie, dort mit dem Feld in Klammern.
+        private static string Betragsname(string feld)
+        {
+            string name = Rechnen.RechenStrategie.Name(feld);
+            string klammer = " (" + feld + ")";
+            return name.EndsWith(klammer, StringComparison.Ordinal) ? name.Substring(0, name.Length - klammer.Length) : name;
+        }
         public string Feld { get; }
         public IReadOnlyList<Feldaenderung> Aenderungen { get; set; } = Array.Empty<Feldaenderung>();
     }
