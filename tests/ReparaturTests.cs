@@ -75,7 +75,7 @@ namespace Talrolor.ERechnung.Tests
             new Pruefergebnis("ungueltig", true, "ubl", null, null, null, null, false, "xml", null, null, null, new[] { befund }, xml);
 
         [Fact]
-        public void KatalogLaedtAusDerRessourceUndNenntNurUmgesetzteStrategien()
+        public void KatalogUndTabellenLadenAusDenRessourcen()
         {
             var katalog = Reparaturkatalog.Lade();
             Assert.Contains("BR-CO-10", katalog.Eintraege.Keys);
@@ -84,6 +84,8 @@ namespace Talrolor.ERechnung.Tests
                 Assert.Empty(Katalogparameter.Pruefe(e));
                 Assert.NotNull(Strategieregister.Standard.Strategie(e.Strategie));
             }
+            foreach (var tabelle in new[] { Abbildungen.Laender, Abbildungen.Einheiten, Abbildungen.Waehrungen, Abbildungen.Mime })
+                Assert.NotEmpty(Abbildungen.Alle(tabelle));
         }
 
         [Fact]
