@@ -172,6 +172,24 @@ namespace Talrolor.ERechnung.Tests
             Assert.Contains(plan.Bestaetigen, v => v.Code == "BR-CO-10");
         }
 
+        [Fact]
+        public void PdfBekommtDieReparierteXmlZurueck()
+        {
+            // Das PDF mit eingebetteter Rechnung baut die Hilfe der Kern-Tests.
+            var pdfMitXml = typeof(KernTests).GetMethod("PdfMitXml", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var pdf = (byte[])pdfMitXml.Invoke(null, new object[] { Datei(), Talrolor.ERechnung.Kern.Pdf.XrefArt.Tabelle, false });
+            var planer = Planer.Value;
+            var plan = planer.Plane(pdf, default);
+            Assert.True(plan.IstPdf, plan.Sperrgrund);
+            var antworten = new Reparaturantworten().Angabe(plan.Angaben.Single(a => a.Bt == "BT-10").Schluessel, "04011000-1234512345-06");
+            foreach (var v in plan.Bestaetigen) antworten.Waehle(v, v.Alternativen.First(a => a.Repariert));
+            var ergebnis = new Reparateur(planer).Wende(plan, antworten, default);
+
+            Assert.True(ergebnis.Erfolgreich, ergebnis.Meldung);
+            Assert.Equal(ergebnis.NeueXmlBytes, Entnahme.Lies(ergebnis.NeuePdfBytes).XmlBytes);
+            Assert.Equal(pdf, ergebnis.NeueDateiBytes.Take(pdf.Length));
+        }
+
         /// <summary>Setzt das Land des Verkäufers auf einen Code, den die Regeln nicht kennen.</summary>
         private sealed class Verschlimmern : IStrategie
         {
