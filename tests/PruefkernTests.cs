@@ -1,0 +1,179 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Talrolor.ERechnung.Kern;
+using Talrolor.ERechnung.Programm;
+using Talrolor.ERechnung.Reparatur;
+using Xunit;
+
+namespace Talrolor.ERechnung.Tests
+{
+    /// <summary>Die Aufträge des Prüfkerns mit dem ausgelieferten Regelordner und den Beispielrechnungen.</summary>
+    public class PruefkernTests
+    {
+        private const string Ubl = "urn:oasis:names:specification:ubl:schema:xsd:Invoice-2";
+        private const string Cac = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
+
+        // Der Regelordner liegt neben der Programmdatei, die Beispiele unter Daten.
+        private static readonly string Regeln = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "regeln");
+        private static readonly Pruefkern Kern = new Pruefkern(Regeln);
+
+        private static byte[] Datei(string name) => File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", name));
+
+        // Die gültige UBL-Rechnung ist die Beispielrechnung des Selbsttests in der EXE.
+        private static byte[] Selbsttest()
+        {
+            using (var s = typeof(Pruefkern).Assembly.GetManifestResourceStream("selbsttest.xml"))
+            using (var m = new MemoryStream())
+            {
+                s.CopyTo(m);
+                return m.ToArray();
+            }
+        }
+
+        private static byte[] Ersetzt(byte[] xml, string alt, string neu)
+        {
+            string text = Encoding.UTF8.GetString(xml);
+            Assert.Contains(alt, text);
+            return Encoding.UTF8.GetBytes(text.Replace(alt, neu));
+        }
+
+        [Fact]
+        public void GueltigeUblRechnung()
+        {
+            var r = Kern.Pruefe(Selbsttest());
+            Assert.Equal("gueltig", r.Ergebnis);
+            Assert.Empty(r.Befunde);
+            Assert.Equal("ubl", r.Syntax);
+            Assert.Equal("xrechnung", r.Profil);
+            Assert.Equal("XRechnung 3.0 (UBL-Rechnung)", r.Szenario);
+            Assert.Equal("xml", r.Quelle);
+        }
+
+        [Fact]
+        public void GueltigeCiiRechnung()
+        {
+            var r = Kern.Pruefe(Datei("cii-gueltig.xml"));
+            Assert.Equal("gueltig", r.Ergebnis);
+            Assert.Empty(r.Befunde);
+            Assert.Equal("cii", r.Syntax);
+            Assert.Equal("XRechnung 3.0 (CII)", r.Szenario);
+        }
+
+        [Fact]
+        public void PdfMitCiiAnhang()
+        {
+            var r = Kern.Pruefe(Datei("cii-gueltig.pdf"));
+            Assert.Equal("gueltig", r.Ergebnis);
+            Assert.Equal("pdf", r.Quelle);
+            Assert.Equal("factur-x.xml", r.AnhangName);
+            Assert.Equal("Alternative", r.AfRelationship);
+            Assert.Equal(Datei("cii-gueltig.xml"), r.XmlBytes);
+            Assert.NotNull(r.Pdf);
+        }
+
+        [Fact]
+        public void SchemafehlerOhneRegelpruefung()
+        {
+            var r = Kern.Pruefe(Datei("ubl-schemafehler.xml"));
+            Assert.Equal("ungueltig", r.Ergebnis);
+            // Nur die Schemameldungen zum Datum; die Regeln laufen bei einem Schemafehler nicht.
+            Assert.NotEmpty(r.Befunde);
+            Assert.All(r.Befunde, b => Assert.StartsWith("cvc-", b.Code));
+            Assert.Contains(r.Befunde, b => b.Code.StartsWith("cvc-datatype-valid", StringComparison.Ordinal)
+                && b.Knotenpfad == "/Q{" + Ubl + "}Invoice[1]/Q{urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2}IssueDate[1]");
+        }
+
+        [Fact]
+        public void RegelverstossMitFundstelle()
+        {
+            var r = Kern.Pruefe(Datei("ubl-regelfehler.xml"));
+            Assert.Equal("ungueltig", r.Ergebnis);
+            Assert.Equal(new[] { "BR-CO-10", "BR-DE-15", "BR-S-08" }, r.Befunde.Select(b => b.Code).OrderBy(c => c, StringComparer.Ordinal));
+            var summe = r.Befunde.Single(b => b.Code == "BR-CO-10");
+            Assert.Equal(ERechnung.Kern.Schwere.Fehler, summe.Schwere);
+            Assert.Equal("/Q{" + Ubl + "}Invoice[1]/Q{" + Cac + "}LegalMonetaryTotal[1]", summe.Knotenpfad);
+            Assert.Equal("Invoice › LegalMonetaryTotal", summe.Fundstelle);
+            // Der Code steht vorn im Regeltext und wird dort abgetrennt.
+            Assert.StartsWith("Die Summe der Nettobeträge", summe.Meldung);
+        }
+
+        [Fact]
+        public void CiiRegelnMitCodeliste()
+        {
+            var r = Kern.Pruefe(Datei("cii-regelfehler.xml"));
+            Assert.Equal("ungueltig", r.Ergebnis);
+            Assert.Contains(r.Befunde, b => b.Code == "BR-DE-1");
+            Assert.Contains(r.Befunde, b => b.Code == "BR-CL-04" && b.Meldung.EndsWith("gefunden: EURO", StringComparison.Ordinal));
+            // Dieselbe Liste liest die Reparatur aus den Regeln.
+            var waehrungen = Codelisten.AusRegeln(Regeln).Liste("BR-CL-04");
+            Assert.Contains("EUR", waehrungen);
+            Assert.DoesNotContain("EURO", waehrungen);
+            Assert.Contains("DE", Codelisten.AusRegeln(Regeln).Liste("BR-CL-14"));
+        }
+
+        [Fact]
+        public void KeineERechnung()
+        {
+            // Ein einzelnes MINIMUM-Profil ist keine E-Rechnung.
+            var r = Kern.Pruefe(Ersetzt(Datei("cii-gueltig.xml"), "urn:cen.eu:en16931:2017#compliant#urn:xeinkauf.de:kosit:xrechnung_3.0", "urn:factur-x.eu:1p0:minimum"));
+            Assert.Equal("keine_erechnung", r.Ergebnis);
+            Assert.Equal("IC-PROFILE-MINIMUM", Assert.Single(r.Befunde).Code);
+            // Fremdes XML ist keine Rechnung und nicht prüfbar.
+            r = Kern.Pruefe(Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><Bestellung><Nummer>1</Nummer></Bestellung>"));
+            Assert.Equal("nicht_pruefbar", r.Ergebnis);
+            Assert.Equal("IC-XML-UNKNOWN", Assert.Single(r.Befunde).Code);
+        }
+
+        [Fact]
+        public void AndereKennungenNachSzenario()
+        {
+            // Ältere XRechnung: nur die Regeln der EN 16931, die nationalen Regeln laufen nicht.
+            var r = Kern.Pruefe(Ersetzt(Selbsttest(), "urn:xeinkauf.de:kosit:xrechnung_3.0", "urn:xoev-de:kosit:standard:xrechnung_2.3"));
+            Assert.Equal("gueltig_hinweise", r.Ergebnis);
+            Assert.Equal("EN 16931 (UBL-Rechnung)", r.Szenario);
+            Assert.Equal("IC-XR-OLD", Assert.Single(r.Befunde).Code);
+            // Für eine unbekannte Kennung gibt es kein Szenario.
+            r = Kern.Pruefe(Ersetzt(Selbsttest(), "urn:cen.eu:en16931:2017#compliant#urn:xeinkauf.de:kosit:xrechnung_3.0", "urn:example:rechnung"));
+            Assert.Equal("nicht_pruefbar", r.Ergebnis);
+            Assert.Equal("IC-PROFILE-UNKNOWN", Assert.Single(r.Befunde).Code);
+        }
+
+        [Fact]
+        public void BeschaedigteRegelnSindRegelfehler()
+        {
+            string kopie = Path.Combine(Path.GetTempPath(), "pruefkern-regeln-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                foreach (string d in Directory.GetFiles(Regeln, "*", SearchOption.AllDirectories))
+                {
+                    string ziel = Path.Combine(kopie, d.Substring(Regeln.Length + 1));
+                    Directory.CreateDirectory(Path.GetDirectoryName(ziel));
+                    File.Copy(d, ziel);
+                }
+                string xsl = Path.Combine(kopie, "resources", "xrechnung", "xrechnung-ubl.xsl");
+                File.WriteAllText(xsl, File.ReadAllText(xsl).Substring(0, 2000));
+                var kern = new Pruefkern(kopie);
+                var fehler = Assert.Throws<Regelfehler>(() => kern.Pruefe(Selbsttest()));
+                Assert.Equal(Regelfehler.Standardmeldung, fehler.Message);
+                // Die andere Syntax berührt die beschädigte Datei nicht.
+                Assert.Equal("gueltig", kern.Pruefe(Datei("cii-gueltig.xml")).Ergebnis);
+                Assert.Throws<Regelfehler>(() => kern.Vorladen());
+            }
+            finally
+            {
+                Directory.Delete(kopie, true);
+            }
+        }
+
+        [Fact]
+        public void RegelangabenAusDemRegelordner()
+        {
+            var a = Regelangaben.Lesen(Regeln);
+            Assert.Equal("3.0.2", a.XRechnung);
+            Assert.Equal("1.3.13", a.Cen);
+            Assert.Equal("31.01.2025", a.Datum);
+        }
+    }
+}
