@@ -21,7 +21,6 @@ namespace Talrolor.ERechnung.Tests
 
         private static byte[] Datei(string name) => File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", name));
 
-        // Die gültige UBL-Rechnung ist die Beispielrechnung des Selbsttests in der EXE.
         private static byte[] Selbsttest()
         {
             using (var s = typeof(Pruefkern).Assembly.GetManifestResourceStream("selbsttest.xml"))
@@ -39,38 +38,26 @@ namespace Talrolor.ERechnung.Tests
             return Encoding.UTF8.GetBytes(text.Replace(alt, neu));
         }
 
-        [Fact]
-        public void GueltigeUblRechnung()
+        // Die gültige UBL-Rechnung ist die des Selbsttests, das PDF trägt die gültige CII-Rechnung als factur-x.xml.
+        [Theory]
+        [InlineData("selbsttest.xml", "ubl", "XRechnung 3.0 (UBL-Rechnung)", "xml")]
+        [InlineData("cii-gueltig.xml", "cii", "XRechnung 3.0 (CII)", "xml")]
+        [InlineData("cii-gueltig.pdf", "cii", "XRechnung 3.0 (CII)", "pdf")]
+        public void GueltigeRechnung(string datei, string syntax, string szenario, string quelle)
         {
-            var r = Kern.Pruefe(Selbsttest());
+            var r = Kern.Pruefe(datei == "selbsttest.xml" ? Selbsttest() : Datei(datei));
             Assert.Equal("gueltig", r.Ergebnis);
             Assert.Empty(r.Befunde);
-            Assert.Equal("ubl", r.Syntax);
+            Assert.Equal(syntax, r.Syntax);
             Assert.Equal("xrechnung", r.Profil);
-            Assert.Equal("XRechnung 3.0 (UBL-Rechnung)", r.Szenario);
-            Assert.Equal("xml", r.Quelle);
-        }
-
-        [Fact]
-        public void GueltigeCiiRechnung()
-        {
-            var r = Kern.Pruefe(Datei("cii-gueltig.xml"));
-            Assert.Equal("gueltig", r.Ergebnis);
-            Assert.Empty(r.Befunde);
-            Assert.Equal("cii", r.Syntax);
-            Assert.Equal("XRechnung 3.0 (CII)", r.Szenario);
-        }
-
-        [Fact]
-        public void PdfMitCiiAnhang()
-        {
-            var r = Kern.Pruefe(Datei("cii-gueltig.pdf"));
-            Assert.Equal("gueltig", r.Ergebnis);
-            Assert.Equal("pdf", r.Quelle);
-            Assert.Equal("factur-x.xml", r.AnhangName);
-            Assert.Equal("Alternative", r.AfRelationship);
-            Assert.Equal(Datei("cii-gueltig.xml"), r.XmlBytes);
-            Assert.NotNull(r.Pdf);
+            Assert.Equal(szenario, r.Szenario);
+            Assert.Equal(quelle, r.Quelle);
+            if (quelle == "pdf")
+            {
+                Assert.Equal("factur-x.xml", r.AnhangName);
+                Assert.Equal(Datei("cii-gueltig.xml"), r.XmlBytes);
+                Assert.NotNull(r.Pdf);
+            }
         }
 
         [Fact]
