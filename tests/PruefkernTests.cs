@@ -65,8 +65,8 @@ namespace Talrolor.ERechnung.Tests
         {
             var r = Kern.Pruefe(Datei("ubl-schemafehler.xml"));
             Assert.Equal("ungueltig", r.Ergebnis);
-            // Nur die Schemameldungen zum Datum; die Regeln laufen bei einem Schemafehler nicht.
-            Assert.NotEmpty(r.Befunde);
+            // Nur die Schemameldungen zum Datum: die fehlende Käuferreferenz (BR-DE-15) meldet erst die
+            // Regelprüfung, und die läuft bei einem Schemafehler nicht.
             Assert.All(r.Befunde, b => Assert.StartsWith("cvc-", b.Code));
             Assert.Contains(r.Befunde, b => b.Code.StartsWith("cvc-datatype-valid", StringComparison.Ordinal)
                 && b.Knotenpfad == "/Q{" + Ubl + "}Invoice[1]/Q{urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2}IssueDate[1]");
