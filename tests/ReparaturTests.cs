@@ -211,7 +211,7 @@ namespace Talrolor.ERechnung.Tests
             var ergebnis = new Reparateur(planer).Wende(plan, new Reparaturantworten(), default);
             Assert.Equal(1, ergebnis.Zurueckgenommen);
             Assert.Equal(Reparateur.MeldungNurNeueFehler, ergebnis.Meldung);
-            Assert.Contains(ergebnis.Aenderungen.NichtRepariert, n => n.Befund.Code == "BR-DE-15" && n.Neu.Any(x => x.Contains("BR-CL-14")));
+            Assert.Contains(ergebnis.Aenderungen.NichtRepariert, n => n.Befund.Code == "BR-DE-15" && n.Grund.Contains("BR-CL-14"));
         }
     }
 }

@@ -52,14 +52,12 @@ namespace Talrolor.ERechnung.Reparatur
         public NichtRepariert(Befund befund, string grund, List<string> neu)
         {
             Befund = befund;
+            // Die neuen Fehler (neu) nennt der Grund schon.
             Grund = grund;
-            Neu = neu;
         }
 
         public Befund Befund { get; }
         public string Grund { get; }
-        /// <summary>Die neuen Fehler, derentwegen die Änderung zurückgenommen wurde; sonst <c>null</c>.</summary>
-        public List<string> Neu { get; }
     }
 
     /// <summary>Was eine Reparatur geändert hat und was nicht.</summary>
@@ -108,7 +106,7 @@ namespace Talrolor.ERechnung.Reparatur
                 sb.AppendLine();
                 sb.AppendLine("Nicht repariert (" + nicht.Count + "):");
                 foreach (var n in nicht)
-                    sb.AppendLine("- " + (titel?.Invoke(n.Befund.Code) ?? n.Befund.Meldung) + " [" + n.Befund.Code + "]: " + n.Grund);
+                    sb.AppendLine("- " + (titel(n.Befund.Code) ?? n.Befund.Meldung) + " [" + n.Befund.Code + "]: " + n.Grund);
             }
             return sb.ToString();
         }
