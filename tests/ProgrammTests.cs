@@ -96,6 +96,60 @@ namespace Talrolor.ERechnung.Tests
             }
         }
 
+        // Das Regelpaket, wie es der Paketbau einbettet: der Regelordner mit der Hashliste HERKUNFT.md.
+        private static byte[] Regelpaket(Func<string, byte[], byte[]> inhalt)
+        {
+            var regeln = KernPruefquelle.StandardOrdner;
+            var puffer = new MemoryStream();
+            using (var zip = new System.IO.Compression.ZipArchive(puffer, System.IO.Compression.ZipArchiveMode.Create, true))
+            {
+                var liste = new System.Text.StringBuilder("# Herkunft der Prüfregeln\n");
+                foreach (var datei in Directory.GetFiles(regeln, "*", SearchOption.AllDirectories))
+                {
+                    var name = datei.Substring(regeln.Length + 1).Replace('\\', '/');
+                    var bytes = File.ReadAllBytes(datei);
+                    liste.Append("- `").Append(name).Append("` ").Append(Regelmanifest.Sha256(bytes)).Append('\n');
+                    using (var s = zip.CreateEntry(name).Open())
+                    {
+                        var b = inhalt(name, bytes);
+                        s.Write(b, 0, b.Length);
+                    }
+                }
+                var herkunft = System.Text.Encoding.UTF8.GetBytes(liste.ToString());
+                using (var s = zip.CreateEntry(Regelmanifest.Dateiname).Open()) s.Write(herkunft, 0, herkunft.Length);
+            }
+            return puffer.ToArray();
+        }
+
+        // J1 im Paket: das eingebettete Regelpaket wird in den Datenordner entpackt und geladen;
+        // ein beschädigtes zeigt statt der Begrüßung die Störung, und jede Datei ist nicht prüfbar.
+        [Fact]
+        public void RegelpaketWirdEntpacktOderAlsBeschaedigtGemeldet()
+        {
+            var wurzel = Ordner();
+            try
+            {
+                var paket = Regelpaket((n, b) => b);
+                var quelle = Regelquelle.Erzeugen(paket, wurzel);
+                Assert.Null(quelle.Stoerung);
+                Assert.True(File.Exists(Path.Combine(wurzel, "regeln", Regelablage.Kurzwert(paket), "scenarios.xml")));
+
+                var kaputt = Regelquelle.Erzeugen(Regelpaket((n, b) => n == "scenarios.xml" ? b.Concat(new byte[] { 32 }).ToArray() : b), wurzel);
+                Assert.NotNull(kaputt.Stoerung);
+                using (var f = new Hauptfenster(Startoptionen.Lesen(new string[0]), kaputt, 1f))
+                {
+                    f.Show();
+                    Assert.True(f.ZeigtBegruessung);
+                    Assert.Equal(kaputt.Stoerung, f.Begruessung.Stoerung);
+                    f.Hinzufuegen(new[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", "cii-gueltig.xml") });
+                    Warten(() => f.Liste.Eintraege.Count == 1 && !f.PruefungLaeuft);
+                    Assert.Equal(Urteil.NichtPruefbar, f.Liste.Eintraege[0].Urteil);
+                }
+            }
+            // The rules cleanup runs in the background and may still be inside the folder.
+            finally { try { Directory.Delete(wurzel, true); } catch (IOException) { } }
+        }
+
         // Die Einstellungen gehen über JsonDaten hin und zurück; eine kaputte Datei gibt die Vorgaben.
         [Fact]
         public void EinstellungenUeberstehenSpeichernUndKaputteDatei()
