@@ -62,14 +62,19 @@ namespace Talrolor.ERechnung.Programm
             Setzen();
         }
 
-        /// <summary>Knöpfe rechts, daneben die Textspalte; die Höhe folgt dem umbrochenen Text.</summary>
+        /// <summary>
+        /// Knöpfe rechts neben der Textspalte; bliebe dem Text so zu wenig Breite, stehen sie unter
+        /// ihm. Die Höhe folgt dem umbrochenen Text.
+        /// </summary>
         private void Setzen()
         {
             var bericht = Bericht.GetPreferredSize(Size.Empty);
             var reparieren = _reparierbar ? Reparieren.GetPreferredSize(Size.Empty) : Size.Empty;
             int knoepfe = bericht.Width + (_reparierbar ? reparieren.Width + G.Px(8) : 0);
             int textLinks = Seite + Symbolgroesse + G.Px(14);
-            int breite = Math.Max(G.Px(80), Width - textLinks - knoepfe - G.Px(16) - Seite);
+            int daneben = Width - textLinks - knoepfe - G.Px(16) - Seite;
+            bool darunter = daneben < G.Px(300);
+            int breite = Math.Max(G.Px(80), darunter ? Width - textLinks - Seite : daneben);
 
             _titel = _zusammenfassung = _selbst = null;
             _textHoehe = 0;
@@ -83,12 +88,23 @@ namespace Talrolor.ERechnung.Programm
                 _textHoehe = _titel.Hoehe + G.Px(2) + _zusammenfassung.Hoehe + (_selbst == null ? 0 : G.Px(4) + _selbst.Hoehe);
             }
 
-            int innen = Math.Max(Math.Max(Symbolgroesse, _textHoehe), bericht.Height);
-            int hoehe = G.Px(20) + innen + G.Px(18) + 1;
+            int oben = G.Px(20);
+            int y, x, innen;
+            if (darunter)
+            {
+                y = oben + Math.Max(Symbolgroesse, _textHoehe) + G.Px(12);
+                x = textLinks + knoepfe - bericht.Width;
+                innen = y - oben + bericht.Height;
+            }
+            else
+            {
+                y = oben + (Symbolgroesse - bericht.Height) / 2;
+                x = Width - Seite - bericht.Width;
+                innen = Math.Max(Math.Max(Symbolgroesse, _textHoehe), bericht.Height);
+            }
+            int hoehe = oben + innen + G.Px(18) + 1;
             if (Height != hoehe) Height = hoehe;
 
-            int y = G.Px(20) + (Symbolgroesse - bericht.Height) / 2;
-            int x = Width - Seite - bericht.Width;
             Bericht.SetBounds(x, y, bericht.Width, bericht.Height);
             if (_reparierbar)
                 Reparieren.SetBounds(x - G.Px(8) - reparieren.Width, y, reparieren.Width, reparieren.Height);
