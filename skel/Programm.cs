@@ -93,43 +93,6 @@ internal interface IDateisystem
 
 internal interface ISignaturpruefung { Signaturbefund Pruefen(string datei); }
 
-internal sealed class Aktualisierung
-{
-    public static Version EigeneVersion => throw null;
-    public static Version Vergleichbar(Version v) => throw null;
-    public static Exception Kopieren(string quelle, string ziel, int versuche, int wartezeitMs) => throw null;
-    public static string Sauber(string text, int laenge) => throw null;
-    public static int Ersetzen(string[] args) => throw null;
-    public static Aktualisierung Standard() => throw null;
-    public Version Installiert => throw null;
-    public TimeSpan ZeitDialog => throw null;
-    public Fassung Abrufen(TimeSpan zeit) => throw null;
-    public IReadOnlyList<ChangelogEintrag> Changelog(TimeSpan zeit) => throw null;
-    public void ImHintergrundPruefen(Action<Fassung> gefunden) => throw null;
-    public string Laden(Fassung f) => throw null;
-    public void Starten(string exe) => throw null;
-}
-
-internal sealed class Fassung
-{
-    public Version Nummer => throw null;
-    public string Hinweise => throw null;
-}
-
-internal sealed class ChangelogEintrag
-{
-    public Version Nummer => throw null;
-    public string Datum => throw null;
-    public string Highlight => throw null;
-    public IReadOnlyList<string> Aenderungen => throw null;
-}
-
-internal sealed class UpdateFehler : Exception
-{
-    public UpdateFehler(string meldung, string nutzertext = null) : base(meldung) { }
-    public string Nutzertext => throw null;
-}
-
 internal static class Ablageorte
 {
     public static string Wurzel => throw null;
@@ -157,5 +120,3 @@ internal sealed class RegelpaketFehler : Exception
 }
 
 }
-namespace Talrolor.ERechnung.Aktualisierung { }
-namespace Talrolor.ERechnung.Programm { internal sealed partial class LizenzClient { LizenzDatenJson Senden(string name, LizenzAnfrageJson anfrage) => throw null; } }

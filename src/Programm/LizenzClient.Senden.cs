@@ -1,0 +1,58 @@
+using System.IO;
+using System.Net;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
+using System.Text;
+
+namespace Talrolor.ERechnung.Programm
+{
+    internal sealed partial class LizenzClient
+    {
+        /// <summary>
+        /// Der eine Aufruf: die Anfrage als JSON per POST an die Adresse, die Antwort aus der Hülle.
+        /// Bei <c>success</c> false wirft er den Fehler des Servers als <see cref="LizenzFehler"/>.
+        /// </summary>
+        private LizenzDatenJson Senden(string name, LizenzAnfrageJson anfrage)
+        {
+            Verschluesselung();
+            byte[] koerper;
+            using (var puffer = new MemoryStream())
+            {
+                new DataContractJsonSerializer(typeof(LizenzAnfrageJson)).WriteObject(puffer, anfrage);
+                koerper = puffer.ToArray();
+            }
+
+            var http = (HttpWebRequest)WebRequest.Create(new System.Uri(_basis, name));
+            http.Method = "POST";
+            http.ContentType = "application/json; charset=utf-8";
+            http.Headers[KopfClient] = Programm.Version;
+            http.Timeout = http.ReadWriteTimeout = Sekunden * 1000;
+            http.AllowAutoRedirect = false;
+
+            string text;
+            try
+            {
+                using (var strom = http.GetRequestStream()) strom.Write(koerper, 0, koerper.Length);
+                using (var antwort = (HttpWebResponse)http.GetResponse()) text = Lesen(antwort);
+            }
+            catch (WebException fehler)
+            {
+                throw Netzfehler(name, fehler);
+            }
+
+            LizenzHuelleJson huelle;
+            try
+            {
+                huelle = (LizenzHuelleJson)new DataContractJsonSerializer(typeof(LizenzHuelleJson))
+                    .ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(text)));
+            }
+            catch (SerializationException fehler)
+            {
+                throw Unlesbar(name + ": Antwort ist kein JSON der API", fehler);
+            }
+            if (huelle == null) throw Unlesbar(name + ": leere Antwort");
+            if (!huelle.Erfolg) return Fehlerwurf(name, huelle.Fehler?.Code, huelle.Fehler?.Meldung);
+            return huelle.Daten ?? new LizenzDatenJson();
+        }
+    }
+}
