@@ -106,7 +106,7 @@ namespace Talrolor.ERechnung.Programm
             Fenstersymbol();
 
             _kopf = new Kopfleiste(_g, Programm.Version);
-            _update = new Updatebalken(_g) { Meldung = "Version 1.1.0 ist da: neue Prüfregeln für XRechnung 3.0.3. Jetzt aktualisieren.", Visible = optionen.Update };
+            _update = new Updatebalken(_g) { Meldung = "Version " + (aktualisierung?.Installiert ?? Aktualisierung.EigeneVersion).ToString(3) + " ist jetzt installiert.", Visible = optionen.Update };
             _status = new Statuszeile(_g) { Regelstand = quelle.Regelstand };
             _links = new Spalte(_g, Farben.Leise) { Dock = DockStyle.Left };
             _ablage = new Ablageflaeche(_g);
