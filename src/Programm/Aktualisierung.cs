@@ -207,7 +207,7 @@ namespace Talrolor.ERechnung.Programm
             return (HttpWebResponse)anfrage.GetResponse();
         }
 
-        private static T Json<T>(Uri adresse, TimeSpan zeit)
+        private static T Json<T>(Uri adresse, TimeSpan zeit) where T : class
         {
             using (var antwort = Holen(adresse, zeit))
             using (var leser = new StreamReader(antwort.GetResponseStream(), new UTF8Encoding(false)))
