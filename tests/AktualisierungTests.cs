@@ -82,6 +82,14 @@ namespace Talrolor.ERechnung.Tests
         }
 
         [Fact]
+        public void NachDemUpdateNenntDerBalkenDieInstallierteVersion()
+        {
+            var a = new Aktualisierung(new Uri("http://127.0.0.1:1/"), new Version(1, 2, 0), new Authenticode());
+            using (var f = new Hauptfenster(Startoptionen.Lesen(new[] { "--update" }), new Beispieldaten(false), 1f, a))
+                Assert.Equal("Version 1.2.0 ist jetzt installiert.", f.Updatebalken.Meldung);
+        }
+
+        [Fact]
         public void UnsigniertesUpdateWirdAbgelehnt()
         {
             using (var server = new Standin("updateserver"))
