@@ -1,0 +1,163 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Talrolor.ERechnung.Programm;
+using Xunit;
+
+namespace Talrolor.ERechnung.Tests
+{
+    /// <summary>Reparieren aus dem Hauptfenster mit der echten Quelle, bis zum Lizenztor und dahinter.</summary>
+    public class ReparierenTests
+    {
+        /// <summary>Nur für Tests: lässt jede Reparatur durch. Kommt allein über den Testzugang Berechtigung ins Fenster.</summary>
+        private sealed class Durchlass : IBerechtigung
+        {
+            public int Gezaehlt;
+            public bool Entwickler => false;
+            public Sperre Grundsaetzlich() => null;
+            public bool IstBestaetigt(string email) => true;
+            public int? Rest() => null;
+            public Sperre Kontingentsperre() => null;
+            public void Zaehle() => Gezaehlt++;
+            public Lizenzanzeige Anzeige() => new Lizenzanzeige("Testlizenz", null, false);
+        }
+
+        private static string Ordner()
+        {
+            var o = Path.Combine(Path.GetTempPath(), "reparierentests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(o);
+            return o;
+        }
+
+        private static void Warten(Func<bool> fertig)
+        {
+            var bis = DateTime.UtcNow.AddSeconds(60);
+            while (!fertig() && DateTime.UtcNow < bis)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            Assert.True(fertig());
+        }
+
+        /// <summary>Eine Beispielrechnung aus tests/Daten als Kopie im Ordner.</summary>
+        private static string Kopie(string ordner, string name, Func<string, string> aendern = null, string ziel = null)
+        {
+            var text = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", name));
+            var pfad = Path.Combine(ordner, ziel ?? name);
+            File.WriteAllText(pfad, aendern == null ? text : aendern(text));
+            return pfad;
+        }
+
+        /// <summary>Das Fenster wie in Main, mit den Regeln neben der EXE; gemerkte Angaben nur im Speicher.</summary>
+        private static Hauptfenster Fenster(params string[] dateien)
+        {
+            var optionen = Startoptionen.Lesen(new string[0]);
+            var quelle = Regelquelle.Erzeugen();
+            ((KernPruefquelle)quelle).KernReparatur.Merkliste = new Talrolor.ERechnung.Reparatur.Nachtragen.Merkliste();
+            var f = new Hauptfenster(optionen, quelle, 1f, null, Programm.Programm.Berechtigung(optionen));
+            f.Show();
+            f.Hinzufuegen(dateien);
+            Warten(() => f.Liste.Eintraege.Count == dateien.Length && !f.PruefungLaeuft);
+            return f;
+        }
+
+        /// <summary>Öffnet den Plan zur ersten Datei über „Reparieren“ im Urteilskopf.</summary>
+        private static Reparaturansicht PlanOeffnen(Hauptfenster f)
+        {
+            f.Liste.Auswahl = 0;
+            f.Urteilskopf.Reparieren.PerformClickIntern();
+            var ansicht = f.Reparaturansicht;
+            Warten(() => ansicht.Modus == Ansichtsmodus.Plan && !ansicht.Arbeitet);
+            return ansicht;
+        }
+
+        /// <summary>Öffnet den Plan und füllt ihn aus: Käuferreferenz (gemerkt), Summe an die Positionen anpassen.</summary>
+        private static Reparaturansicht PlanAusfuellen(Hauptfenster f)
+        {
+            var ansicht = PlanOeffnen(f);
+            var bt10 = ansicht.Vorlage.Felder.Single(p => p.Bt == "BT-10");
+            ansicht.Setze(bt10.Schluessel, "04011000-1234512345-06");
+            ansicht.Merken(bt10.Schluessel, true);
+            ansicht.Bestaetige(ansicht.Vorlage.Bestaetigen.Single().Nummer, 0);
+            return ansicht;
+        }
+
+        // J5 und J8 am Tor: der Plan zeigt, was repariert wird, und die Sperre; „Reparieren und speichern“
+        // prüft die Angaben und hält dann an der Sperre der Standardfreischaltung. Es entsteht keine Datei.
+        [Fact]
+        public void PlanZeigtDieReparaturUndDasTorBleibtZu()
+        {
+            var ordner = Ordner();
+            try
+            {
+                Assert.IsType<Platzhalterberechtigung>(Freischaltung.Standard());
+                using (var f = Fenster(Kopie(ordner, "ubl-regelfehler.xml")))
+                {
+                    Assert.Equal(Platzhalterberechtigung.Anzeigetext, f.Status.Reparaturtext);
+                    var ansicht = PlanAusfuellen(f);
+                    Assert.Contains(Platzhalterberechtigung.Titel, ansicht.Inhalt);
+                    Assert.Contains("Käuferreferenz (Leitweg-ID)", ansicht.Inhalt);
+                    Assert.Contains(Reparaturansicht.TextReparieren, ansicht.Knoepfe);
+
+                    Assert.True(ansicht.Druecke(Reparaturansicht.TextReparieren));
+                    Assert.Equal(Platzhalterberechtigung.Hinweis, ansicht.Fussmeldung);
+                    Assert.Equal(Ansichtsmodus.Plan, ansicht.Modus);
+                    Assert.False(f.ReparaturArbeitet);
+                    Assert.Single(Directory.GetFiles(ordner));
+                }
+            }
+            finally { Directory.Delete(ordner, true); }
+        }
+
+        // J5 hinter dem Tor (nur mit der Test-Berechtigung): KernReparatur repariert, Reparaturablage legt
+        // „<name> (repariert).xml“ im Ausgabeordner ab, die Kopie wird neu geprüft, Änderungsliste und Bericht
+        // lassen sich speichern, die Angaben sind gemerkt.
+        [Fact]
+        public void HinterDemTorWirdRepariertUndGespeichert()
+        {
+            var ordner = Ordner();
+            var ausgabe = Ordner();
+            try
+            {
+                using (var f = Fenster(Kopie(ordner, "ubl-regelfehler.xml")))
+                {
+                    var durchlass = new Durchlass();
+                    f.Berechtigung = durchlass;
+                    f.Ausgabeordner = () => ausgabe;
+                    var ansicht = PlanAusfuellen(f);
+                    Assert.True(ansicht.Druecke(Reparaturansicht.TextReparieren));
+                    Warten(() => !f.ReparaturArbeitet && ansicht.Modus != Ansichtsmodus.Plan);
+
+                    var kopie = Path.Combine(ausgabe, "ubl-regelfehler (repariert).xml");
+                    Assert.Equal(Ansichtsmodus.Ergebnis, ansicht.Modus);
+                    Assert.Equal(kopie, ansicht.Datei);
+                    Assert.True(ansicht.Ausgang.Gueltig);
+                    Assert.Contains("<cbc:BuyerReference>04011000-1234512345-06</cbc:BuyerReference>", File.ReadAllText(kopie));
+                    Assert.Equal(1, durchlass.Gezaehlt);
+
+                    Assert.True(ansicht.Druecke(Reparaturansicht.TextAlsText));
+                    var text = File.ReadAllLines(Path.ChangeExtension(kopie, ".txt"));
+                    Assert.Equal(Reparaturablage.Textkennung, text[0]);
+                    Assert.Contains(text, z => z.Contains("04011000-1234512345-06"));
+
+                    Warten(() => ansicht.BerichtBereit);
+                    Assert.Equal(Urteil.Gueltig, f.Liste.Eintraege[f.Liste.IndexVon(kopie)].Urteil);
+                    Assert.True(ansicht.Druecke(Reparaturansicht.TextBericht));
+                    // Der Bericht geht in den eingestellten Ausgabeordner, sonst neben die reparierte Kopie.
+                    var bericht = Path.Combine(Einstellungen.Laden().GueltigerAusgabeordner ?? ausgabe, "ubl-regelfehler (repariert) Prüfbericht.html");
+                    Assert.Contains("Was repariert wurde", File.ReadAllText(bericht));
+
+                    // Die gemerkte Käuferreferenz belegt den nächsten Plan für denselben Kunden vor.
+                    f.MerkenFertig.Wait();
+                    var feld = PlanOeffnen(f).Vorlage.Felder.Single(p => p.Bt == "BT-10");
+                    Assert.Equal(Merkart.Kunde, feld.Merken);
+                    Assert.True(feld.Gemerkt);
+                    Assert.Equal("04011000-1234512345-06", feld.Vorbelegung);
+                }
+            }
+            finally { Directory.Delete(ordner, true); Directory.Delete(ausgabe, true); }
+        }
+    }
+}
