@@ -23,6 +23,20 @@ namespace Talrolor.ERechnung.Tests
             public Lizenzanzeige Anzeige() => new Lizenzanzeige("Testlizenz", null, false);
         }
 
+        /// <summary>Hält einstellungen.json des Nutzers fest und stellt sie am Ende wieder her.</summary>
+        private sealed class Einstellungssicherung : IDisposable
+        {
+            private readonly byte[] _vorher = File.Exists(Ablageorte.Einstellungen) ? File.ReadAllBytes(Ablageorte.Einstellungen) : null;
+
+            public Einstellungssicherung() { new Einstellungen().Speichern(); }
+
+            public void Dispose()
+            {
+                if (_vorher != null) File.WriteAllBytes(Ablageorte.Einstellungen, _vorher);
+                else File.Delete(Ablageorte.Einstellungen);
+            }
+        }
+
         private static string Ordner()
         {
             var o = Path.Combine(Path.GetTempPath(), "reparierentests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
@@ -41,12 +55,11 @@ namespace Talrolor.ERechnung.Tests
             Assert.True(fertig());
         }
 
-        /// <summary>Eine Beispielrechnung aus tests/Daten als Kopie im Ordner.</summary>
-        private static string Kopie(string ordner, string name, Func<string, string> aendern = null, string ziel = null)
+        /// <summary>Eine Rechnung als Datei im Ordner; ohne Text die gleichnamige aus tests/Daten.</summary>
+        private static string Kopie(string ordner, string name, string text = null)
         {
-            var text = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", name));
-            var pfad = Path.Combine(ordner, ziel ?? name);
-            File.WriteAllText(pfad, aendern == null ? text : aendern(text));
+            var pfad = Path.Combine(ordner, name);
+            File.WriteAllText(pfad, text ?? File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", name)));
             return pfad;
         }
 
@@ -121,6 +134,7 @@ namespace Talrolor.ERechnung.Tests
             var ausgabe = Ordner();
             try
             {
+                using (new Einstellungssicherung())
                 using (var f = Fenster(Kopie(ordner, "ubl-regelfehler.xml")))
                 {
                     var durchlass = new Durchlass();
@@ -145,9 +159,8 @@ namespace Talrolor.ERechnung.Tests
                     Warten(() => ansicht.BerichtBereit);
                     Assert.Equal(Urteil.Gueltig, f.Liste.Eintraege[f.Liste.IndexVon(kopie)].Urteil);
                     Assert.True(ansicht.Druecke(Reparaturansicht.TextBericht));
-                    // Der Bericht geht in den eingestellten Ausgabeordner, sonst neben die reparierte Kopie.
-                    var bericht = Path.Combine(Einstellungen.Laden().GueltigerAusgabeordner ?? ausgabe, "ubl-regelfehler (repariert) Prüfbericht.html");
-                    Assert.Contains("Was repariert wurde", File.ReadAllText(bericht));
+                    // Ohne eingestellten Ordner kommt der Bericht neben die reparierte Kopie.
+                    Assert.Contains("Was repariert wurde", File.ReadAllText(Path.Combine(ausgabe, "ubl-regelfehler (repariert) Prüfbericht.html")));
 
                     // Die gemerkte Käuferreferenz belegt den nächsten Plan für denselben Kunden vor.
                     f.MerkenFertig.Wait();
@@ -158,6 +171,44 @@ namespace Talrolor.ERechnung.Tests
                 }
             }
             finally { Directory.Delete(ordner, true); Directory.Delete(ausgabe, true); }
+        }
+
+        // J6: „Alle reparieren“ ab zwei Fällen; mit der Standardfreischaltung bleibt der Start gesperrt, hinter
+        // dem Tor repariert der Lauf beide rein automatischen Rechnungen (Währung „Euro“ statt EUR) und speichert sie.
+        [Fact]
+        public void AlleReparierenHinterDemselbenTor()
+        {
+            var ordner = Ordner();
+            try
+            {
+                // Das Land des Käufers ausgeschrieben (BR-CL-14) wird ohne Rückfrage zum Code DE.
+                var text = System.Text.Encoding.UTF8.GetString(Einbettung.Bytes(Selbsttest.Beispiel));
+                var land = text.LastIndexOf(">DE<", StringComparison.Ordinal);
+                text = text.Substring(0, land) + ">Deutschland<" + text.Substring(land + 4);
+                using (var f = Fenster(Kopie(ordner, "a.xml", text), Kopie(ordner, "b.xml", text)))
+                {
+                    Assert.True(f.Sammelleiste.Sichtbar);
+                    Assert.Equal(2, f.Sammelleiste.Anzahl);
+                    var ansicht = f.Reparaturansicht;
+                    f.Sammelleiste.Knopf.PerformClickIntern();
+                    Assert.Equal(Ansichtsmodus.Sammel, ansicht.Modus);
+                    Assert.Contains(Platzhalterberechtigung.Titel, ansicht.Inhalt);
+                    Assert.False(ansicht.Druecke(Reparaturansicht.SammelKnopf(2)));
+
+                    var durchlass = new Durchlass();
+                    f.Berechtigung = durchlass;
+                    f.Ausgabeordner = () => null;
+                    f.Sammelleiste.Knopf.PerformClickIntern();
+                    Assert.True(ansicht.Druecke(Reparaturansicht.SammelKnopf(2)));
+                    Warten(() => !f.SammelLaeuft && ansicht.Modus == Ansichtsmodus.SammelFertig);
+                    Assert.Equal((2, 0, 0), f.SammelErgebnis);
+                    Assert.Equal(2, durchlass.Gezaehlt);
+                    Assert.True(File.Exists(Path.Combine(ordner, "a (repariert).xml")));
+                    Assert.DoesNotContain("Deutschland", File.ReadAllText(Path.Combine(ordner, "b (repariert).xml")));
+                    Assert.Equal("alle repariert", f.Sammelleiste.Text2);
+                }
+            }
+            finally { Directory.Delete(ordner, true); }
         }
     }
 }
