@@ -210,5 +210,35 @@ namespace Talrolor.ERechnung.Tests
             }
             finally { Directory.Delete(ordner, true); }
         }
+
+        // J7: der Ordner aus der Speicherortkarte geht über Einstellungen und JsonDaten in einstellungen.json und
+        // gilt fürs Speichern; ist er verschwunden, setzt das nächste Öffnen auf „neben der Rechnung“ zurück.
+        [Fact]
+        public void AusgabeordnerBleibtGemerktUndFaelltZurueck()
+        {
+            var ordner = Ordner();
+            var gewaehlt = Ordner();
+            try
+            {
+                using (new Einstellungssicherung())
+                using (var f = Fenster(Kopie(ordner, "ubl-regelfehler.xml")))
+                {
+                    f.OrdnerDialog = vorher => gewaehlt;
+                    var ansicht = PlanOeffnen(f);
+                    ansicht.SpeicherortWaehlen(true);
+                    Assert.Equal(gewaehlt, ansicht.SpeicherOrdner);
+                    Assert.Equal(gewaehlt, JsonDaten.Lesen<Einstellungen>(File.ReadAllText(Ablageorte.Einstellungen)).Ausgabeordner);
+                    Assert.Equal(gewaehlt, f.Ausgabeordner());
+
+                    Directory.Delete(gewaehlt);
+                    Assert.True(ansicht.Druecke(Reparaturansicht.TextAbbrechen));
+                    PlanOeffnen(f);
+                    Assert.Null(ansicht.SpeicherOrdner);
+                    Assert.Equal(Hauptfenster.HinweisOrdnerFehlt(gewaehlt), ansicht.SpeicherortHinweis);
+                    Assert.Null(Einstellungen.Laden().Ausgabeordner);
+                }
+            }
+            finally { Directory.Delete(ordner, true); if (Directory.Exists(gewaehlt)) Directory.Delete(gewaehlt); }
+        }
     }
 }
