@@ -10,17 +10,22 @@ namespace Talrolor.ERechnung.Tests
     /// <summary>Reparieren aus dem Hauptfenster mit der echten Quelle, bis zum Lizenztor und dahinter.</summary>
     public class ReparierenTests
     {
-        /// <summary>Nur für Tests: lässt jede Reparatur durch. Kommt allein über den Testzugang Berechtigung ins Fenster.</summary>
+        /// <summary>
+        /// Nur für Tests: lässt jede Reparatur durch, außer eine Kontingentsperre ist gegeben. Kommt allein über
+        /// den Testzugang Berechtigung ins Fenster.
+        /// </summary>
         private sealed class Durchlass : IBerechtigung
         {
+            private readonly Sperre _kontingent;
             public int Gezaehlt;
+            public Durchlass(Sperre kontingent = null) { _kontingent = kontingent; }
             public bool Entwickler => false;
             public Sperre Grundsaetzlich() => null;
             public bool IstBestaetigt(string email) => true;
-            public int? Rest() => null;
-            public Sperre Kontingentsperre() => null;
+            public int? Rest() => _kontingent == null ? (int?)null : 0;
+            public Sperre Kontingentsperre() => _kontingent;
             public void Zaehle() => Gezaehlt++;
-            public Lizenzanzeige Anzeige() => new Lizenzanzeige("Testlizenz", null, false);
+            public Lizenzanzeige Anzeige() => new Lizenzanzeige("Testlizenz", null, _kontingent != null);
         }
 
         /// <summary>Hält einstellungen.json des Nutzers fest und stellt sie am Ende wieder her.</summary>
@@ -98,7 +103,8 @@ namespace Talrolor.ERechnung.Tests
         }
 
         // J5 und J8 am Tor: der Plan zeigt, was repariert wird, und die Sperre; „Reparieren und speichern“
-        // prüft die Angaben und hält dann an der Sperre der Standardfreischaltung. Es entsteht keine Datei.
+        // prüft erst die Angaben (hier die fehlende Adresse des Erstellers) und hält dann an der Sperre der
+        // Standardfreischaltung. Es entsteht keine Datei.
         [Fact]
         public void PlanZeigtDieReparaturUndDasTorBleibtZu()
         {
@@ -106,14 +112,23 @@ namespace Talrolor.ERechnung.Tests
             try
             {
                 Assert.IsType<Platzhalterberechtigung>(Freischaltung.Standard());
-                using (var f = Fenster(Kopie(ordner, "ubl-regelfehler.xml")))
+                var ohneErsteller = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", "ubl-regelfehler.xml"))
+                    .Replace("<cbc:EndpointID schemeID=\"EM\">rechnung@tischlerei-berger.de</cbc:EndpointID>", "")
+                    .Replace("<cbc:ElectronicMail>jana.berger@tischlerei-berger.de</cbc:ElectronicMail>", "");
+                using (var f = Fenster(Kopie(ordner, "ubl-regelfehler.xml", ohneErsteller)))
                 {
                     Assert.Equal(Platzhalterberechtigung.Anzeigetext, f.Status.Reparaturtext);
                     var ansicht = PlanAusfuellen(f);
                     Assert.Contains(Platzhalterberechtigung.Titel, ansicht.Inhalt);
                     Assert.Contains("Käuferreferenz (Leitweg-ID)", ansicht.Inhalt);
-                    Assert.Contains(Reparaturansicht.TextReparieren, ansicht.Knoepfe);
+                    Assert.Equal(new[] { Eingabeposten.Ersteller, "BT-10" }, ansicht.Feldschluessel);
 
+                    ansicht.Setze(Eingabeposten.Ersteller, "keine-adresse");
+                    Assert.True(ansicht.Druecke(Reparaturansicht.TextReparieren));
+                    Assert.Equal(Hauptfenster.MeldungPruefen, ansicht.Fussmeldung);
+                    Assert.NotNull(ansicht.Feldmeldung(Eingabeposten.Ersteller));
+
+                    ansicht.Setze(Eingabeposten.Ersteller, "jana.berger@tischlerei-berger.de");
                     Assert.True(ansicht.Druecke(Reparaturansicht.TextReparieren));
                     Assert.Equal(Platzhalterberechtigung.Hinweis, ansicht.Fussmeldung);
                     Assert.Equal(Ansichtsmodus.Plan, ansicht.Modus);
@@ -239,6 +254,40 @@ namespace Talrolor.ERechnung.Tests
                 }
             }
             finally { Directory.Delete(ordner, true); if (Directory.Exists(gewaehlt)) Directory.Delete(gewaehlt); }
+        }
+
+        // J8: eine Kontingentsperre hält „Reparieren und speichern“ an und zeigt die Kaufwege; der Kauflink der
+        // Statuszeile und der Sperrkarte öffnet die Kaufseite, nach der Lizenzeingabe ist die Sperre fort.
+        [Fact]
+        public void KontingentsperreHaeltAnUndKaufenOeffnetDieKaufseite()
+        {
+            var ordner = Ordner();
+            try
+            {
+                using (var f = Fenster(Kopie(ordner, "ubl-regelfehler.xml")))
+                {
+                    var sperre = new Sperre(Freischaltung.TitelAufgebraucht, "Alle kostenlosen Reparaturen sind genutzt.", kaufen: true);
+                    f.Berechtigung = new Durchlass(sperre);
+                    var geoeffnet = new System.Collections.Generic.List<string>();
+                    f.Browser = geoeffnet.Add;
+                    var ansicht = PlanAusfuellen(f);
+                    Assert.Contains(Freischaltung.TitelAufgebraucht, ansicht.Inhalt);
+
+                    Assert.True(ansicht.Druecke(Reparaturansicht.TextReparieren));
+                    Assert.Equal(sperre.Text, ansicht.Fussmeldung);
+                    Assert.Single(Directory.GetFiles(ordner));
+
+                    Assert.True(ansicht.Druecke(Reparaturansicht.TextKaufen));
+                    f.Status.KaufenKlicken();
+                    Assert.Equal(new[] { Freischaltung.Kaufseite, Freischaltung.Kaufseite }, geoeffnet);
+
+                    f.LizenzdialogErsatz = () => f.Berechtigung = new Durchlass();
+                    Assert.True(ansicht.Druecke(Reparaturansicht.TextLizenzEingeben));
+                    Assert.DoesNotContain(Freischaltung.TitelAufgebraucht, ansicht.Inhalt);
+                    Assert.Equal("04011000-1234512345-06", ansicht.Wert(ansicht.Vorlage.Felder.Single(p => p.Bt == "BT-10").Schluessel));
+                }
+            }
+            finally { Directory.Delete(ordner, true); }
         }
     }
 }

@@ -373,7 +373,7 @@ namespace Talrolor.ERechnung.Programm
 
         private void KaufseiteOeffnen()
         {
-            try { Browser("https://www.vertrieb.example/e-rechnung-lizenz.html"); }
+            try { Browser(Freischaltung.Kaufseite); }
             catch (Exception e) when (e is System.ComponentModel.Win32Exception || e is InvalidOperationException || e is FileNotFoundException)
             {
                 Protokoll.Fehler("Kaufseite nicht geöffnet", e);
