@@ -64,11 +64,13 @@ namespace Talrolor.ERechnung.Tests
             Assert.True(fertig());
         }
 
+        private static string Daten(string name) => File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", name));
+
         /// <summary>Eine Rechnung als Datei im Ordner; ohne Text die gleichnamige aus tests/Daten.</summary>
         private static string Kopie(string ordner, string name, string text = null)
         {
             var pfad = Path.Combine(ordner, name);
-            File.WriteAllText(pfad, text ?? File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", name)));
+            File.WriteAllText(pfad, text ?? Daten(name));
             return pfad;
         }
 
@@ -116,7 +118,7 @@ namespace Talrolor.ERechnung.Tests
             try
             {
                 Assert.IsType<Platzhalterberechtigung>(Freischaltung.Standard());
-                var ohneErsteller = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", "ubl-regelfehler.xml"))
+                var ohneErsteller = Daten("ubl-regelfehler.xml")
                     .Replace("<cbc:EndpointID schemeID=\"EM\">rechnung@tischlerei-berger.de</cbc:EndpointID>", "")
                     .Replace("<cbc:ElectronicMail>jana.berger@tischlerei-berger.de</cbc:ElectronicMail>", "");
                 using (var f = Fenster(Kopie(ordner, "ubl-regelfehler.xml", ohneErsteller)))
@@ -193,7 +195,7 @@ namespace Talrolor.ERechnung.Tests
         }
 
         // J6: „Alle reparieren“ ab zwei Fällen; mit der Standardfreischaltung bleibt der Start gesperrt, hinter
-        // dem Tor repariert der Lauf beide rein automatischen Rechnungen (Währung „Euro“ statt EUR) und speichert sie.
+        // dem Tor repariert der Lauf beide rein automatischen Rechnungen und speichert sie neben den Originalen.
         [Fact]
         public void AlleReparierenHinterDemselbenTor()
         {
