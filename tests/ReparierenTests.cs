@@ -5,10 +5,6 @@ using System.Windows.Forms;
 using Talrolor.ERechnung.Programm;
 using Xunit;
 
-// Fenster aus mehreren Testklassen nebeneinander bringen Mono zum Absturz (Pango) oder Stillstand: die
-// Testklassen laufen nacheinander.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Talrolor.ERechnung.Tests
 {
     /// <summary>Reparieren aus dem Hauptfenster mit der echten Quelle, bis zum Lizenztor und dahinter.</summary>
