@@ -11,7 +11,10 @@ namespace Talrolor.ERechnung.Programm
         private static string Lokal => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
         /// <summary>Der Datenordner: Regeln, Einstellungen, Angaben, Protokoll.</summary>
-        public static string Wurzel => _umgeleitet ?? Path.Combine(Lokal, "talrolor", "E-Rechnung");
+        public static string Wurzel => _umgeleitet ?? Datenordner;
+
+        /// <summary>Der Datenordner des eingerichteten Programms, auch während der Umleitung.</summary>
+        public static string Datenordner => Path.Combine(Lokal, "talrolor", "E-Rechnung");
 
         public static string Einstellungen => Path.Combine(Wurzel, "einstellungen.json");
 
@@ -20,7 +23,8 @@ namespace Talrolor.ERechnung.Programm
 
         /// <summary>
         /// Der Selbsttest arbeitet in einem eigenen Datenordner unter %TEMP%, damit er die
-        /// Regeln und das Protokoll des eingerichteten Programms nicht anfasst.
+        /// Regeln und das Protokoll des eingerichteten Programms nicht anfasst. Sein Ergebnis
+        /// selbsttest.txt legt er in den <see cref="Datenordner"/>.
         /// </summary>
         public static void UmleitungFuerSelbsttest()
         {

@@ -311,8 +311,10 @@ namespace Talrolor.ERechnung.Programm
                 vt.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, verknuepfung, new object[] { o.Zieldatei + ",0" });
                 vt.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, verknuepfung, null);
             }
+            // Ohne Startmenüordner (leerer Pfad) oder ohne COM (NotImplementedException) fehlt nur die Verknüpfung.
             catch (Exception e) when (e is System.Reflection.TargetInvocationException || e is System.Runtime.InteropServices.COMException
-                                      || e is IOException || e is UnauthorizedAccessException)
+                                      || e is IOException || e is UnauthorizedAccessException
+                                      || e is ArgumentException || e is NotImplementedException)
             {
                 Protokoll.Info("Verknüpfung nicht angelegt: " + Protokoll.Bereinige(e.Message));
             }
@@ -361,7 +363,8 @@ namespace Talrolor.ERechnung.Programm
         /// <summary>Als Datenwurzel gilt nur ein Ordner, der auf <see cref="DatenwurzelEnde"/> endet.</summary>
         internal static bool IstDatenwurzel(string wurzel)
         {
-            try { return Path.GetFullPath(wurzel).TrimEnd('\\').EndsWith(DatenwurzelEnde, StringComparison.OrdinalIgnoreCase); }
+            // Der Vergleich läuft mit \ als Trenner, auch wo das System / nimmt.
+            try { return Path.GetFullPath(wurzel).Replace(Path.DirectorySeparatorChar, '\\').TrimEnd('\\').EndsWith(DatenwurzelEnde, StringComparison.OrdinalIgnoreCase); }
             catch (Exception e) when (e is ArgumentException || e is NotSupportedException || e is PathTooLongException)
             {
                 // Ohne aufloesbaren Pfad weiss das Programm nicht, wo es schreibt; den Ordner lassen, den Rest aufräumen.

@@ -171,9 +171,10 @@ namespace Talrolor.ERechnung.Programm
             {
                 // A failure to write the result file is ignored, so the output still reaches the
                 // console.
-                Directory.CreateDirectory(Ablageorte.Wurzel);
+                // Das Ergebnis gehört in den echten Datenordner, wo es auch das Entfernen findet.
+                Directory.CreateDirectory(Ablageorte.Datenordner);
                 // UTF-8 ohne Signatur.
-                File.WriteAllText(Path.Combine(Ablageorte.Wurzel, Ergebnisdatei), text, new UTF8Encoding(false));
+                File.WriteAllText(Path.Combine(Ablageorte.Datenordner, Ergebnisdatei), text, new UTF8Encoding(false));
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
 
