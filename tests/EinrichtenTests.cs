@@ -10,12 +10,8 @@ namespace Talrolor.ERechnung.Tests
     /// <summary>Selbsttest (J11), Einrichten und Entfernen (J14).</summary>
     public class EinrichtenTests
     {
-        private static string Ordner()
-        {
-            var o = Path.Combine(Path.GetTempPath(), "einrichten-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(o);
-            return o;
-        }
+        private static string Ordner() =>
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "einrichten-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
 
         private static string Exe => typeof(Selbsteinrichtung).Assembly.Location;
 
