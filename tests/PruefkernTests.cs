@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Talrolor.ERechnung.Kern;
 using Talrolor.ERechnung.Programm;
 using Talrolor.ERechnung.Reparatur;
@@ -152,6 +153,31 @@ namespace Talrolor.ERechnung.Tests
             {
                 Directory.Delete(kopie, true);
             }
+        }
+
+        // Zahlungsanweisung (BR-DE-1) und Verkäuferkontakt (BR-DE-2) fehlen; die Reparatur trägt sie nach und
+        // findet ihren Platz in der Folge, die die Schemas des Regelordners deklarieren.
+        [Theory]
+        [InlineData("selbsttest.xml", "cac:Contact", "cac:PaymentMeans", "Party")]
+        [InlineData("cii-gueltig.xml", "ram:DefinedTradeContact", "ram:SpecifiedTradeSettlementPaymentMeans", "SellerTradeParty")]
+        public void FehlendeAngabenWerdenNachgetragen(string datei, string kontakt, string zahlung, string partei)
+        {
+            byte[] gueltig = datei == "selbsttest.xml" ? Selbsttest() : Datei(datei);
+            string text = Encoding.UTF8.GetString(gueltig);
+            foreach (string e in new[] { kontakt, zahlung })
+                text = Regex.Replace(text, @"\s*<" + e + ">.*?</" + e + ">", "", RegexOptions.Singleline);
+            var planer = new Reparaturplaner(Kern);
+            var plan = planer.Plane(Encoding.UTF8.GetBytes(text), default);
+            var werte = new[] { ("BT-81", "58"), ("BT-84", "DE02120300000000202051"), ("BT-41", "Jana Berger"), ("BT-42", "+49 561 123456"), ("BT-43", "jana@example.de") };
+            var antworten = new Reparaturantworten();
+            foreach (var (bt, wert) in werte) antworten.Angabe(plan.Angaben.Single(a => a.Bt == bt).Schluessel, wert);
+            var ergebnis = new Reparateur(planer).Wende(plan, antworten, default);
+
+            Assert.True(ergebnis.Erfolgreich, ergebnis.Meldung);
+            Assert.Equal("gueltig", ergebnis.Danach.Ergebnis);
+            // Der Kontakt steht, wo er in der gültigen Rechnung stand.
+            Func<byte[], string> folge = xml => string.Join(" ", new XmlEditor(xml).Karte.Elemente.First(x => x.Lokal == partei).Kinder.Select(x => x.Lokal));
+            Assert.Equal(folge(gueltig), folge(ergebnis.NeueXmlBytes));
         }
 
         [Fact]
