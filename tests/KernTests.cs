@@ -93,7 +93,7 @@ namespace Talrolor.ERechnung.Tests
         }
 
         // Ein PDF mit factur-x.xml: kleine Grunddatei mit Xref-Tabelle, der Anhang als Nachtrag der gewählten Art.
-        private static byte[] PdfMitXml(byte[] xml, XrefArt art, bool signiert)
+        internal static byte[] PdfMitXml(byte[] xml, XrefArt art, bool signiert)
         {
             var sb = new StringBuilder("%PDF-1.7\n");
             var offsets = new List<int>();

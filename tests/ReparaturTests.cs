@@ -176,8 +176,7 @@ namespace Talrolor.ERechnung.Tests
         public void PdfBekommtDieReparierteXmlZurueck()
         {
             // Das PDF mit eingebetteter Rechnung baut die Hilfe der Kern-Tests.
-            var pdfMitXml = typeof(KernTests).GetMethod("PdfMitXml", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            var pdf = (byte[])pdfMitXml.Invoke(null, new object[] { Datei(), Talrolor.ERechnung.Kern.Pdf.XrefArt.Tabelle, false });
+            var pdf = KernTests.PdfMitXml(Datei(), Talrolor.ERechnung.Kern.Pdf.XrefArt.Tabelle, false);
             var planer = Planer.Value;
             var plan = planer.Plane(pdf, default);
             Assert.True(plan.IstPdf, plan.Sperrgrund);
