@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Microsoft.Win32;
 using Talrolor.ERechnung.Programm;
 using Xunit;
@@ -53,9 +54,7 @@ namespace Talrolor.ERechnung.Tests
             try
             {
                 var basis = Path.GetDirectoryName(Exe);
-                foreach (var f in Directory.GetFiles(basis, "talrolor-erechnung.exe*"))
-                    File.Copy(f, Path.Combine(ordner, Path.GetFileName(f)));
-                foreach (var f in Directory.GetFiles(basis, "lib*.so"))
+                foreach (var f in Directory.GetFiles(basis, "talrolor-erechnung.exe*").Concat(Directory.GetFiles(basis, "lib*.so")))
                     File.Copy(f, Path.Combine(ordner, Path.GetFileName(f)));
                 foreach (var f in Directory.GetFiles(Path.Combine(basis, "regeln"), "*", SearchOption.AllDirectories))
                 {
