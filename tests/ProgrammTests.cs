@@ -18,7 +18,7 @@ namespace Talrolor.ERechnung.Tests
             return o;
         }
 
-        private static void Warten(Func<bool> fertig)
+        internal static void Warten(Func<bool> fertig)
         {
             var bis = DateTime.UtcNow.AddSeconds(30);
             while (!fertig() && DateTime.UtcNow < bis)

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using Talrolor.ERechnung.Programm;
 using Xunit;
 
@@ -42,23 +41,10 @@ namespace Talrolor.ERechnung.Tests
             }
         }
 
-        private static string Ordner()
-        {
-            var o = Path.Combine(Path.GetTempPath(), "reparierentests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(o);
-            return o;
-        }
+        private static string Ordner() =>
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "reparieren-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
 
-        private static void Warten(Func<bool> fertig)
-        {
-            var bis = DateTime.UtcNow.AddSeconds(60);
-            while (!fertig() && DateTime.UtcNow < bis)
-            {
-                Application.DoEvents();
-                System.Threading.Thread.Sleep(20);
-            }
-            Assert.True(fertig());
-        }
+        private static void Warten(Func<bool> fertig) => ProgrammTests.Warten(fertig);
 
         private static string Daten(string name) => File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", name));
 
