@@ -11,8 +11,7 @@ namespace Talrolor.ERechnung.Tests
     /// <summary>Selbsttest (J11), Einrichten und Entfernen (J14).</summary>
     public class EinrichtenTests
     {
-        private static string Ordner() =>
-            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "einrichten-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
+        private static string Ordner() => ProgrammTests.Ordner();
 
         private static string Exe => typeof(Selbsteinrichtung).Assembly.Location;
 

@@ -11,12 +11,9 @@ namespace Talrolor.ERechnung.Tests
     /// <summary>Das Fenster, wie Programm.Main es baut, und die Helfer darunter.</summary>
     public class ProgrammTests
     {
-        private static string Ordner()
-        {
-            var o = Path.Combine(Path.GetTempPath(), "programmtests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(o);
-            return o;
-        }
+        /// <summary>Ein frischer Ordner unter %TEMP% für einen Test.</summary>
+        internal static string Ordner() =>
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "programmtests-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
 
         internal static void Warten(Func<bool> fertig)
         {

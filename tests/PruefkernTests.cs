@@ -17,7 +17,7 @@ namespace Talrolor.ERechnung.Tests
         private const string Cac = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
 
         // Der Regelordner liegt neben der Programmdatei, die Beispiele unter Daten.
-        private static readonly string Regeln = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "regeln");
+        internal static readonly string Regeln = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "regeln");
         private static readonly Pruefkern Kern = new Pruefkern(Regeln);
 
         private static byte[] Datei(string name) => File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Daten", name));

@@ -59,15 +59,7 @@ namespace Talrolor.ERechnung.Tests
 
         private static byte[] Datei(string kopf = "") => Encoding.UTF8.GetBytes(string.Format(Rechnung, kopf));
 
-        /// <summary>Der Regelordner des Repositorys, vom Testlauf aus nach oben gesucht.</summary>
-        private static string Regeln()
-        {
-            for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-                if (Directory.Exists(Path.Combine(d.FullName, "regeln", "resources"))) return Path.Combine(d.FullName, "regeln");
-            throw new DirectoryNotFoundException("regeln/ nicht gefunden");
-        }
-
-        private static readonly Lazy<Reparaturplaner> Planer = new Lazy<Reparaturplaner>(() => new Reparaturplaner(new Pruefkern(Regeln())));
+        private static readonly Lazy<Reparaturplaner> Planer = new Lazy<Reparaturplaner>(() => new Reparaturplaner(new Pruefkern(PruefkernTests.Regeln)));
 
         private static Befund B(string code, string pfad = null) => new Befund(code, Schwere.Fehler, "[" + code + "] Meldung", null, null, null, pfad);
 

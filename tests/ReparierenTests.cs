@@ -41,8 +41,7 @@ namespace Talrolor.ERechnung.Tests
             }
         }
 
-        private static string Ordner() =>
-            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "reparieren-" + Guid.NewGuid().ToString("N").Substring(0, 8))).FullName;
+        private static string Ordner() => ProgrammTests.Ordner();
 
         private static void Warten(Func<bool> fertig) => ProgrammTests.Warten(fertig);
 

@@ -1,7 +1,5 @@
 using System.IO;
 using System.Net;
-using System.Runtime.Serialization;
-using System.Runtime.Serialization.Json;
 using System.Text;
 
 namespace Talrolor.ERechnung.Programm
@@ -15,12 +13,7 @@ namespace Talrolor.ERechnung.Programm
         private LizenzDatenJson Senden(string name, LizenzAnfrageJson anfrage)
         {
             Verschluesselung();
-            byte[] koerper;
-            using (var puffer = new MemoryStream())
-            {
-                new DataContractJsonSerializer(typeof(LizenzAnfrageJson)).WriteObject(puffer, anfrage);
-                koerper = puffer.ToArray();
-            }
+            byte[] koerper = Encoding.UTF8.GetBytes(JsonDaten.Schreiben(anfrage));
 
             var http = (HttpWebRequest)WebRequest.Create(new System.Uri(_basis, name));
             http.Method = "POST";
@@ -43,14 +36,12 @@ namespace Talrolor.ERechnung.Programm
             LizenzHuelleJson huelle;
             try
             {
-                huelle = (LizenzHuelleJson)new DataContractJsonSerializer(typeof(LizenzHuelleJson))
-                    .ReadObject(new MemoryStream(Encoding.UTF8.GetBytes(text)));
+                huelle = JsonDaten.Lesen<LizenzHuelleJson>(text);
             }
-            catch (SerializationException fehler)
+            catch (InvalidDataException fehler)
             {
                 throw Unlesbar(name + ": Antwort ist kein JSON der API", fehler);
             }
-            if (huelle == null) throw Unlesbar(name + ": leere Antwort");
             if (!huelle.Erfolg) return Fehlerwurf(name, huelle.Fehler?.Code, huelle.Fehler?.Meldung);
             return huelle.Daten ?? new LizenzDatenJson();
         }
