@@ -139,8 +139,24 @@ namespace Talrolor.ERechnung.Tests
             d.Lieferdatum = "2020-09-01";
             d.Rechnungsdatum = "2020-09-15";
             Assert.Empty(Plausibilitaet.Pruefe(d));
+            // In 2021 no state of the table has 16 %: a typo, not a foreign rate.
             d.Lieferdatum = d.Rechnungsdatum = "2021-02-01";
-            Assert.Equal(Plausibilitaet.LieferlandFehlt, Assert.Single(Plausibilitaet.Pruefe(d)).Code);
+            var befund = Assert.Single(Plausibilitaet.Pruefe(d));
+            Assert.Equal(Plausibilitaet.SatzUnbekannt, befund.Code);
+            Assert.StartsWith("Steuersatz 16 % (Kategorie S) gibt es in DE nicht", befund.Meldung);
+        }
+
+        [Fact]
+        public void LieferortAusserhalbBleibtGueltig()
+        {
+            // Without a delivery address the buyer's postcode decides; an Info note alone keeps
+            // the valid verdict.
+            var xml = Ubl.Replace("<cbc:PostalZone>36037</cbc:PostalZone>", "<cbc:PostalZone>27498</cbc:PostalZone>");
+            var r = Plausibilitaet.Ergaenze(new Pruefergebnis("gueltig", true, "ubl", "xrechnung", "3.0", null, "XRechnung", true, "xml", xml, null, null, new Befund[0]), Lies(xml));
+            Assert.Equal("gueltig", r.Ergebnis);
+            var befund = Assert.Single(r.Befunde);
+            Assert.Equal((Plausibilitaet.GebietAusserhalb, Schwere.Info), (befund.Code, befund.Schwere));
+            Assert.Equal("Lieferort Helgoland (DE 27498), Steuersatz 19 % (Kategorie S).", befund.Meldung);
         }
 
         [Fact]
