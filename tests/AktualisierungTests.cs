@@ -67,6 +67,27 @@ namespace Talrolor.ERechnung.Tests
         }
 
         [Fact]
+        public void UpdateAdresseAusDerUmgebung()
+        {
+            try
+            {
+                using (var server = new Standin("updateserver"))
+                {
+                    Environment.SetEnvironmentVariable(Aktualisierung.Umgebung, server.Adresse.AbsoluteUri);
+                    var a = Aktualisierung.Standard();
+                    Assert.Equal(new Version(1, 1, 0), a.Abrufen(a.ZeitDialog).Nummer);
+                }
+                // Eine Adresse, die der Updater nicht nimmt, lässt das Programm mit der eingebauten starten.
+                foreach (var falsch in new[] { "abc", "http://example.com/" })
+                {
+                    Environment.SetEnvironmentVariable(Aktualisierung.Umgebung, falsch);
+                    Assert.NotNull(Aktualisierung.Standard());
+                }
+            }
+            finally { Environment.SetEnvironmentVariable(Aktualisierung.Umgebung, null); }
+        }
+
+        [Fact]
         public void HintergrundMeldetNurNeuere()
         {
             using (var server = new Standin("updateserver"))

@@ -98,11 +98,20 @@ namespace Talrolor.ERechnung.Tests
             liste.NurNochOffene(Ergebnis(B("BR-16", "/a")));
             Assert.Equal(new[] { "BR-16" }, liste.NichtRepariert.Select(n => n.Befund.Code));
 
+            // Mehrere Feldänderungen: jede einmal, mit ihrem eigenen Namen.
+            var summe = new Vorschlag(B("BR-CO-14", "/a"), "BR-CO-14", Reparaturklasse.Bestaetigen, "Rechnen", "Neu berechnet.");
+            liste.Dazu(new Aenderungseintrag(summe, Aenderungsherkunft.BestaetigtNachgezeigt, "1296.00", "1305.00", new List<string>(), "BT-116")
+            {
+                Aenderungen = new[] {
+                    new Feldaenderung(Aenderungsart.WertGesetzt, "BT-116", "Steuerbasis der Kategorie (BT-116)", "1296.00", "1305.00", "/a", true),
+                    new Feldaenderung(Aenderungsart.WertGesetzt, "BT-117", "Steuerbetrag der Kategorie (BT-117)", "246.24", "247.95", "/b", true) }
+            });
             var zeilen = liste.AlsText("r.xml", new DateTime(2025, 3, 14, 9, 5, 0), c => c == "BR-16" ? "Keine Position" : null, false)
                 .Split(new[] { Environment.NewLine }, StringSplitOptions.None);
             Assert.Equal("Änderungen an der Rechnung", zeilen[0]);
             Assert.Contains(zeilen, z => z.StartsWith("- ") && z.Contains("(BT-10): – → 04011000-1234512345-06 (von dir nachgetragen)"));
             Assert.Contains("- Keine Position [BR-16]: Nicht reparierbar.", zeilen);
+            Assert.Contains("- Steuerbasis der Kategorie (BT-116): 1296.00 → 1305.00; Steuerbetrag der Kategorie (BT-117): 246.24 → 247.95 (nach deiner Bestätigung neu berechnet)", zeilen);
         }
 
         [Fact]

@@ -56,12 +56,16 @@ namespace Talrolor.ERechnung.Programm
             _pruefung = pruefung;
         }
 
-        /// <summary>Der Updater des laufenden Programms; die Umgebungsvariable setzt eine andere Adresse.</summary>
+        /// <summary>Der Updater des laufenden Programms; die Umgebungsvariable setzt eine andere Adresse,
+        /// eine unbrauchbare lässt die eingebaute gelten.</summary>
         public static Aktualisierung Standard()
         {
             var umgebung = Environment.GetEnvironmentVariable(Umgebung);
-            return new Aktualisierung(new Uri(string.IsNullOrEmpty(umgebung) ? Adresse : umgebung),
-                EigeneVersion, new Authenticode());
+            if (!string.IsNullOrEmpty(umgebung))
+                try { return new Aktualisierung(new Uri(umgebung), EigeneVersion, new Authenticode()); }
+                catch (Exception e) when (e is ArgumentException || e is UriFormatException)
+                { Protokoll.Info(Umgebung + " ist keine brauchbare Update-Adresse, die eingebaute gilt: " + Protokoll.Bereinige(e.Message)); }
+            return new Aktualisierung(new Uri(Adresse), EigeneVersion, new Authenticode());
         }
 
         /// <summary>Die Version, gegen die neuere Fassungen gemessen werden.</summary>

@@ -96,8 +96,8 @@ namespace Talrolor.ERechnung.Reparatur
             foreach (var e in eintraege)
             {
                 string was = e.Bezeichnung != null && e.Bezeichnung != e.Feld ? e.Bezeichnung + " (" + e.Feld + ")" : e.Beschreibung;
-                // Mehrere Feldänderungen werden einzeln genannt, sonst alter und neuer Wert.
-                if (e.Aenderungen.Count > 1) was += ": " + string.Join("; ", e.Aenderungen.Select(f => f.Text));
+                // Mehrere Feldänderungen werden einzeln mit ihrem Namen genannt, sonst alter und neuer Wert.
+                if (e.Aenderungen.Count > 1) was = string.Join("; ", e.Aenderungen.Select(f => f.Text));
                 else if (e.Alt != null || e.Neu != null) was += ": " + (e.Alt ?? "–") + " → " + (e.Neu ?? "–");
                 sb.AppendLine("- " + was + Herkunft(e.Herkunft));
             }
