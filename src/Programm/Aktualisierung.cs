@@ -48,10 +48,7 @@ namespace Talrolor.ERechnung.Programm
         public Aktualisierung(Uri basis, Version installiert, ISignaturpruefung pruefung)
         {
             // Wie bei der Lizenz-API: unverschlüsselt nur zum eigenen Rechner.
-            if (basis.Scheme != Uri.UriSchemeHttps && !(basis.Scheme == Uri.UriSchemeHttp && basis.IsLoopback))
-                throw new ArgumentException("Updates nur über HTTPS", nameof(basis));
-            // The trailing slash keeps the file names below the path instead of replacing its last part.
-            _basis = basis.AbsoluteUri.EndsWith("/", StringComparison.Ordinal) ? basis : new Uri(basis.AbsoluteUri + "/");
+            _basis = LizenzClient.Basisadresse(basis, "Updates nur über HTTPS");
             Installiert = Vergleichbar(installiert);
             _pruefung = pruefung;
         }

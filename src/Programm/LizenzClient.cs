@@ -38,17 +38,24 @@ namespace Talrolor.ERechnung.Programm
                 throw new ArgumentException("Adresse der Lizenz-API muss absolut sein", nameof(basis));
             }
 
+            _basis = Basisadresse(basis, "Lizenz-API nur über HTTPS");
+        }
+
+        /// <summary>Die Adresse eines Servers des Programms, mit Schrägstrich am Ende; sonst
+        /// ArgumentException mit dem Fehlertext.</summary>
+        internal static Uri Basisadresse(Uri basis, string fehler)
+        {
             // Unverschlüsselt nur zum eigenen Rechner, etwa für Tests.
             bool erlaubt = basis.Scheme == Uri.UriSchemeHttps
                            || (basis.Scheme == Uri.UriSchemeHttp && basis.IsLoopback);
             if (!erlaubt)
             {
-                throw new ArgumentException("Lizenz-API nur über HTTPS", nameof(basis));
+                throw new ArgumentException(fehler, nameof(basis));
             }
 
             // A trailing slash is ensured so that relative endpoint names such as code-pruefen are
             // appended to the path rather than replacing its last segment.
-            _basis = basis.AbsoluteUri.EndsWith("/", StringComparison.Ordinal)
+            return basis.AbsoluteUri.EndsWith("/", StringComparison.Ordinal)
                 ? basis
                 : new Uri(basis.AbsoluteUri + "/");
         }
