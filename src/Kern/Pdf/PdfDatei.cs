@@ -490,7 +490,7 @@ namespace Talrolor.ERechnung.Kern.Pdf
                     return s.Entpackt;
                 }
                 // An empty stage stops the chain, and the empty result is cached.
-                if (entpackt.Length == 0) break;
+                if (entpackt.Length == 0) { daten = entpackt; break; }
                 entpacktGesamt += entpackt.Length;
                 // The total counts the decompressed output of every stage for every stream read.
                 if (entpacktGesamt > GesamtGrenze) throw new PdfLaengenFehler("Entpackte Daten über dem Budget");
