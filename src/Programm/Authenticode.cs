@@ -178,7 +178,7 @@ namespace Talrolor.ERechnung.Programm
         internal const int CRYPT_E_REVOKED = unchecked((int)0x80092010);
         internal const int CRYPT_E_NO_REVOCATION_CHECK = unchecked((int)0x80092012);
         internal const int CRYPT_E_REVOCATION_OFFLINE = unchecked((int)0x80092013);
-        internal const int CERT_E_REVOCATION_FAILURE = unchecked((int)0x800B020A);
+        internal const int CERT_E_REVOCATION_FAILURE = unchecked((int)0x800B010E);
 
         public Signaturbefund Pruefen(string datei)
         {
