@@ -1286,7 +1286,7 @@ namespace Talrolor.ERechnung.Programm
             if (_rq == null || _sammelLaeuft || _berechtigung.Grundsaetzlich() != null) return;
             // Only files still in the list are taken, filtered by the paths collected in
             // SammelOeffnen. Files removed since then are left out.
-            var auto = _liste.Eintraege.Where(e => _sammelAuto.Contains(e.Pfad) && e.Reparaturstand != null).ToList();
+            var auto = _liste.Eintraege.Where(e => _sammelAuto.Contains(e.Pfad) && e.Reparaturstand != null && !IstErledigt(e.Pfad)).ToList();
             var plan = Sammelplan(auto);
             // Each unconfirmed sender address is asked about once before the start. A refusal is
             // only logged, and those files are later counted as "nicht". The dialog is modal and
@@ -1297,8 +1297,9 @@ namespace Talrolor.ERechnung.Programm
                 LizenzAnzeigen();
                 if (_sammelLaeuft || _rq == null) return;
             }
+            _sammelAngaben = _liste.Eintraege.Where(e => _sammelAngaben.Contains(e.Pfad) && !IstErledigt(e.Pfad)).Select(e => e.Pfad).ToList();
             foreach (var p in _sammelAngaben) _liste.Markieren(p, "braucht deine Angaben");
-            var pfade = _sammelAuto.ToList();
+            var pfade = auto.Select(e => e.Pfad).ToList();
             int angaben = _sammelAngaben.Count;
             int repariert = 0, nicht = 0, erledigt = 0, ohneKontingent = 0, gezaehlt = 0;
             // A quota lock sets the limit to 0, so every file counts as "ohne Kontingent".
