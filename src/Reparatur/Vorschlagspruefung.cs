@@ -243,10 +243,10 @@ namespace Talrolor.ERechnung.Reparatur
                 // stillschweigend ausgeführt.
                 if (x.Klasse == Reparaturklasse.Automatisch
                     || (x.Klasse == Reparaturklasse.Bestaetigen && !IstRechnen(x)))
-                    if (x.Aenderungen.Any(f => f.Betragsartig))
+                    if (Wirksam(x).Any(f => f.Betragsartig))
                         x = Ersetze(ersetzt, v, x.MitKlasse(Reparaturklasse.Bestaetigen,
                             x.Beschreibung + " Das berührt Beträge oder Steuerangaben, bitte bestätige: "
-                            + string.Join("; ", x.Aenderungen.Select(f => f.Text)) + "."));
+                            + string.Join("; ", Wirksam(x).Select(f => f.Text)) + "."));
                 ergebnis.Add(x);
             }
             // Merging comes before the basis check so that the merged recalculation is also held
