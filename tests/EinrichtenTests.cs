@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Talrolor.ERechnung.Tests
 {
-    /// <summary>Selbsttest (J11), Einrichten und Entfernen (J14).</summary>
+    /// <summary>Selbsttest, Einrichten und Entfernen.</summary>
     public class EinrichtenTests
     {
         private static string Ordner() => ProgrammTests.Ordner();
@@ -29,7 +29,7 @@ namespace Talrolor.ERechnung.Tests
             }
         }
 
-        // J11: die gebaute EXE besteht den Selbsttest, gibt ihn aus und legt selbsttest.txt in den Datenordner.
+        // Die gebaute EXE besteht den Selbsttest, gibt ihn aus und legt selbsttest.txt in den Datenordner.
         [Fact]
         public void SelbsttestBesteht()
         {
@@ -72,7 +72,7 @@ namespace Talrolor.ERechnung.Tests
             finally { Directory.Delete(ordner, true); }
         }
 
-        // J14: Einrichten in einen Ordner ohne Startmenü und ohne COM kopiert die EXE und trägt sie ein;
+        // Einrichten in einen Ordner ohne Startmenü und ohne COM kopiert die EXE und trägt sie ein;
         // Entfernen nimmt Kopie, Eintrag, Arbeitsordner und die Daten des Programms weg, fremde Dateien nicht.
         [Fact]
         public void EinrichtenUndEntfernen()

@@ -26,8 +26,8 @@ namespace Talrolor.ERechnung.Tests
             Assert.True(fertig());
         }
 
-        // J12: --beispiele wie in Main; die Liste füllt sich mit Urteilen, der Kopf zeigt das gewählte,
-        // reparieren lässt sich nichts, der Prüfbericht enthält das Urteil (J4).
+        // --beispiele wie in Main; die Liste füllt sich mit Urteilen, der Kopf zeigt das gewählte,
+        // reparieren lässt sich nichts, der Prüfbericht enthält das Urteil.
         [Fact]
         public void BeispieleZeigenUrteileUndSchreibenDenBericht()
         {
@@ -63,7 +63,7 @@ namespace Talrolor.ERechnung.Tests
             }
         }
 
-        // J1-J3: das Fenster mit der echten Quelle aus Main (Regeln neben der EXE) prüft einen ganzen Ordner;
+        // Das Fenster mit der echten Quelle aus Main (Regeln neben der EXE) prüft einen ganzen Ordner;
         // die gültige PDF zeigt Urteil und Rechnungskarte, die fehlerhaften Dateien Befunde.
         [Fact]
         public void EchteRegelnPruefenEinenOrdner()
@@ -118,7 +118,7 @@ namespace Talrolor.ERechnung.Tests
             return puffer.ToArray();
         }
 
-        // J1 im Paket: das eingebettete Regelpaket wird in den Datenordner entpackt und geladen;
+        // Im Paket: das eingebettete Regelpaket wird in den Datenordner entpackt und geladen;
         // ein beschädigtes zeigt statt der Begrüßung die Störung, und jede Datei ist nicht prüfbar.
         [Fact]
         public void RegelpaketWirdEntpacktOderAlsBeschaedigtGemeldet()
@@ -214,7 +214,7 @@ namespace Talrolor.ERechnung.Tests
             }
         }
 
-        // J10: die Hilfe bringt die eingebetteten Lizenztexte mit.
+        // Die Hilfe bringt die eingebetteten Lizenztexte mit.
         [Fact]
         public void HilfeEnthaeltDieLizenztexte()
         {

@@ -89,7 +89,7 @@ namespace Talrolor.ERechnung.Tests
             return ansicht;
         }
 
-        // J5 und J8 am Tor: der Plan zeigt, was repariert wird, und die Sperre; „Reparieren und speichern“
+        // Reparieren am Tor: der Plan zeigt, was repariert wird, und die Sperre; „Reparieren und speichern“
         // prüft erst die Angaben (hier die fehlende Adresse des Erstellers) und hält dann an der Sperre der
         // Standardfreischaltung. Es entsteht keine Datei.
         [Fact]
@@ -126,7 +126,7 @@ namespace Talrolor.ERechnung.Tests
             finally { Directory.Delete(ordner, true); }
         }
 
-        // J5 hinter dem Tor (nur mit der Test-Berechtigung): KernReparatur repariert, Reparaturablage legt
+        // Reparieren hinter dem Tor (nur mit der Test-Berechtigung): KernReparatur repariert, Reparaturablage legt
         // „<name> (repariert).xml“ im Ausgabeordner ab, die Kopie wird neu geprüft, Änderungsliste und Bericht
         // lassen sich speichern, die Angaben sind gemerkt.
         [Fact]
@@ -175,7 +175,7 @@ namespace Talrolor.ERechnung.Tests
             finally { Directory.Delete(ordner, true); Directory.Delete(ausgabe, true); }
         }
 
-        // J6: „Alle reparieren“ ab zwei Fällen; mit der Standardfreischaltung bleibt der Start gesperrt, hinter
+        // „Alle reparieren“ ab zwei Fällen; mit der Standardfreischaltung bleibt der Start gesperrt, hinter
         // dem Tor repariert der Lauf beide rein automatischen Rechnungen und speichert sie neben den Originalen.
         [Fact]
         public void AlleReparierenHinterDemselbenTor()
@@ -213,7 +213,7 @@ namespace Talrolor.ERechnung.Tests
             finally { Directory.Delete(ordner, true); }
         }
 
-        // J7: der Ordner aus der Speicherortkarte geht über Einstellungen und JsonDaten in einstellungen.json und
+        // Der Ordner aus der Speicherortkarte geht über Einstellungen und JsonDaten in einstellungen.json und
         // gilt fürs Speichern; ist er verschwunden, setzt das nächste Öffnen auf „neben der Rechnung“ zurück.
         [Fact]
         public void AusgabeordnerBleibtGemerktUndFaelltZurueck()
@@ -243,7 +243,7 @@ namespace Talrolor.ERechnung.Tests
             finally { Directory.Delete(ordner, true); if (Directory.Exists(gewaehlt)) Directory.Delete(gewaehlt); }
         }
 
-        // J8: eine Kontingentsperre hält „Reparieren und speichern“ an und zeigt die Kaufwege; der Kauflink der
+        // Eine Kontingentsperre hält „Reparieren und speichern“ an und zeigt die Kaufwege; der Kauflink der
         // Statuszeile und der Sperrkarte öffnet die Kaufseite, nach der Lizenzeingabe ist die Sperre fort.
         [Fact]
         public void KontingentsperreHaeltAnUndKaufenOeffnetDieKaufseite()
