@@ -82,7 +82,7 @@ namespace Talrolor.ERechnung.Kern.XPath
             quotient=BigInteger.Zero;
             // Only the range 0..2147483647 with a positive divisor takes the integer shortcut;
             // e.g. -6 div 3 falls through to decimal division and yields a decimal.
-            if(x.Sign<0||y.Sign<=0||x>2147483647||y>2147483647) return false;
+            if(x.Sign<0||y.Sign<=0||x>int.MaxValue||y>int.MaxValue) return false;
             quotient=BigInteger.DivRem(x,y,out var rest);
             return rest.IsZero;
         }

@@ -252,7 +252,7 @@ namespace Talrolor.ERechnung.Kern.XPath
                        // The range is checked before the cast to int, so a huge integer cannot
                        // overflow. Surrogates such as 0xD800 and the values FFFE and FFFF raise
                        // FOCH0001.
-                       if (c < 0 || c > 0x10FFFF || !IstXmlZeichen((int)c))
+                       if (c < 0 || c > Zeichenmenge.Max || !IstXmlZeichen((int)c))
                            throw new DynamischerFehler("FOCH0001", "Codepunkt " + c + " ist kein gültiges XML-Zeichen");
                        ergebnis.Append(char.ConvertFromUtf32((int)c));
                    }
@@ -264,7 +264,7 @@ namespace Talrolor.ERechnung.Kern.XPath
         public static bool IstXmlZeichen(int c) =>
             c == 0x9 || c == 0xA || c == 0xD
             || c >= 0x20 && c <= 0xD7FF || c >= 0xE000 && c <= 0xFFFD
-            || c >= 0x10000 && c <= 0x10FFFF;
+            || c >= 0x10000 && c <= Zeichenmenge.Max;
 
         /// <summary>
         /// fn:substring: Start und Länge werden gerundet, gezählt wird nach Unicode-Zeichen;
