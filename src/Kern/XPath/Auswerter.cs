@@ -594,9 +594,9 @@ namespace Talrolor.ERechnung.Kern.XPath
             var vater = n.Clone();
             while (vater.MoveToParent()) vorfahren.Add(start.Nachbar(vater.Clone()).Ordnung);
 
-            var n2 = n.Clone(); n2.MoveToRoot();
+            var wurzel = n.Clone(); wurzel.MoveToRoot();
             var vorige = new List<Item>();
-            void Vorfahren(XPathNavigator x)
+            void SammleVorige(XPathNavigator x)
             {
                 var tiefe = 1;
                 for (;;)
@@ -617,8 +617,7 @@ namespace Talrolor.ERechnung.Kern.XPath
                     }
                 }
             }
-            var k = n2.Clone();
-            if (k.MoveToFirstChild()) Vorfahren(k);
+            if (wurzel.MoveToFirstChild()) SammleVorige(wurzel);
             // The nodes were gathered in document order. Reversing puts the nearest preceding node
             // first, which is the same nearest-first order the other reverse axes produce, so
             // Achsenschritt can reverse every reverse axis the same way.

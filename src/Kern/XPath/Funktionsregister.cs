@@ -40,9 +40,9 @@ namespace Talrolor.ERechnung.Kern.XPath
             // registration order, then the base register.
             if (fest.TryGetValue(new ValueTuple<string, string, int>(name.Namespace, name.Name, stelligkeit), out Funktion f))
                 return f;
-            foreach (Funktion feste in variabel)
-                if (feste.Name == name && stelligkeit >= feste.MinStellen && stelligkeit <= feste.MaxStellen)
-                    return feste;
+            foreach (Funktion kandidat in variabel)
+                if (kandidat.Name == name && stelligkeit >= kandidat.MinStellen && stelligkeit <= kandidat.MaxStellen)
+                    return kandidat;
             return basis == null ? null : basis.Finde(name, stelligkeit);
         }
 

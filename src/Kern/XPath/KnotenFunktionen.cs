@@ -69,8 +69,8 @@ namespace Talrolor.ERechnung.Kern.XPath
                 if (knoten == null) return Sequenz.Leer;
                 // An empty navigator BaseURI counts as no URI, so the function returns the empty
                 // sequence.
-                string bahn = knoten.Dokument.Uri ?? (knoten.Navigator.BaseURI.Length > 0 ? knoten.Navigator.BaseURI : null);
-                return bahn == null ? Sequenz.Leer : Sequenz.Aus(Atom.AnyUri(bahn));
+                string uri = knoten.Dokument.Uri ?? (knoten.Navigator.BaseURI.Length > 0 ? knoten.Navigator.BaseURI : null);
+                return uri == null ? Sequenz.Leer : Sequenz.Aus(Atom.AnyUri(uri));
             })));
 
             // The one-element array holds a null entry, so this signature places no type

@@ -508,7 +508,7 @@ namespace Talrolor.ERechnung.Kern.XPath
 
             if (funktion || t.Art == TokenArt.Dollar)
             {
-                Ast basis = funktion ? (Ast)Funktionsaufruf() : (Ast)Primaer();
+                Ast basis = funktion ? Funktionsaufruf() : Primaer();
                 List<Ast> praedikate = Praedikate();
                 return (praedikate.Count == 0) ? basis : new Filter(basis, praedikate);
             }
@@ -955,7 +955,7 @@ namespace Talrolor.ERechnung.Kern.XPath
                 return new Sequenztyp(true, false, null, null, Haeufigkeit.GenauEins);
             }
 
-            bool beliebig = false;
+            bool item = false;
             Arttest art = null;
             XmlQualifiedName atom = null;
 
@@ -963,7 +963,7 @@ namespace Talrolor.ERechnung.Kern.XPath
             {
                 index += 2;
                 Erwarte(TokenArt.KlammerZu, "„)“");
-                beliebig = true;
+                item = true;
             }
             else if (t.Art == TokenArt.Name && t.Praefix == null
                      && ArtWorte.Contains(t.Lokal) && Vorschau().Art == TokenArt.KlammerAuf)
@@ -985,7 +985,7 @@ namespace Talrolor.ERechnung.Kern.XPath
             if (haeuf != Haeufigkeit.GenauEins)
                 Weiter();
 
-            return new Sequenztyp(false, beliebig, art, atom, haeuf);
+            return new Sequenztyp(false, item, art, atom, haeuf);
         }
 
         /// <summary>SingleType: SimpleType, gegebenenfalls mit „?“.</summary>

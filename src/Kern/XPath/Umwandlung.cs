@@ -221,7 +221,7 @@ namespace Talrolor.ERechnung.Kern.XPath
         public static bool IstInstanz(Sequenz s, Sequenztyp t)
         {
             if (t.Leer) return s.IstLeer;
-            bool mehrFaellig = t.Haeufigkeit == Haeufigkeit.GenauEins
+            bool hoechstensEins = t.Haeufigkeit == Haeufigkeit.GenauEins
                                || t.Haeufigkeit == Haeufigkeit.Optional;
             int n = 0;
             foreach (Item i in s)
@@ -229,7 +229,7 @@ namespace Talrolor.ERechnung.Kern.XPath
                 if (!PasstItem(i, t)) return false;
                 // For exactly-one and optional types, the loop stops with false at the second
                 // item, so a long stream is not read to the end.
-                if (++n > 1 && mehrFaellig) return false;
+                if (++n > 1 && hoechstensEins) return false;
             }
             // An empty sequence is an instance only of the optional or any-count types.
             // Exactly-one and one-or-more need at least one item.

@@ -183,9 +183,9 @@ namespace Talrolor.ERechnung.Kern.XPath
                 aus.Add(block.ToString());
                 return;
             }
-            // over and unter narrow to the high surrogates whose whole low range, DC00 to DFFF,
-            // belongs to the set.
-            int over = vonUeber, unter = bisUeber;
+            // ersteVolle and letzteVolle narrow to the high surrogates whose whole low range, DC00
+            // to DFFF, belongs to the set.
+            int ersteVolle = vonUeber, letzteVolle = bisUeber;
             if (vonLow != 0xDC00)                                                     // Anfang: erstes High-Surrogat nur mit den restlichen Low-Surrogaten
             {
                 Einheit(block, vonUeber);
@@ -194,16 +194,16 @@ namespace Talrolor.ERechnung.Kern.XPath
                 block.Append(']');
                 aus.Add(block.ToString());
                 block.Clear();
-                over++;
+                ersteVolle++;
             }
             bool hat_rest = bisLow != 0xDFFF;                                         // das letzte High-Surrogat deckt nicht alle Low-Surrogate ab
-            if (hat_rest) unter--;
+            if (hat_rest) letzteVolle--;
             // Those fully covered highs become one "[highs][DC00-DFFF]" alternative instead of one
             // alternative per high surrogate.
-            if (over <= unter)                                                        // volle High-Surrogate mit allen Low-Surrogaten
+            if (ersteVolle <= letzteVolle)                                            // volle High-Surrogate mit allen Low-Surrogaten
             {
                 block.Append('[');
-                Klassenbereich(block, over, unter);
+                Klassenbereich(block, ersteVolle, letzteVolle);
                 block.Append("][\\uDC00-\\uDFFF]");
                 aus.Add(block.ToString());
                 block.Clear();
