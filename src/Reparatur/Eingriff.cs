@@ -106,18 +106,18 @@ namespace Talrolor.ERechnung.Reparatur
                 if (attr == null) return false;
                 // The qualified name is read before removal, because afterwards the attribute no
                 // longer exists to give its prefix.
-                string prefix = attr.QName;          // noch das, was im Dokument steht
+                string qname = attr.QName;          // noch das, was im Dokument steht
                 string pfad = e.Knotenpfad;
                 if (ed.AttributEntfernen(attr) == null) return false;
-                int doppelpunkt = prefix.IndexOf(':');
-                // An unprefixed attribute declares no prefix, so there is no namespace declaration
+                int doppelpunkt = qname.IndexOf(':');
+                // An unprefixed attribute declares no qname, so there is no namespace declaration
                 // to clean up.
                 if (doppelpunkt > 0)
                 {
                     // The element is looked up again by its path, since removing the attribute
                     // replaces the map and the old element object no longer matches the text.
                     var am = ed.Element(pfad);
-                    if (am != null) ed.UnbenutzteDeklarationEntfernen(am, prefix.Substring(0, doppelpunkt));
+                    if (am != null) ed.UnbenutzteDeklarationEntfernen(am, qname.Substring(0, doppelpunkt));
                 }
                 return true;
             });

@@ -142,7 +142,7 @@ namespace Talrolor.ERechnung.Reparatur
             // The finding is only a warning, so a missing creator address alone does not fail the
             // check.
             Befund befund = new Befund(pruefCode, Schwere.Warnung, Meldung, null, null, null, null);
-            Nachtrag herkunft = new Nachtrag(felder, pos, ubl, karte.Wurzel.Knotenpfad);
+            Nachtrag nachtrag = new Nachtrag(felder, pos, ubl, karte.Wurzel.Knotenpfad);
             Vorschlag v = new Vorschlag(
                 befund,
                 pruefCode,
@@ -153,7 +153,7 @@ namespace Talrolor.ERechnung.Reparatur
                 felder[0].Bt,
                 false,
                 null,
-                herkunft,
+                nachtrag,
                 null);
 
             // Angaben neu bilden: die neuen Felder kommen vor die bisherigen.

@@ -427,17 +427,17 @@ namespace Talrolor.ERechnung.Reparatur
 			foreach (var p in pakete)
 			{
 				if (!a.HatGewirkt(p)) continue;
-				var gitter = a.Wirkung[p];
+				var wirkung = a.Wirkung[p];
 				var alt = p.Alt;
 				var neu = p.Neu;
 				if (p.Herkunft == Aenderungsherkunft.Nachgetragen && alt == null)
-					alt = gitter.FirstOrDefault(x => x.Art == Aenderungsart.WertGesetzt && !string.IsNullOrEmpty(x.Alt))?.Alt;
+					alt = wirkung.FirstOrDefault(x => x.Art == Aenderungsart.WertGesetzt && !string.IsNullOrEmpty(x.Alt))?.Alt;
 				// A single text or attribute change is enough to fill in both the old and the new
 				// value.
-				if (alt == null && neu == null && gitter.Count == 1 && (gitter[0].Art == Aenderungsart.WertGesetzt || gitter[0].Art == Aenderungsart.AttributGesetzt))
+				if (alt == null && neu == null && wirkung.Count == 1 && (wirkung[0].Art == Aenderungsart.WertGesetzt || wirkung[0].Art == Aenderungsart.AttributGesetzt))
 				{
-					alt = gitter[0].Alt;
-					neu = gitter[0].Neu;
+					alt = wirkung[0].Alt;
+					neu = wirkung[0].Neu;
 				}
 				// The field number comes from the package, then from its own changes, then from
 				// the proposal's changes, using the first one that is not null.

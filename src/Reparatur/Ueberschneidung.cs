@@ -82,18 +82,18 @@ static class Ueberschneidung
         var vereinigt = new System.Collections.Generic.Dictionary<Vorschlag, Vorschlag>();
         // Only confirming main suggestions that are not preliminary stages are merged; parts were
         // already assigned above.
-        var bedeutungslos = haupt.Where(i => liste[i].Klasse == Reparaturklasse.Bestaetigen && !liste[i].Vorstufe)
+        var vereinigbar = haupt.Where(i => liste[i].Klasse == Reparaturklasse.Bestaetigen && !liste[i].Vorstufe)
             .OrderBy(i => i).ToList();
-        var gruppe = bedeutungslos.ToDictionary(i => i, i => i);
+        var gruppe = vereinigbar.ToDictionary(i => i, i => i);
         // Follows parent links to the group root; since links always go from a larger to a smaller
         // index, the walk ends.
         int Ahn(int i) { while (gruppe[i] != i) i = gruppe[i]; return i; }
-        foreach (int i in bedeutungslos)
-            foreach (int j in bedeutungslos.Where(j => j > i))
+        foreach (int i in vereinigbar)
+            foreach (int j in vereinigbar.Where(j => j > i))
                 if (Gleichartig(liste[i], liste[j])
                     && mengen[i]!.Overlaps(mengen[j]!)) gruppe[Ahn(j)] = Ahn(i);
         // Groups of one stay unchanged; only real overlaps produce a new main suggestion.
-        foreach (var g in bedeutungslos.GroupBy(Ahn).Where(g => g.Count() > 1))
+        foreach (var g in vereinigbar.GroupBy(Ahn).Where(g => g.Count() > 1))
         {
             // Vorschläge, die eine Position korrigieren, stehen vorn.
             var m = g.OrderBy(i => KorrigiertPosition(liste[i]) ? 0 : 1).ThenBy(i => i)

@@ -384,13 +384,13 @@ namespace Talrolor.ERechnung.Reparatur
             // recalculation marker, so repeated calls do not stack "Neu berechnet". Example: "Pos
             // 3. Neu berechnet: alt" becomes "Pos 3. Neu berechnet: …" with the new values.
             int pre = v.Beschreibung.IndexOf(": ", StringComparison.Ordinal);
-            string pfeil = pre > 0 ? v.Beschreibung.Substring(0, pre) : "";
+            string einleitung = pre > 0 ? v.Beschreibung.Substring(0, pre) : "";
             foreach (var marke in new[] { "Neu berechnet", "Fehlende Beträge berechnet" })
-                if (pfeil.EndsWith(marke, StringComparison.Ordinal))
-                    pfeil = pfeil.Substring(0, pfeil.Length - marke.Length);
-            pfeil = pfeil.TrimEnd(' ', '.'); if (pfeil.Length > 0) pfeil += ". ";
+                if (einleitung.EndsWith(marke, StringComparison.Ordinal))
+                    einleitung = einleitung.Substring(0, einleitung.Length - marke.Length);
+            einleitung = einleitung.TrimEnd(' ', '.'); if (einleitung.Length > 0) einleitung += ". ";
             return new Vorschlag(v.Befund, v.Code, v.Klasse, v.Strategie,
-                pfeil + neu,
+                einleitung + neu,
                 v.Operationen.Count > 0 ? v.Operationen : null, v.Alt, v.Neu, v.Knotenpfad,
                 v.Feld, v.Vorstufe, alternativen, v.Nachtrag, v.Hauptvorschlag)
                 { Aenderungen = v.Aenderungen };

@@ -218,7 +218,7 @@ public static class Plausibilitaet
     /// them, and each day becomes a one-day window (Verbindlich = true). With only an invoice date,
     /// the window runs TageVorher days back: 2024-07-01 gives 2023-12-31 to 2024-07-01.
     /// </summary>
-    private static (List<KeyValuePair<string, string>> ZeitraeumeM, string Text, bool Verbindlich) Zeitraum(Rechnungsdaten d)
+    private static (List<KeyValuePair<string, string>> Zeitraeume, string Text, bool Verbindlich) Zeitraum(Rechnungsdaten d)
     {
         List<string> stichtage = new List<string>();
         string[] array = new[] { d.Lieferdatum, d.LeistungVon, d.LeistungBis };
@@ -244,26 +244,26 @@ public static class Plausibilitaet
             // culture.
             alle.Sort(string.CompareOrdinal);
             List<KeyValuePair<string, string>> w = alle.Select((string t) => new KeyValuePair<string, string>(t, t)).ToList();
-            return (ZeitraeumeM: w, Text: "Stichtage " + string.Join(", ", alle), Verbindlich: true);
+            return (Zeitraeume: w, Text: "Stichtage " + string.Join(", ", alle), Verbindlich: true);
         }
 
         if (rl == "")
         {
-            return (ZeitraeumeM: new List<KeyValuePair<string, string>>(), Text: "", Verbindlich: false);
+            return (Zeitraeume: new List<KeyValuePair<string, string>>(), Text: "", Verbindlich: false);
         }
 
         // An unparseable invoice date is still used as a one-day window, so ParseExact below only
         // ever sees a valid date.
         if (!Steuersaetze.IstDatum(rl))
         {
-            return (ZeitraeumeM: new List<KeyValuePair<string, string>> { new(rl, rl) }, Text: "Stichtag " + rl, Verbindlich: false);
+            return (Zeitraeume: new List<KeyValuePair<string, string>> { new(rl, rl) }, Text: "Stichtag " + rl, Verbindlich: false);
         }
 
         string s = DateTime
             .ParseExact(rl, "yyyy-MM-dd", CultureInfo.InvariantCulture)
             .AddDays(-TageVorher)
             .ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-        return (ZeitraeumeM: new List<KeyValuePair<string, string>> { new(s, rl) }, Text: "Zeitraum " + s + " bis " + rl, Verbindlich: false);
+        return (Zeitraeume: new List<KeyValuePair<string, string>> { new(s, rl) }, Text: "Zeitraum " + s + " bis " + rl, Verbindlich: false);
     }
 
     public static Pruefergebnis Ergaenze(Pruefergebnis r, Rechnungsdaten d)

@@ -67,23 +67,23 @@ namespace Talrolor.ERechnung.Texte
             // null instead of an empty list.
             Dictionary<string, object> tab = daten.TryGetValue("laender", out object a)
                 ? a as Dictionary<string, object> : null;
-            Dictionary<string, object> landcode = tab != null && tab.TryGetValue(LandSchluessel(land), out object e)
+            Dictionary<string, object> landEintrag = tab != null && tab.TryGetValue(LandSchluessel(land), out object e)
                 ? e as Dictionary<string, object> : null;
             // Only countries flagged "vollstaendig" with literal true are answered; null means
             // "unknown", which differs from an empty list meaning "no rate applies".
-            if (landcode == null || !(landcode.TryGetValue("vollstaendig", out object v) && v is bool ja && ja)
+            if (landEintrag == null || !(landEintrag.TryGetValue("vollstaendig", out object v) && v is bool ja && ja)
                 || zeitraeume.Count == 0) return null;
             string datenAb = Start;
             List<string> saetze = new List<string>();
-            foreach (KeyValuePair<string, string> rechnung in zeitraeume)
+            foreach (KeyValuePair<string, string> zeitraum in zeitraeume)
             {
-                string von = rechnung.Key, bis = rechnung.Value;
+                string von = zeitraum.Key, bis = zeitraum.Value;
                 // Ordinal comparison of yyyy-MM-dd strings matches date order. A single bad or
                 // reversed period, or one starting before the data stand, discards every result.
                 if (!IstDatum(von) || !IstDatum(bis) || string.CompareOrdinal(von, bis) > 0
                     || string.CompareOrdinal(von, datenAb) < 0) return null;
-                if (landcode.TryGetValue("saetze", out object lief)
-                    && lief is List<object> liste)
+                if (landEintrag.TryGetValue("saetze", out object saetzeRoh)
+                    && saetzeRoh is List<object> liste)
                     foreach (object r in liste)
                 {
                     if (!(r is Dictionary<string, object> sz)) continue;
@@ -94,10 +94,10 @@ namespace Talrolor.ERechnung.Texte
                     // Overlap test: the rate is skipped only when it ends before the period
                     // starts; a missing "bis" means still valid.
                     if (ende != null && String.CompareOrdinal(ende, von) < 0) continue;
-                    string komma = Plausibilitaet.Normalisiere(Text(sz, "satz"));
+                    string satz = Plausibilitaet.Normalisiere(Text(sz, "satz"));
                     // Normalised duplicates from several periods or entries are added once, in
                     // first-seen order.
-                    if (komma != null && !saetze.Contains(komma)) saetze.Add(komma);
+                    if (satz != null && !saetze.Contains(satz)) saetze.Add(satz);
                 }
             }
             return saetze;

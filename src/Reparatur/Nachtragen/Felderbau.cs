@@ -140,10 +140,10 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
                     return null;
                 }
 
-                string ausKatalog = Vorbelegung.Wert(karte, bt, anker, ubl, eintrag.Code);
-                // The computed default wins; when Berechne returns null, the catalogue value
+                string ausRechnung = Vorbelegung.Wert(karte, bt, anker, ubl, eintrag.Code);
+                // The computed default wins; when Berechne returns null, the value from the invoice
                 // stays.
-                string wert = Vorbelegung.Berechne(vorgabe, karte, bt, anker, ubl, ausKatalog) ?? ausKatalog;
+                string wert = Vorbelegung.Berechne(vorgabe, karte, bt, anker, ubl, ausRechnung) ?? ausRechnung;
                 // A prefilled date that does not pass the date check is dropped, so the user
                 // starts from an empty field instead of a value the check would reject.
                 if (t == Feldtyp.Datum && wert != null && !Eingabepruefung.Datum(wert).Gueltig)
@@ -153,10 +153,10 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
 
                 string hilfe = BtNamen.Hilfe(bt) ?? "";
                 // The hint is replaced only when the Rechnungsdatum rule produced the value
-                // actually shown; a value from the catalogue or one dropped as an invalid date
+                // actually shown; a value from the invoice or one dropped as an invalid date
                 // keeps the normal help text.
                 if (vorgabe == "Rechnungsdatum" && wert != null
-                    && wert == Vorbelegung.Berechne(vorgabe, karte, bt, anker, ubl, ausKatalog))
+                    && wert == Vorbelegung.Berechne(vorgabe, karte, bt, anker, ubl, ausRechnung))
                 {
                     hilfe = ErklaerungRechnungsdatum;
                 }

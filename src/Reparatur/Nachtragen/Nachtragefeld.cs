@@ -53,10 +53,10 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
             // codes are then not consulted at all.
             if (Auswahl.Count > 0)
             {
-                string wann = (eingabe ?? "").Trim();
+                string eingabeText = (eingabe ?? "").Trim();
                 // Matching ignores case, but the stored value of the match is returned, so "eur"
                 // entered against a choice "EUR" yields "EUR".
-                var treffer = Auswahl.FirstOrDefault(x => string.Equals(x.Wert, wann, StringComparison.OrdinalIgnoreCase));
+                var treffer = Auswahl.FirstOrDefault(x => string.Equals(x.Wert, eingabeText, StringComparison.OrdinalIgnoreCase));
                 return treffer == null ? Eingabeergebnis.Falsch("Bitte wähle eine der angebotenen Möglichkeiten.") : Eingabeergebnis.Ok(treffer.Wert);
             }
             // The phone rule below runs only after this check has accepted the input, and counts

@@ -52,10 +52,10 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
                     // The partner field is BT-55 for BT-48, BT-69 for BT-63, and BT-40 for any
                     // other field.
                     string andererBt = bt == "BT-48" ? "BT-55" : (bt == "BT-63" ? "BT-69" : "BT-40");
-                    var ustId = Wert(karte, andererBt, anker, ubl);
+                    var laendercode = Wert(karte, andererBt, anker, ubl);
                     // The whole partner value is put in front, with spaces removed from the
                     // current value: "DE" + "123 456" gives "DE123456".
-                    return ustId == null ? null : ustId + aktuell.Replace(" ", "");
+                    return laendercode == null ? null : laendercode + aktuell.Replace(" ", "");
                 case "BT-154":
                     return Wert(karte, "BT-154", anker, ubl);
                 case "BT-55":
@@ -138,7 +138,7 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
         /// <summary>Die Menge der Position als Zahl — nur wo sie sich sicher aus dem Nettobetrag der Position und dem Nettopreis ableiten lässt.</summary>
         private static string Menge(XmlKarte karte, KartenElement anker, bool ubl)
         {
-            string netMenge = ubl
+            string nettoBetrag = ubl
                 ? Lies(karte, anker, "cac:InvoiceLine!/cbc:LineExtensionAmount", ubl)
                 : Lies(karte, anker, "rsm:SupplyChainTradeTransaction/ram:IncludedSupplyChainTradeLineItem!/ram:SpecifiedLineTradeSettlement/ram:SpecifiedTradeSettlementLineMonetarySummation/ram:LineTotalAmount", ubl);
             string basisPreis = ubl
@@ -150,7 +150,7 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen
 
             // Both the line total and the price must parse, and a zero price is refused to avoid
             // division by zero.
-            if (!Dez(netMenge, out decimal netto) || !Dez(basisPreis, out decimal basis) || basis == 0m) return null;
+            if (!Dez(nettoBetrag, out decimal netto) || !Dez(basisPreis, out decimal basis) || basis == 0m) return null;
             // A missing or zero base quantity counts as 1.
             decimal anzahl = (Dez(basisAnzahl, out decimal a) && a != 0m) ? a : 1m;
             // Example: total 25.00, price 10.00, base quantity 1 gives 2.5.

@@ -157,16 +157,16 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
                 return aufschlüsselung;
             }
             // Dieselbe Steueraufschlüsselung in der CII-Form.
-            var g18 = new NeuesElement(Q(Ram, "ApplicableTradeTax"))
+            var steuerCii = new NeuesElement(Q(Ram, "ApplicableTradeTax"))
                 .MitKind(new NeuesElement(Q(Ram, "CalculatedAmount"), Rundung.Text(g.Steuer)))
                 .MitKind(new NeuesElement(Q(Ram, "TypeCode"), "VAT"))
                 .MitKind(new NeuesElement(Q(Ram, "BasisAmount"), Rundung.Text(g.Basis)))
                 .MitKind(new NeuesElement(Q(Ram, "CategoryCode"), g.Kategorie));
             if (begründung != null)
-                g18.MitKind(new NeuesElement(Q(Ram, "ExemptionReasonCode"), begründung));
+                steuerCii.MitKind(new NeuesElement(Q(Ram, "ExemptionReasonCode"), begründung));
             if (satz != null)
-                g18.MitKind(new NeuesElement(Q(Ram, "RateApplicablePercent"), satz));
-            return g18;
+                steuerCii.MitKind(new NeuesElement(Q(Ram, "RateApplicablePercent"), satz));
+            return steuerCii;
         }
 
         /// <summary>Trägt die Währung des Belegs an ein geldbetragtes Element ein.</summary>

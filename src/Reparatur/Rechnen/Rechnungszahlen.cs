@@ -311,12 +311,12 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
             var c = K(a, "CategoryTradeTax");
             // The CII indicator is a nested Indicator element, not the text of ChargeIndicator
             // itself.
-            var wahr = T(k, K(a, "ChargeIndicator", "Indicator"));
+            var indikator = T(k, K(a, "ChargeIndicator", "Indicator"));
             return new Abschlag
             {
                 Element = a,
-                Indikator = wahr,
-                IstZuschlag = string.Equals(wahr, "true", StringComparison.Ordinal),
+                Indikator = indikator,
+                IstZuschlag = string.Equals(indikator, "true", StringComparison.Ordinal),
                 Betrag = new Betrag("BT-92", K(a, "ActualAmount"), k, a, new XmlQualifiedName("ActualAmount", Ram)),
                 Grundbetrag = Z(k, K(a, "BasisAmount")),
                 Prozent = Z(k, K(a, "CalculationPercent")),

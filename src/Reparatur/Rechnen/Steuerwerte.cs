@@ -107,9 +107,9 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
                     Kind(schema, Cbc, "ID", "VAT", pos, "Steuerschema geändert: " + (alt ?? "fehlt") + " → VAT"), alt, "VAT", schema.Knotenpfad);
             }
             // In CII the scheme is the TypeCode directly inside the category element.
-            string neu = Text(karte, kat, "TypeCode");
-            return neu == "VAT" ? null : V(befund, eintrag, "Steuerschema VAT eingetragen: Ohne diese Kennung zählt die Steuerkategorie " + code + " nicht als Umsatzsteuer.",
-                Kind(kat, Ram, "TypeCode", "VAT", pos, "Steuerschema geändert: " + (neu ?? "fehlt") + " → VAT"), neu, "VAT", kat.Knotenpfad);
+            string bisher = Text(karte, kat, "TypeCode");
+            return bisher == "VAT" ? null : V(befund, eintrag, "Steuerschema VAT eingetragen: Ohne diese Kennung zählt die Steuerkategorie " + code + " nicht als Umsatzsteuer.",
+                Kind(kat, Ram, "TypeCode", "VAT", pos, "Steuerschema geändert: " + (bisher ?? "fehlt") + " → VAT"), bisher, "VAT", kat.Knotenpfad);
         }
 
         // ---- das Rechnen -----------------------------------------------
@@ -123,7 +123,7 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
             string wert = eintrag.Parameterwert("wert");
             string quelle = eintrag.Parameterwert("quelle");
             string satzName = ubl ? "Percent" : "RateApplicablePercent";
-            string saetze = ubl ? Cbc : Ram;
+            string ns = ubl ? Cbc : Ram;
             string kennung = ubl ? "ID" : "CategoryCode";
 
             // Any value starting with VATEX is taken as an exemption reason code and written as
@@ -137,7 +137,7 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
                     return null;
                 }
                 return V(befund, eintrag, "Befreiungsgrund-Code " + wert + " eingetragen, er folgt aus der Steuerkategorie.",
-                    Kind(kat, saetze, ubl ? "TaxExemptionReasonCode" : "ExemptionReasonCode", wert, pos, "Befreiungsgrund-Code eingetragen: " + wert),
+                    Kind(kat, ns, ubl ? "TaxExemptionReasonCode" : "ExemptionReasonCode", wert, pos, "Befreiungsgrund-Code eingetragen: " + wert),
                     Text(karte, kat, ubl ? "TaxExemptionReasonCode" : "ExemptionReasonCode"), wert, kat.Knotenpfad);
             }
             // A value of exactly "0" is only a text comparison, so "0.00" does not take this path.
@@ -150,7 +150,7 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
                 }
                 string alt = Text(karte, kat, satzName);
                 return V(befund, eintrag, "Steuersatz auf 0 gesetzt: In dieser Steuerkategorie wird keine Umsatzsteuer berechnet.",
-                    Kind(kat, saetze, satzName, "0", pos, "Steuersatz geändert: " + (alt ?? "fehlt") + " → 0"), alt, "0", kat.Knotenpfad);
+                    Kind(kat, ns, satzName, "0", pos, "Steuersatz geändert: " + (alt ?? "fehlt") + " → 0"), alt, "0", kat.Knotenpfad);
             }
 
             decimal satz;
@@ -177,7 +177,7 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
                     }
                     string t = Satztext(saetzeU[0]);
                     return V(befund, eintrag, "Steuersatz " + t + " % aus der Steueraufschlüsselung übernommen.",
-                        Kind(kat, saetze, satzName, t, pos, "Steuersatz eingetragen: " + t), Text(karte, kat, satzName), t, kat.Knotenpfad);
+                        Kind(kat, ns, satzName, t, pos, "Steuersatz eingetragen: " + t), Text(karte, kat, satzName), t, kat.Knotenpfad);
                 }
                 case "Satz-der-Positionen":
                 {
@@ -199,7 +199,7 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
                     decimal s = sp[0].Value;
                     string t = Satztext(s);
                     return V(befund, eintrag, "Steuersatz " + t + " % aus den Positionen übernommen.",
-                        Kind(kat, saetze, satzName, t, pos, "Steuersatz eingetragen: " + t), Text(karte, kat, satzName), t, kat.Knotenpfad);
+                        Kind(kat, ns, satzName, t, pos, "Steuersatz eingetragen: " + t), Text(karte, kat, satzName), t, kat.Knotenpfad);
                 }
                 case "Kategorie-gleicher-Satz":
                 {

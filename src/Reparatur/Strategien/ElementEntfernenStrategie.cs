@@ -409,26 +409,26 @@ public sealed class ElementEntfernenStrategie : IStrategie
     {
         XmlKarte k = kx.Karte;
         bool ubl = Hilfe.IstUbl(k);
-        List<KartenElement> leer = k.Alle(ubl ? "TaxPointDate" : "TaxPointDate", ubl ? Hilfe.Cbc : Hilfe.Ram).ToList();
+        List<KartenElement> steuerdaten = k.Alle(ubl ? "TaxPointDate" : "TaxPointDate", ubl ? Hilfe.Cbc : Hilfe.Ram).ToList();
         // In UBL only the DescriptionCode of an InvoicePeriod directly under the root is counted;
         // line-level periods are ignored.
         List<KartenElement> code = (ubl ? k.Alle("DescriptionCode", Hilfe.Cbc).Where(e => e.Eltern?.Lokal == "InvoicePeriod" && e.Eltern.Eltern?.Eltern == null)
             : k.Alle("DueDateTypeCode", Hilfe.Ram)).ToList();
         // Both the date and the code must be present for there to be a conflict to resolve.
-        if (leer.Count == 0 || code.Count == 0)
+        if (steuerdaten.Count == 0 || code.Count == 0)
             return null;
         Alternative[] alternativen =
         {
             new("Steuerdatum behalten, Code entfernen",
                 code.Select(e => Eingriff.ElementEntfernen(e.Knotenpfad, "Code des Steuerdatums entfernen")).ToList(),
-                Hilfe.Getrimmt(k, leer[0])),
+                Hilfe.Getrimmt(k, steuerdaten[0])),
             new("Code behalten, Steuerdatum entfernen",
-                leer.Select(e => Eingriff.ElementEntfernen(e.Knotenpfad, "Steuerdatum entfernen")).ToList(),
+                steuerdaten.Select(e => Eingriff.ElementEntfernen(e.Knotenpfad, "Steuerdatum entfernen")).ToList(),
                 Hilfe.Getrimmt(k, code[0])),
         };
         return new Vorschlag(befund, eintrag.Code, Reparaturklasse.Bestaetigen, eintrag.Strategie,
             "Steuerdatum und Code des Steuerdatums schließen sich aus. Wähle, welche Angabe bleibt.",
-            null, null, null, leer[0].Knotenpfad, eintrag.Feld, false, alternativen);
+            null, null, null, steuerdaten[0].Knotenpfad, eintrag.Feld, false, alternativen);
     }
 
     private static Vorschlag Auswahl(Befund befund, Katalogeintrag eintrag, XmlKarte k, List<KartenElement> elemente, List<Eingriff> zusätzlich)

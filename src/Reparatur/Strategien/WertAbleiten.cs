@@ -23,7 +23,7 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
     public sealed class WertAbleiten : IStrategie
     {
         private const string UblCbcUrn = "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2";
-        private const string RsmUrn = "urn:un:unece:uncefact:data:standard:ReusableAggregateBusinessInformationEntity:100";
+        private const string RamUrn = "urn:un:unece:uncefact:data:standard:ReusableAggregateBusinessInformationEntity:100";
 
         // Die Elemente, die eine Positionszeile bilden (UBL Rechnung, UBL Gutschrift, CII).
         private static readonly string[] Zeilen = { "InvoiceLine", "CreditNoteLine", "IncludedSupplyChainTradeLineItem" };
@@ -111,11 +111,11 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
                 if (zl != null)
                 {
                     ziel = zl;
-                    neu = new NeuesElement(new XmlQualifiedName("LineID", RsmUrn), nummer);
+                    neu = new NeuesElement(new XmlQualifiedName("LineID", RamUrn), nummer);
                 }
                 else
-                    neu = new NeuesElement(new XmlQualifiedName("AssociatedDocumentLineDocument", RsmUrn), null)
-                        .MitKind(new NeuesElement(new XmlQualifiedName("LineID", RsmUrn), nummer));
+                    neu = new NeuesElement(new XmlQualifiedName("AssociatedDocumentLineDocument", RamUrn), null)
+                        .MitKind(new NeuesElement(new XmlQualifiedName("LineID", RamUrn), nummer));
             }
             // The insertion is offered only where the schema allows the new element under the
             // chosen parent.
@@ -295,13 +295,13 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
             if (!m.Success) return false;
             // The coarse and fine parts are joined without the hyphen; the fine part may be empty.
             var stamm = (m.Groups[1].Value + m.Groups[3].Value).ToUpperInvariant();
-            var buchstabe = new StringBuilder();
+            var ziffern = new StringBuilder();
             foreach (var ch in stamm)
-                buchstabe.Append(ch >= 'A' && ch <= 'Z' ? ((int)(ch - 'A') + 10).ToString(CultureInfo.InvariantCulture) : ch.ToString());
-            buchstabe.Append(m.Groups[4].Value);
+                ziffern.Append(ch >= 'A' && ch <= 'Z' ? ((int)(ch - 'A') + 10).ToString(CultureInfo.InvariantCulture) : ch.ToString());
+            ziffern.Append(m.Groups[4].Value);
             var rest = 0;
             // Reducing modulo 97 one digit at a time avoids building a number too large for int.
-            foreach (var ch in buchstabe.ToString()) rest = (rest * 10 + (ch - '0')) % 97;
+            foreach (var ch in ziffern.ToString()) rest = (rest * 10 + (ch - '0')) % 97;
             return rest == 1;
         }
 

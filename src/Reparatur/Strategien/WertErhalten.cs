@@ -11,7 +11,7 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
     {
         private const string UblCbcUrn = "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2";
         private const string UblCacUrn = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
-        private const string RsmUrn = "urn:un:unece:uncefact:data:standard:ReusableAggregateBusinessInformationEntity:100";
+        private const string RamUrn = "urn:un:unece:uncefact:data:standard:ReusableAggregateBusinessInformationEntity:100";
 
         public static Eingriff Eingriff(Kontext kx, KartenElement e, string art)
         {
@@ -147,7 +147,7 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
             if (Hilfe.Kind(adresse, name) != null) return Anhaengen(name, wert, trenner);
             if (kx.Positionen == null) return null;
             var position = kx.Positionen;
-            var neu = new NeuesElement(new System.Xml.XmlQualifiedName(name, RsmUrn), wert);
+            var neu = new NeuesElement(new System.Xml.XmlQualifiedName(name, RamUrn), wert);
             return (ed, ziel) =>
             {
                 // Having no schema position for the new line is an error, so the element is never
