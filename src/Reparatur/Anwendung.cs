@@ -52,23 +52,23 @@ namespace Talrolor.ERechnung.Reparatur
             // failures removes at least one package from eingespielt.
             for (;;)
             {
-                var ersuch = Versuche(start, eingespielt, pruefen, abbruch, out var neuFehl);
+                var versuch = Versuche(start, eingespielt, pruefen, abbruch, out var neuFehl);
                 // If the result with deferred checking is not well-formed, the whole run is
                 // repeated on a fresh copy with checking on each step, so the step that breaks the
                 // XML fails on its own.
-                if (pruefen && ersuch.Editor.PruefeWohlgeformt() != null)
+                if (pruefen && versuch.Editor.PruefeWohlgeformt() != null)
                 {
                     pruefen = false;
                     continue;
                 }
                 // From here on, edits to the returned editor are checked straight away.
-                ersuch.Editor.PruefungAufgeschoben = false;
+                versuch.Editor.PruefungAufgeschoben = false;
                 if (neuFehl.Count == 0)
                 {
                     // Failures from earlier rounds are added only to the result that is returned.
                     // Each round starts from a new Anwendung.
-                    ersuch.Fehlgeschlagen.AddRange(fehlgeschlagen);
-                    return ersuch;
+                    versuch.Fehlgeschlagen.AddRange(fehlgeschlagen);
+                    return versuch;
                 }
                 fehlgeschlagen.AddRange(neuFehl);
                 // Earlier interventions of a failed package may already have changed that copy, so

@@ -169,11 +169,11 @@ namespace Talrolor.ERechnung.Reparatur
             }
 
             // The new proposal goes first among the fill-in proposals.
-            List<Vorschlag> vschl = new List<Vorschlag> { v };
-            vschl.AddRange(plan.Nachtragen);
+            List<Vorschlag> nachtragen = new List<Vorschlag> { v };
+            nachtragen.AddRange(plan.Nachtragen);
             return new Reparaturplan(
                 plan.Ausgang, plan.Datei, plan.XmlBytes, plan.Grundlage, plan.GrundlageBytes,
-                plan.Vorstufen, plan.Automatisch, plan.Bestaetigen, vschl, angaben,
+                plan.Vorstufen, plan.Automatisch, plan.Bestaetigen, nachtragen, angaben,
                 plan.NichtReparierbar, plan.Sperrgrund, plan.Hinweise, plan.PdfSigniert)
             { Vorher = plan.Vorher, Runde = plan.Runde };
         }

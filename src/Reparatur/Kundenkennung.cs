@@ -43,12 +43,12 @@ namespace Talrolor.ERechnung.Reparatur
             // reference from BT-10 is dropped.
             if (IstLeitwegId(leitweg)) schluessel.Add("leitweg:" + leitweg);
 
-            var name30 = Vereinheitliche(name);
-            var plz2 = System.Text.RegularExpressions.Regex.Replace((plz ?? "").ToUpperInvariant(), @"\s+", "");
+            var nameSchluessel = Vereinheitliche(name);
+            var plzSchluessel = System.Text.RegularExpressions.Regex.Replace((plz ?? "").ToUpperInvariant(), @"\s+", "");
 
             // Name and postcode count only as a pair; either one alone gives no key.
-            if (name30.Length > 0 && plz2.Length > 0)
-                schluessel.Add("name:" + name30 + "|" + plz2);
+            if (nameSchluessel.Length > 0 && plzSchluessel.Length > 0)
+                schluessel.Add("name:" + nameSchluessel + "|" + plzSchluessel);
 
             // Returns null rather than an empty object, so callers must check for null before
             // comparing keys.
@@ -64,8 +64,8 @@ namespace Talrolor.ERechnung.Reparatur
         {
             // UBL is recognised by the root namespace prefix; everything else is read as CII.
             bool ubl = karte.Wurzel.Ns.StartsWith("urn:oasis:names:specification:ubl:", StringComparison.Ordinal);
-            string ss(string bt) => Nachtragen.Vorbelegung.Wert(karte, bt, null, ubl, null);
-            return Aus(ss("BT-48"), ss("BT-10"), ss("BT-44"), ss("BT-53"));
+            string Lies(string bt) => Nachtragen.Vorbelegung.Wert(karte, bt, null, ubl, null);
+            return Aus(Lies("BT-48"), Lies("BT-10"), Lies("BT-44"), Lies("BT-53"));
         }
 
         /// <summary>Grobgliederung, wahlweise Feingliederung, dann zwei Prüfziffern.</summary>

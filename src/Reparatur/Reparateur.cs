@@ -240,29 +240,29 @@ namespace Talrolor.ERechnung.Reparatur
 				if (pakete.Count == 0)
 					break;
 				durchlaeufe++;
-				var runde_ = Durchlauf(editor, pakete, referenz, abbruch);
-				foreach (var (paket, neu) in runde_.Zurueck)
+				var durchlauf = Durchlauf(editor, pakete, referenz, abbruch);
+				foreach (var (paket, neu) in durchlauf.Zurueck)
 				{
 					zurueck++;
 					foreach (var e in paket.Eingriffe) verworfen.Add(Ueberschneidung.Schluessel(e));
 					liste.Nicht(new NichtRepariert(paket.Vorschlag.Befund,
 						"Nicht reparierbar: Die Reparatur würde einen neuen Fehler verursachen (" + string.Join(", ", neu) + ").", neu));
 				}
-				foreach (var (paket, meldung) in runde_.Anwendung?.Fehlgeschlagen ?? new List<(Paket, string)>())
+				foreach (var (paket, meldung) in durchlauf.Anwendung?.Fehlgeschlagen ?? new List<(Paket, string)>())
 				{
 					foreach (var e in paket.Eingriffe) verworfen.Add(Ueberschneidung.Schluessel(e));
 					liste.Nicht(new NichtRepariert(paket.Vorschlag.Befund,
 						meldung == "Die Stelle dieser Änderung gibt es nach den anderen Reparaturen nicht mehr." ? meldung :
 						"Die Änderung ließ sich in dieser Rechnung nicht ausführen.", null));
 				}
-				foreach (var paket in runde_.Anwendung?.Verloren ?? new List<Paket>())
+				foreach (var paket in durchlauf.Anwendung?.Verloren ?? new List<Paket>())
 					liste.Nicht(new NichtRepariert(paket.Vorschlag.Befund, "Die Stelle dieser Änderung gibt es nach den anderen Reparaturen nicht mehr.", null));
 				// If a round accepted nothing, the editor and the check from the previous round
 				// stay in use.
-				if (runde_.Anwendung == null || runde_.Pruefung == null) break;
-				Melde(liste, runde_.Anwendung, runde_.Angewandt);
-				editor = runde_.Anwendung.Editor;
-				pruefung = runde_.Pruefung;
+				if (durchlauf.Anwendung == null || durchlauf.Pruefung == null) break;
+				Melde(liste, durchlauf.Anwendung, durchlauf.Angewandt);
+				editor = durchlauf.Anwendung.Editor;
+				pruefung = durchlauf.Pruefung;
 				// The reference keeps, for each finding, the higher count of the old and the new
 				// check. A finding a round left in place is then not blamed on a later package.
 				referenz = referenz.Max(Befundzaehlung.Von(pruefung));

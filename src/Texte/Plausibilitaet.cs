@@ -59,11 +59,11 @@ public static class Plausibilitaet
         string liefer = Steuersaetze.LandSchluessel(d.Lieferadresse.Land);
         string kaeufer = Steuersaetze.LandSchluessel(d.Kaeufer.Land);
         string[] laender = new[] { verkaeufer, liefer, kaeufer };
-        string die = d.Typ ?? "";
+        string typ = d.Typ ?? "";
         // For credit notes and corrections without delivery or service dates, the invoice date may
         // lie well after the original supply. For these the unknown-rate check is skipped (null)
         // rather than risk a false warning.
-        bool korrektur = KorrekturTypen.Contains(Php.Trim(die));
+        bool korrektur = KorrekturTypen.Contains(Php.Trim(typ));
         List<string> unbekannt = ((korrektur && !verbindlich) ? null : UnbekannteSaetze(ist, zeitraeume, laender, tabelle));
         // Rates that exist in no country of the table for the window are kept out of the
         // delivery-country check, so a plain typo is not reported as a foreign rate.

@@ -206,19 +206,19 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen {
             var schritte = Zerlege(pfad);
             var knoten = ed.Karte.Wurzel;
             int ankerStart = anker?.Start ?? -1;
-            bool a1 = false;
+            bool geaendert = false;
             for (int i = 0; i < schritte.Count; i++) {
                 var s = schritte[i];
                 bool letzter = i == schritte.Count - 1;
                 // An attribute step ends the path: the value goes onto the current element, and
                 // the result is true if anything changed on the way or here.
-                if (s.Attribut) return ed.AttributSetzen(knoten, "", s.Name.Name, wert) != null | a1;
+                if (s.Attribut) return ed.AttributSetzen(knoten, "", s.Name.Name, wert) != null | geaendert;
                 string bw = s.Bedingungswert == null ? "" : Ersetze(s.Bedingungswert, ed.Karte, ubl, code);
                 // The anchor is looked up again by start offset on each step because earlier edits
                 // replace the map's elements.
-                var naechster = ankerStart < 0 ? null
+                var aktuellerAnker = ankerStart < 0 ? null
                     : ed.Karte.Elemente.FirstOrDefault(x => x.Start == ankerStart);
-                var kind = Waehle(knoten.Kinder.Where(x => Ist(x, s.Name) && Erfuellt(ed.Karte, x, s, bw)), naechster);
+                var kind = Waehle(knoten.Kinder.Where(x => Ist(x, s.Name) && Erfuellt(ed.Karte, x, s, bw)), aktuellerAnker);
                 // Eine Attribut-Bedingung soll einen vorhandenen Knoten nicht doppeln. Gibt es genau einen ohne
                 // das Attribut, bekommt er es; sonst neuer Zweig.
                 if (kind == null && s.Bedingung != null && s.Bedingung.Count == 1 && s.Bedingung[0].Attribut) {
@@ -231,7 +231,7 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen {
                         // An edit before the anchor shifts its start offset by the length
                         // difference; without this the anchor lookup in later steps would miss it.
                         if (ae != null && ankerStart > ae.Start) ankerStart += ae.NeuLaenge - ae.AltLaenge;
-                        kind = ed.Element(p); a1 |= ae != null;
+                        kind = ed.Element(p); geaendert |= ae != null;
                     }
                 }
                 if (kind != null) { knoten = kind; continue; }
@@ -254,11 +254,11 @@ namespace Talrolor.ERechnung.Reparatur.Nachtragen {
                 if (ankerStart > einfuege.Start) ankerStart += einfuege.NeuLaenge - einfuege.AltLaenge;
                 knoten = ed.Element(einfuege.NeuerKnotenpfad)
                     ?? throw new InvalidOperationException("Eingefügtes Element nicht gefunden.");
-                a1 = true;
+                geaendert = true;
             }
             // Alle Elemente waren schon da; der Wert wird am letzten gesetzt.
             var end = Format(schritte[schritte.Count - 1].Name, wert);
-            return ed.WertSetzen(knoten, end) != null | a1;
+            return ed.WertSetzen(knoten, end) != null | geaendert;
         }
 
         // Ein ISO-Datum `JJJJ-MM-TT` wird für `DateTimeString` zu `JJJJMMTT`; alles andere bleibt stehen.

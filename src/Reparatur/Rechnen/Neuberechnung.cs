@@ -53,7 +53,7 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
 
             var s = z.Summen;
 
-            decimal avs(Betrag b, decimal soll, decimal toleranz = 0m)
+            decimal Abgleichen(Betrag b, decimal soll, decimal toleranz = 0m)
             {
                 // With a positive tolerance any value inside the band is kept; with zero tolerance
                 // only an exact match is kept.
@@ -65,28 +65,28 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
                 r.Werte.Add(new Korrektur(b, soll));
                 return soll;
             }
-            decimal avt(string bt, decimal v)
+            decimal AlsSoll(string bt, decimal v)
             {
                 r.Soll[bt] = v;
                 return v;
             }
 
-            decimal d = z.Positionen.Count > 0
-                ? avs(s["BT-106"], Rundung.Runde2(z.Positionen.Sum(p => p.Netto.Wert.Value)))
+            decimal positionsSumme = z.Positionen.Count > 0
+                ? Abgleichen(s["BT-106"], Rundung.Runde2(z.Positionen.Sum(p => p.Netto.Wert.Value)))
                 : (s["BT-106"].Wert ?? 0);
-            decimal avu(bool zuschlag, string bt)
+            decimal Abschlagsumme(bool zuschlag, string bt)
             {
                 var l = z.Abschlaege.Where(a => a.IstZuschlag == zuschlag).ToList();
                 if (l.Count == 0)
-                    return s[bt].Element == null ? 0 : avs(s[bt], 0, 0);
-                return avs(s[bt], Rundung.Runde2(l.Sum(a => a.Betrag.Wert.Value)));
+                    return s[bt].Element == null ? 0 : Abgleichen(s[bt], 0, 0);
+                return Abgleichen(s[bt], Rundung.Runde2(l.Sum(a => a.Betrag.Wert.Value)));
             }
-            decimal e = avt("BT-107", avu(false, "BT-107"));
-            decimal f = avt("BT-108", avu(true, "BT-108"));
-            avt("BT-106", d);
-            decimal h = avt("BT-109", avs(s["BT-109"], Rundung.Runde2(d - e + f)));
+            decimal nachlaesse = AlsSoll("BT-107", Abschlagsumme(false, "BT-107"));
+            decimal zuschlaege = AlsSoll("BT-108", Abschlagsumme(true, "BT-108"));
+            AlsSoll("BT-106", positionsSumme);
+            decimal nettoGesamt = AlsSoll("BT-109", Abgleichen(s["BT-109"], Rundung.Runde2(positionsSumme - nachlaesse + zuschlaege)));
 
-            decimal i = 0;
+            decimal steuerSumme = 0;
             var vergeben = new HashSet<object>();
             var gedeckt = new List<(string Kategorie, decimal? Satz)>();
             // Set when a group has no lines or allowances yet declares a nonzero base; missing
@@ -141,18 +141,18 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
                     // zero-tax categories, so the precise pass can still win on fewer corrections.
                     decimal spiel = !genau && z.Ubl && !IstOhneSteuer(g.Kategorie)
                         ? Rundungsspiel(pos.Count + abs.Count) : 0;
-                    basis = avs(g.Basis, summe, spiel);
+                    basis = Abgleichen(g.Basis, summe, spiel);
                 }
 
                 decimal steuer;
                 if (IstOhneSteuer(g.Kategorie))
-                    steuer = avs(g.Steuer, 0, 0);
+                    steuer = Abgleichen(g.Steuer, 0, 0);
                 else if (g.Satz != null)
-                    steuer = avs(g.Steuer, Rundung.Steuer(basis, g.Satz.Value),
+                    steuer = Abgleichen(g.Steuer, Rundung.Steuer(basis, g.Satz.Value),
                         genau ? 0 : Rundungsspiel(pos.Count + abs.Count));
                 else
                     steuer = g.Steuer.Wert ?? 0;
-                i += steuer;
+                steuerSumme += steuer;
             }
 
             // --- Fehlende Gruppen ---
@@ -188,29 +188,29 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
                 decimal? satz = neu.Satz;
                 // Zero-tax categories get rate 0, except "O", which carries no rate at all; a
                 // taxed category without a rate cannot form a group.
-                decimal? ctr = !IstOhneSteuer(kat) ? satz
+                decimal? gruppenSatz = !IstOhneSteuer(kat) ? satz
                     : (kat == "O" ? default(decimal?) : 0);
-                if (!IstOhneSteuer(kat) && !ctr.HasValue) return null; // unauflösbar
+                if (!IstOhneSteuer(kat) && !gruppenSatz.HasValue) return null; // unauflösbar
 
                 var pos = z.Positionen.Where(p => Passt(p.Kategorie, p.Satz, kat, satz)).ToList();
                 var abs = z.Abschlaege.Where(a => Passt(a.Kategorie, a.Satz, kat, satz)).ToList();
-                decimal zWert = Rundung.Runde2(pos.Sum(p => p.Netto.Wert.Value))
+                decimal gruppenBasis = Rundung.Runde2(pos.Sum(p => p.Netto.Wert.Value))
                     + Rundung.Runde2(abs.Where(a => a.IstZuschlag).Sum(a => a.Betrag.Wert.Value))
                     - Rundung.Runde2(abs.Where(a => !a.IstZuschlag).Sum(a => a.Betrag.Wert.Value));
-                decimal zSt = IstOhneSteuer(kat) ? 0 : Rundung.Steuer(zWert, ctr.Value);
-                r.Gruppen.Add(new NeueGruppe(kat, ctr, zWert, zSt));
-                i += zSt;
+                decimal gruppenSteuer = IstOhneSteuer(kat) ? 0 : Rundung.Steuer(gruppenBasis, gruppenSatz.Value);
+                r.Gruppen.Add(new NeueGruppe(kat, gruppenSatz, gruppenBasis, gruppenSteuer));
+                steuerSumme += gruppenSteuer;
             }
 
             // Without any tax group the declared tax total is kept as it stands rather than forced
             // to 0.
-            decimal ts = avt("BT-110", z.Gruppen.Count != 0 || r.Gruppen.Count != 0
-                ? avs(s["BT-110"], Rundung.Runde2(i)) : (s["BT-110"].Wert ?? 0));
-            decimal gesamt = avt("BT-112", avs(s["BT-112"], Rundung.Runde2(h + ts)));
+            decimal steuerGesamt = AlsSoll("BT-110", z.Gruppen.Count != 0 || r.Gruppen.Count != 0
+                ? Abgleichen(s["BT-110"], Rundung.Runde2(steuerSumme)) : (s["BT-110"].Wert ?? 0));
+            decimal gesamt = AlsSoll("BT-112", Abgleichen(s["BT-112"], Rundung.Runde2(nettoGesamt + steuerGesamt)));
 
             // Amount due = total with tax - prepaid (BT-113) + rounding (BT-114); e.g. 119.00 -
             // 20.00 + 0.01 = 99.01.
-            avt("BT-115", avs(s["BT-115"], Rundung.Runde2((gesamt - (s["BT-113"].Wert ?? 0)) + (s["BT-114"].Wert ?? 0))));
+            AlsSoll("BT-115", Abgleichen(s["BT-115"], Rundung.Runde2((gesamt - (s["BT-113"].Wert ?? 0)) + (s["BT-114"].Wert ?? 0))));
 
             return r;
         }
@@ -226,8 +226,8 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
             // Allowances in a missing category would have to move too, which this never does.
             if (z.Abschlaege.Any(a => fehlend.Any(f => Passt(a.Kategorie, a.Satz, f.Kategorie, f.Satz))))
                 return null; // Rabatt gehört nie zu verschobenen Positionen
-            var z2 = new List<(Position, Steuergruppe)>();
-            var zg = new Dictionary<Steuergruppe, decimal>();
+            var umzuege = new List<(Position, Steuergruppe)>();
+            var zugeordnet = new Dictionary<Steuergruppe, decimal>();
             foreach (var f in fehlend)
             {
                 var pos = z.Positionen.Where(p => Passt(p.Kategorie, p.Satz, f.Kategorie, f.Satz)).ToList();
@@ -253,16 +253,16 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
                     bool kOk = p.Kategorie?.Trim() == g.Kategorie.Trim() || p.KategorieElement != null;
                     bool sOk = p.Satz == g.Satz || p.SatzElement != null;
                     if (!kOk || !sOk) return null;
-                    z2.Add((p, g));
+                    umzuege.Add((p, g));
                 }
                 // Several missing sets may land on one group, so their sums accumulate.
-                zg[g] = (zg.TryGetValue(g, out var sf) ? sf : 0) + summe;
+                zugeordnet[g] = (zugeordnet.TryGetValue(g, out var sf) ? sf : 0) + summe;
             }
             // Rechecked on the accumulated sums, since per-set checks alone would let two sets
             // overfill one group.
-            if (zg.Any(x => x.Key.Basis.Wert.Value != sollBasis[x.Key] + x.Value))
+            if (zugeordnet.Any(x => x.Key.Basis.Wert.Value != sollBasis[x.Key] + x.Value))
                 return null;
-            return z2;
+            return umzuege;
         }
 
         public static IReadOnlyCollection<string> Abhaengig(string feld)

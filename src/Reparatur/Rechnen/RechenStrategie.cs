@@ -104,17 +104,17 @@ public sealed class RechenStrategie : IStrategie
 	    string wert = null, wertPfad = null, neu = null;
 
 	    // BT-5 ohne Leerraum.
-	    var proBedingung = z.Ubl
+	    var waehrungsElement = z.Ubl
 		    ? Hilfe.Kind(karte.Wurzel, "DocumentCurrencyCode")
 		    : Hilfe.Kind(Hilfe.Kopfabrechnung(karte), "InvoiceCurrencyCode");
 	    // The comparison is against the trimmed BT-5, so any difference here is surrounding
 	    // whitespace.
-	    if (proBedingung is not null && Hilfe.Wert(karte, proBedingung) != bt5)
+	    if (waehrungsElement is not null && Hilfe.Wert(karte, waehrungsElement) != bt5)
 	    {
-		    eingriffe.Add(Eingriff.WertSetzen(proBedingung.Knotenpfad, bt5, "Leerraum um die Rechnungswährung entfernt: " + bt5));
+		    eingriffe.Add(Eingriff.WertSetzen(waehrungsElement.Knotenpfad, bt5, "Leerraum um die Rechnungswährung entfernt: " + bt5));
 		    schritte.Add("Leerraum um die Rechnungswährung (BT-5) entfernt");
-		    wert = Hilfe.Wert(karte, proBedingung);
-		    wertPfad = proBedingung.Knotenpfad;
+		    wert = Hilfe.Wert(karte, waehrungsElement);
+		    wertPfad = waehrungsElement.Knotenpfad;
 		    neu = bt5;
 	    }
 
@@ -133,16 +133,16 @@ public sealed class RechenStrategie : IStrategie
 	    if (pure && (st is not null) && summen.Count == 2 && summen.All(x => Waehrung(karte, x) == bt5) && Hilfe.Getrimmt(karte, summen[0]) == Hilfe.Getrimmt(karte, summen[1]))
 	    {
 		    var summe = summen.First(x => x != st);
-		    var hlle = z.Ubl ? summe.Eltern : summe;
+		    var huelle = z.Ubl ? summe.Eltern : summe;
 		    // In UBL the whole TaxTotal parent goes, but only if it has no TaxSubtotal, so no
 		    // breakdown rows are lost.
-		    if (hlle is not null && (!z.Ubl || !hlle.Kinder.Any(x => x.Lokal is "TaxSubtotal")))
+		    if (huelle is not null && (!z.Ubl || !huelle.Kinder.Any(x => x.Lokal is "TaxSubtotal")))
 		    {
-			    eingriffe.Add(Eingriff.ElementEntfernen(hlle.Knotenpfad, "Doppelte Umsatzsteuersumme entfernt"));
+			    eingriffe.Add(Eingriff.ElementEntfernen(huelle.Knotenpfad, "Doppelte Umsatzsteuersumme entfernt"));
 			    schritte.Add("Doppelte Umsatzsteuersumme (BT-110) entfernt");
 			    // The ??= keeps the first step's old value and path as the displayed before-value.
 			    wert ??= Hilfe.Getrimmt(karte, summe);
-			    wertPfad ??= hlle.Knotenpfad;
+			    wertPfad ??= huelle.Knotenpfad;
 		    }
 	    }
 
@@ -234,11 +234,11 @@ public sealed class RechenStrategie : IStrategie
 	    }
 
 	    var erg = Neuberechnung.Beste(z);
-	    var nurTexteohneSumme = !z.Ubl && z.Summenelement == null;
+	    var ciiOhneSummenblock = !z.Ubl && z.Summenelement == null;
 	    // A result with Zahl 0 means nothing to recalculate; then only BT-110 and BT-112 can still
 	    // be repaired through their currency codes. CII invoices without a totals element are
 	    // excluded so they can still receive a new totals block.
-	    if (erg is { Zahl: 0 } && !nurTexteohneSumme)
+	    if (erg is { Zahl: 0 } && !ciiOhneSummenblock)
 	    {
 		    if (feld == "BT-110" || feld == "BT-112")
 		    {
@@ -247,7 +247,7 @@ public sealed class RechenStrategie : IStrategie
 		    return null;
 	    }
 
-	    if (erg is null || (erg.Zahl == 0 && !nurTexteohneSumme))
+	    if (erg is null || (erg.Zahl == 0 && !ciiOhneSummenblock))
 	    {
 		    return null;
 	    }
@@ -286,11 +286,11 @@ public sealed class RechenStrategie : IStrategie
 		    schritte.Add("doppelte Zeile der Steueraufschlüsselung " + Zeile(gruppe.Kategorie, gruppe.Satz) + " entfernt (Basis " + (gruppe.Basis.Wert is { } basis ? Rundung.Anzeige(basis) : "?") + ", Steuer " + (gruppe.Steuer.Wert is { } steuer ? Rundung.Anzeige(steuer) : "?") + ")");
 	    }
 
-	    var blockte = Eingriffe.Summenblock(erg, z, pos, k.Karte);
-	    if (blockte.HasValue)
+	    var summenblock = Eingriffe.Summenblock(erg, z, pos, k.Karte);
+	    if (summenblock.HasValue)
 	    {
-		    eingriffe.Add(blockte.Value.Item1);
-		    schritte.Add(blockte.Value.Item2);
+		    eingriffe.Add(summenblock.Value.Item1);
+		    schritte.Add(summenblock.Value.Item2);
 	    }
 	    else if (!z.Ubl && z.Summenelement == null)
 	    {
@@ -323,7 +323,7 @@ public sealed class RechenStrategie : IStrategie
 			    eingriffe.Add(eingriff);
 		    }
 	    }
-	    else if (blockte is null)
+	    else if (summenblock is null)
 	    {
 		    return null;
 	    }
@@ -373,8 +373,8 @@ public sealed class RechenStrategie : IStrategie
 	    }
 	    // Only removed duplicate rows, with no corrections and no new block, count as a cleanup
 	    // rather than computed amounts.
-	    var Leerpositionen = erg.Weg.Count > 0 && korrekturen.Count == 0 && blockte is null;
-	    var vorspann = Leerpositionen ? "Steueraufschlüsselung bereinigt: " : "Fehlende Beträge berechnet: ";
+	    var nurBereinigt = erg.Weg.Count > 0 && korrekturen.Count == 0 && summenblock is null;
+	    var vorspann = nurBereinigt ? "Steueraufschlüsselung bereinigt: " : "Fehlende Beträge berechnet: ";
 	    return new Vorschlag(befund, eintrag.Code, Reparaturklasse.Bestaetigen, eintrag.Strategie, vorspann + meldung + ".", eingriffe, vorher, nachher, wertPfad, feld: eintrag.Feld);
     }
 	}

@@ -30,16 +30,16 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
             new HashSet<string>(new[] { "S", "Z", "E", "AE", "K", "G", "O", "L", "M", "B" }, StringComparer.Ordinal);
 
         /// <summary>Ob der Indikator eines Abschlags genau <c>true</c> oder <c>false</c> lautet.</summary>
-        internal static bool sz(Abschlag a) => a.Indikator == "true" || a.Indikator == "false";
+        internal static bool IndikatorGueltig(Abschlag a) => a.Indikator == "true" || a.Indikator == "false";
 
         /// <summary>
         /// True only when the category check holds for every line, every line allowance, every
-        /// document allowance and every tax group, and every indicator passes sz; with no entries
+        /// document allowance and every tax group, and every indicator passes IndikatorGueltig; with no entries
         /// at all it is true.
         /// </summary>
-        bool ta(Func<string, bool> kat) =>
-            Positionen.All(p => kat(p.Kategorie) && p.Abschlaege.All(sz))
-            && Abschlaege.All(a => kat(a.Kategorie) && sz(a))
+        bool AlleKategorienErfuellen(Func<string, bool> kat) =>
+            Positionen.All(p => kat(p.Kategorie) && p.Abschlaege.All(IndikatorGueltig))
+            && Abschlaege.All(a => kat(a.Kategorie) && IndikatorGueltig(a))
             && Gruppen.All(g => kat(g.Kategorie));
 
         public bool Eindeutig { get; private set; }
@@ -50,10 +50,10 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
         {
             // Strict check: every category must be present and a known code, and every charge
             // indicator exactly "true" or "false".
-            Eindeutig = ta(k => k != null && Kategorien.Contains(k));
+            Eindeutig = AlleKategorienErfuellen(k => k != null && Kategorien.Contains(k));
             // Looser check: a missing or blank category passes, only a present unknown code fails;
             // indicators are still checked strictly.
-            OhneUngueltigeCodes = ta(k => string.IsNullOrWhiteSpace(k) || Kategorien.Contains(k));
+            OhneUngueltigeCodes = AlleKategorienErfuellen(k => string.IsNullOrWhiteSpace(k) || Kategorien.Contains(k));
         }
 
         /// <summary>

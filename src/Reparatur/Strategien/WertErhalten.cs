@@ -28,8 +28,8 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
                 case "Strasse-oder-Adresszeile":
                     {
                         // An die Strassenzeile anhaengen (UBL StreetName, CII LineOne), sonst wie eine Adresszeile.
-                        var lokalesStelle = Hilfe.Kind(e.Eltern, Hilfe.IstUbl(k) ? "StreetName" : "LineOne");
-                        aktion = lokalesStelle != null ? Anhaengen(lokalesStelle.Lokal, wert, " ") : Adresszeile(kx, e, wert, ", ");
+                        var strassenzeile = Hilfe.Kind(e.Eltern, Hilfe.IstUbl(k) ? "StreetName" : "LineOne");
+                        aktion = strassenzeile != null ? Anhaengen(strassenzeile.Lokal, wert, " ") : Adresszeile(kx, e, wert, ", ");
                         break;
                     }
                 case "BT-9":
@@ -56,11 +56,11 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
                     {
                         // Nur entfernen, wenn eine Steuerangabe im Kopf schon denselben Wert traegt.
                         var besitzer = Hilfe.Kopfabrechnung(k);
-                        var meldeter = Hilfe.Kinder(besitzer, "ApplicableTradeTax")
+                        var kopfWerte = Hilfe.Kinder(besitzer, "ApplicableTradeTax")
                             .Select(t => Hilfe.Kind(t, e.Lokal)).Where(x => x != null).ToList();
                         // The header element is removed only when some ApplicableTradeTax in the
                         // header already holds the same value.
-                        if (!meldeter.Any(x => Hilfe.Getrimmt(k, x) == wert)) return null;
+                        if (!kopfWerte.Any(x => Hilfe.Getrimmt(k, x) == wert)) return null;
                         break;
                     }
                 case "PersonName":
@@ -110,10 +110,10 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
             {
                 // The sibling was found when planning; its absence at run time is treated as an
                 // error rather than silently losing the value.
-                var ctx = Hilfe.Kind(ziel.Eltern, lokal) ?? throw new InvalidOperationException($"{lokal} fehlt.");
-                var alte = Hilfe.Normalisiert(Hilfe.Wert(ed.Karte, ctx));
+                var geschwister = Hilfe.Kind(ziel.Eltern, lokal) ?? throw new InvalidOperationException($"{lokal} fehlt.");
+                var alte = Hilfe.Normalisiert(Hilfe.Wert(ed.Karte, geschwister));
                 var neuWert = alte.Length == 0 ? wert : alte + trenner + wert;
-                return ed.WertSetzen(ctx, neuWert) != null;
+                return ed.WertSetzen(geschwister, neuWert) != null;
             };
         }
 
