@@ -138,14 +138,13 @@ namespace Talrolor.ERechnung.Reparatur
                 felder.Add(f);
             }
 
-            const string pruefCode = Code;
             // The finding is only a warning, so a missing creator address alone does not fail the
             // check.
-            Befund befund = new Befund(pruefCode, Schwere.Warnung, Meldung, null, null, null, null);
+            Befund befund = new Befund(Code, Schwere.Warnung, Meldung, null, null, null, null);
             Nachtrag nachtrag = new Nachtrag(felder, pos, ubl, karte.Wurzel.Knotenpfad);
             Vorschlag v = new Vorschlag(
                 befund,
-                pruefCode,
+                Code,
                 Reparaturklasse.Nachtragen,
                 "Nachtragen",
                 "Bitte trag nach: Deine E-Mail-Adresse als Ersteller.",

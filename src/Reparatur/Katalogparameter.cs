@@ -221,7 +221,6 @@ namespace Talrolor.ERechnung.Reparatur
 
             foreach (var p in e.Parameter)
             {
-                string[] erlaubt;
                 string[] f;
                 // The strategy's own map wins over the shared one, so a strategy can narrow a
                 // shared parameter name such as "ziel" or "quelle".
@@ -234,19 +233,18 @@ namespace Talrolor.ERechnung.Reparatur
                     continue;
                 }
 
-                erlaubt = markiert;
                 // "#Frei" accepts any value, including an empty one, so such values are never
                 // split.
-                if (erlaubt.Contains(Frei)) continue;
+                if (markiert.Contains(Frei)) continue;
                 // Values are comma-separated; each part is trimmed and checked on its own. For
                 // example "BT-1, BT-2" passes under "#Feld", and an empty part between two commas
                 // is reported.
                 foreach (var wert in p.Value.Split(','))
                 {
                     var w = wert.Trim();
-                    if (!erlaubt.Contains(w)
-                        && !(erlaubt.Contains(Feldliste) && RxFeld.IsMatch(w))
-                        && !(erlaubt.Contains("#Liste") && Codelisten.Contains(w)))
+                    if (!markiert.Contains(w)
+                        && !(markiert.Contains(Feldliste) && RxFeld.IsMatch(w))
+                        && !(markiert.Contains("#Liste") && Codelisten.Contains(w)))
                         yield return p.Key + "=" + w + " nicht erlaubt";
                 }
             }

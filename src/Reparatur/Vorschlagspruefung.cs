@@ -276,7 +276,7 @@ namespace Talrolor.ERechnung.Reparatur
         /// </summary>
         public static IReadOnlyList<Feldaenderung> Wirksam(Vorschlag v)
             => v.Operationen.Count > 0 ? v.Aenderungen
-                : (IReadOnlyList<Feldaenderung>)v.Alternativen.FirstOrDefault(a => a.Repariert)?.Aenderungen
+                : v.Alternativen.FirstOrDefault(a => a.Repariert)?.Aenderungen
                   ?? Array.Empty<Feldaenderung>();
 
         /// <summary>

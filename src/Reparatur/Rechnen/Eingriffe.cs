@@ -150,11 +150,10 @@ namespace Talrolor.ERechnung.Reparatur.Rechnen
                 if (begründung != null) zeile.MitKind(new NeuesElement(Q(Cbc, "TaxExemptionReasonCode"), begründung));
                 // TaxScheme comes after the reason code, and in UBL it always carries "VAT".
                 zeile.MitKind(new NeuesElement(Q(Cac, "TaxScheme")).MitKind(new NeuesElement(Q(Cbc, "ID"), "VAT")));
-                var aufschlüsselung = new NeuesElement(Q(Cac, "TaxSubtotal"))
+                return new NeuesElement(Q(Cac, "TaxSubtotal"))
                     .MitKind(Mit(new NeuesElement(Q(Cbc, "TaxableAmount"), Rundung.Text(g.Basis)), z))
                     .MitKind(Mit(new NeuesElement(Q(Cbc, "TaxAmount"), Rundung.Text(g.Steuer)), z))
                     .MitKind(zeile);
-                return aufschlüsselung;
             }
             // Dieselbe Steueraufschlüsselung in der CII-Form.
             var steuerCii = new NeuesElement(Q(Ram, "ApplicableTradeTax"))

@@ -61,7 +61,7 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
             string ist = attribut != null ? Hilfe.Wert(k, attribut) : Hilfe.Wert(k, e);
 
             // A fixed value acts as a one-element list.
-            IReadOnlyCollection<string> liste = fest != null ? (IReadOnlyCollection<string>)new[] { fest }
+            IReadOnlyCollection<string> liste = fest != null ? new[] { fest }
                 : Liste(kx, befund, eintrag);
             if (liste == null) return null;
             string neu = Abbilden(ist, liste,

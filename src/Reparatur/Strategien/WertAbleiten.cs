@@ -297,7 +297,7 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
             var stamm = (m.Groups[1].Value + m.Groups[3].Value).ToUpperInvariant();
             var ziffern = new StringBuilder();
             foreach (var ch in stamm)
-                ziffern.Append(ch >= 'A' && ch <= 'Z' ? ((int)(ch - 'A') + 10).ToString(CultureInfo.InvariantCulture) : ch.ToString());
+                ziffern.Append(ch >= 'A' && ch <= 'Z' ? (ch - 'A' + 10).ToString(CultureInfo.InvariantCulture) : ch.ToString());
             ziffern.Append(m.Groups[4].Value);
             var rest = 0;
             // Reducing modulo 97 one digit at a time avoids building a number too large for int.

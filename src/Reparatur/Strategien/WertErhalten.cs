@@ -89,13 +89,12 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
                     break;
                 default: return null;
             }
-            var aktionStatt = aktion;
             // The carry-over runs before the removal, so the path is looked up again afterwards in
             // case the insertion changed the tree.
             return Talrolor.ERechnung.Reparatur.Eingriff.AufXml(Eingriffsart.Entfernen, pfad, $"{e.Lokal} entfernen, Inhalt übernehmen", (ed, ziel) =>
             {
                 var knoten = ziel.Knotenpfad;
-                var uebernommen = aktionStatt != null && aktionStatt(ed, ziel);
+                var uebernommen = aktion != null && aktion(ed, ziel);
                 var jetzt = ed.Element(knoten) ?? throw new InvalidOperationException("Element nach der Übernahme nicht gefunden.");
                 // The non-short-circuit "|" makes sure the removal always runs, even when the
                 // carry-over already reported success.
