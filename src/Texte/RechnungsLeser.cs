@@ -242,7 +242,7 @@ namespace Talrolor.ERechnung.Texte
             // list was cut when Positionen.Count is smaller.
             var zeilen = Knoten("ram:IncludedSupplyChainTradeLineItem", trans);
             d.PositionenGesamt = zeilen.Count;
-            for (int i = 0; i < zeilen.Count && i < 500; i++)
+            for (int i = 0; i < zeilen.Count && i < Rechnungsdaten.MaxPositionen; i++)
             {
                 var z = zeilen[i];
                 var menge = Erster("ram:SpecifiedLineTradeDelivery/ram:BilledQuantity", z);
@@ -278,7 +278,7 @@ namespace Talrolor.ERechnung.Texte
             string kennzeichen, string prozent, string grundbetrag, string betrag, string grund, string grundcode)
         {
             var r = new List<Positionsanpassung>();
-            for (int i = 0; i < knoten.Count && i < 5; i++)
+            for (int i = 0; i < knoten.Count && i < Rechnungsdaten.MaxPositionsanpassungen; i++)
             {
                 var n = knoten[i];
                 r.Add(new Positionsanpassung
@@ -382,7 +382,7 @@ namespace Talrolor.ERechnung.Texte
             // Credit note lines are cac:CreditNoteLine.
             var zeilen = Knoten(gutschrift ? "/*/cac:CreditNoteLine" : "/*/cac:InvoiceLine");
             d.PositionenGesamt = zeilen.Count;
-            for (int i = 0; i < zeilen.Count && i < 500; i++)
+            for (int i = 0; i < zeilen.Count && i < Rechnungsdaten.MaxPositionen; i++)
             {
                 var z = zeilen[i];
                 // The quantity element name differs between invoice and credit note lines, just
