@@ -252,11 +252,11 @@ namespace Talrolor.ERechnung.Reparatur
 				{
 					foreach (var e in paket.Eingriffe) verworfen.Add(Ueberschneidung.Schluessel(e));
 					liste.Nicht(new NichtRepariert(paket.Vorschlag.Befund,
-						meldung == "Die Stelle dieser Änderung gibt es nach den anderen Reparaturen nicht mehr." ? meldung :
+						meldung == Anwendung.GrundVerloren ? meldung :
 						"Die Änderung ließ sich in dieser Rechnung nicht ausführen.", null));
 				}
 				foreach (var paket in durchlauf.Anwendung?.Verloren ?? new List<Paket>())
-					liste.Nicht(new NichtRepariert(paket.Vorschlag.Befund, "Die Stelle dieser Änderung gibt es nach den anderen Reparaturen nicht mehr.", null));
+					liste.Nicht(new NichtRepariert(paket.Vorschlag.Befund, Anwendung.GrundVerloren, null));
 				// If a round accepted nothing, the editor and the check from the previous round
 				// stay in use.
 				if (durchlauf.Anwendung == null || durchlauf.Pruefung == null) break;

@@ -6,7 +6,7 @@ using System.Threading;
 namespace Talrolor.ERechnung.Reparatur
 {
     /// <summary>Welche Strategie zu welchem Katalogeintrag gehört. Die Zuordnung stammt aus den Attributen der
-    ///   Strategieklassen in der DLL, nicht aus einer Aufzählung in dieser Datei. Eine Strategie wird nur über
+    ///   Strategieklassen in der Assembly, nicht aus einer Aufzählung in dieser Datei. Eine Strategie wird nur über
     ///   einen Katalogeintrag angesteuert: er nennt sie unter <c>STRATEGIE</c>.</summary>
     public sealed class Strategieregister
     {
@@ -21,11 +21,11 @@ namespace Talrolor.ERechnung.Reparatur
             this.strategien = new(strategien.ToDictionary(kv => kv.Key, kv => kv.Value), StringComparer.Ordinal);
         }
 
-        /// <summary>Vorgabe. Sie liegt in der dll und ist beim ersten Zugriff geladen.</summary>
+        /// <summary>Vorgabe. Sie liegt in der Assembly und ist beim ersten Zugriff geladen.</summary>
         public static Strategieregister Standard => Vorgabe.Value;
 
         /// <summary>
-        /// Built once on first access; a strategy named twice in the DLL makes this first access
+        /// Built once on first access; a strategy named twice in the Assembly makes this first access
         /// throw, and the Lazy caches that failure for every later access.
         /// </summary>
         private static readonly Lazy<Strategieregister> Vorgabe = new(() => new(Finde()));
@@ -42,7 +42,7 @@ namespace Talrolor.ERechnung.Reparatur
         /// </summary>
         private static readonly string[] BetragEndungen = { "Amount", "Quantity", "Percent", "Price", "Rate" };
 
-        /// <summary>Jede in der DLL liegende Strategie, unter ihrem Namen.</summary>
+        /// <summary>Jede in der Assembly liegende Strategie, unter ihrem Namen.</summary>
         private static Dictionary<string, IStrategie> Finde()
         {
             Dictionary<string, IStrategie> werk = new(StringComparer.Ordinal);
@@ -59,7 +59,7 @@ namespace Talrolor.ERechnung.Reparatur
                 // One instance per type, shared by every name the type carries, so a strategy must
                 // not keep state between calls.
                 IStrategie strategie = (IStrategie)Activator.CreateInstance(typ)!;
-                // Zwei Strategien unter einem Namen überschrieben sich stumm; das wäre ein Fehler in der DLL.
+                // Zwei Strategien unter einem Namen überschrieben sich stumm; das wäre ein Fehler in der Assembly.
                 foreach (StrategiefamilieAttribute n in namen)
                 {
                     if (werk.ContainsKey(n.Name)) throw new InvalidOperationException("Strategie " + n.Name + " ist doppelt umgesetzt.");

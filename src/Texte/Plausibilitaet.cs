@@ -136,7 +136,7 @@ public static class Plausibilitaet
 
         if (liefer == "DE")
         {
-            befunde.Add(new Befund(LieferlandInland, Schwere.Warnung, "Steuersatz " + Liste(abweichend) + " (Kategorie S), Lieferland DE.", "Lieferanschrift (BG-15), Land (BT-80)"));
+            befunde.Add(new Befund(LieferlandInland, Schwere.Warnung, "Steuersatz " + Liste(abweichend) + " (Kategorie S), Lieferland DE.", OrtLieferland));
             return abweichend;
         }
 
@@ -144,7 +144,7 @@ public static class Plausibilitaet
         // has no country. A foreign buyer makes a foreign rate plausible, for example under OSS.
         if (liefer == "" && (kaeufer == "" || kaeufer == "DE"))
         {
-            befunde.Add(new Befund(LieferlandFehlt, Schwere.Warnung, "Steuersatz " + Liste(abweichend) + " (Kategorie S), keine Lieferanschrift, Käuferland " + ((kaeufer == "") ? "nicht angegeben" : kaeufer) + ".", "Lieferanschrift (BG-15), Land (BT-80)"));
+            befunde.Add(new Befund(LieferlandFehlt, Schwere.Warnung, "Steuersatz " + Liste(abweichend) + " (Kategorie S), keine Lieferanschrift, Käuferland " + ((kaeufer == "") ? "nicht angegeben" : kaeufer) + ".", OrtLieferland));
             return abweichend;
         }
 

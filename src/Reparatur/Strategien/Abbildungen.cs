@@ -36,7 +36,7 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
         /// <summary>Eine Tabelle ganz, für die Einrichtung der Anzeige — nicht für die Strategie selbst.</summary>
         public static IReadOnlyDictionary<string, string[]> Alle(string tabelle) => Tabellen[tabelle].Value;
 
-        /// <summary>Eine Tabelle aus den Ressourcen der DLL: je Zeile Name TAB Codes, durch Komma getrennt;
+        /// <summary>Eine Tabelle aus den Ressourcen der Assembly: je Zeile Name TAB Codes, durch Komma getrennt;
         ///   Leerzeilen und Zeilen mit # bleiben außen vor.</summary>
         private static Dictionary<string, string[]> Lies(string datei)
         {

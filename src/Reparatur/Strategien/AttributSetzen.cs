@@ -205,7 +205,7 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
             string name = fn != null ? Hilfe.Wert(k, fn) : null;
             string endung = name == null ? "" : System.IO.Path.GetExtension(name).TrimStart('.');
 
-            var treffer = endung.Length == 0 ? Array.Empty<string>() : Abbildungen.Codes("mime.txt", endung);
+            var treffer = endung.Length == 0 ? Array.Empty<string>() : Abbildungen.Codes(Abbildungen.Mime, endung);
             return treffer.Count > 0 ? treffer[0] : null;
         }
 
@@ -217,7 +217,7 @@ namespace Talrolor.ERechnung.Reparatur.Strategien
             if (mw == null) return null;
 
             // die erste Endung der Liste
-            string endung = Abbildungen.Alle("mime.txt").Where(kv => kv.Key.IndexOf('/') < 0 && kv.Value[0] == mw)
+            string endung = Abbildungen.Alle(Abbildungen.Mime).Where(kv => kv.Key.IndexOf('/') < 0 && kv.Value[0] == mw)
                                                    .Select(kv => kv.Key).FirstOrDefault();
             // The document identifier is taken from the grandparent's ID or else from the parent's
             // IssuerAssignedID.
