@@ -189,9 +189,9 @@ namespace Talrolor.ERechnung.Kern
                 Wache.Takt();
                 var ef = pdf.Aufloesen(spec.Hole("EF")) as PdfDict;
                 if (ef == null) continue;
-                var kopf = ef.Hole("F") as PdfRef;
-                if (kopf == null) continue;
-                var strom = pdf.Aufloesen(kopf) as PdfStream;
+                var stromVerweis = ef.Hole("F") as PdfRef;
+                if (stromVerweis == null) continue;
+                var strom = pdf.Aufloesen(stromVerweis) as PdfStream;
                 // A reference that does not resolve to a stream yields empty data and is then
                 // handled as non-XML.
                 byte[] daten = strom != null ? pdf.StreamDaten(strom) : new byte[0];
@@ -206,7 +206,7 @@ namespace Talrolor.ERechnung.Kern
                     continue;
                 }
                 byte[] bez = Skalar(spec, "AFRelationship");
-                xmls.Add(new Anhang { Name = name, Inhalt = daten, Spec = spec, Strom = kopf, Beziehung = bez == null ? null : Latin1Text(bez) });
+                xmls.Add(new Anhang { Name = name, Inhalt = daten, Spec = spec, Strom = stromVerweis, Beziehung = bez == null ? null : Latin1Text(bez) });
             }
         }
 

@@ -39,18 +39,18 @@ namespace Talrolor.ERechnung.Kern {
 					continue;
 				}
 
-				var mitPraefix = RxPraefix.Replace(schritt, string.Empty, 1);
-				var treffer = RxPosition.Match(mitPraefix);
+				var ohnePraefix = RxPraefix.Replace(schritt, string.Empty, 1);
+				var treffer = RxPosition.Match(ohnePraefix);
 				if (treffer.Success) {
-					mitPraefix = "Position " + (treffer.Groups[1].Success ? treffer.Groups[1].Value : "1");
+					ohnePraefix = "Position " + (treffer.Groups[1].Success ? treffer.Groups[1].Value : "1");
 					// Only the first line item is remembered, so nested items do not move the kept
 					// position.
 					position ??= teile.Count;
 				} else {
-					mitPraefix = RxErste.Replace(mitPraefix, string.Empty, 1);
+					ohnePraefix = RxErste.Replace(ohnePraefix, string.Empty, 1);
 				}
 
-				teile.Add(mitPraefix);
+				teile.Add(ohnePraefix);
 			}
 
 			if (teile.Count > 4) {

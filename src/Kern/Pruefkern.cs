@@ -283,7 +283,7 @@ namespace Talrolor.ERechnung.Kern {
         public static List<Befund> Befunde(IEnumerable<Berichtsmeldung> meldungen, IReadOnlyDictionary<string, string> customLevel) {
             List<Befund> alle = new List<Befund>();
             HashSet<string> gesehen = new HashSet<string>(StringComparer.Ordinal);
-            int roh = 0;
+            int verschiedene = 0;
             foreach (Berichtsmeldung m in meldungen) {
                 string text = PhpText.Trim(RxLeerraum.Replace(m.Text, " "));
                 string stufe = m.Stufe;
@@ -308,21 +308,21 @@ namespace Talrolor.ERechnung.Kern {
                 // same message at two places stays twice; the count for truncation includes only
                 // distinct messages.
                 if (gesehen.Add(code + "|" + lagekennung + "|" + text)) {
-                    roh++;
+                    verschiedene++;
                     string position = zeile != null ? "Zeile " + zeile : Pfadkuerzung.Kuerze(lagekennung);
                     alle.Add(new Befund(code == "" ? "unbekannt" : code, SchwereVon(stufe),
                         PhpText.KuerzeAufBreite(text, MaxText, "…"), position == "" ? null : position,
                         m.OriginalZeile, m.OriginalSpalte, m.Knotenpfad));
                 }
             }
-            if (roh <= MaxBefunde) return alle;
+            if (verschiedene <= MaxBefunde) return alle;
             // Only when more than MaxBefunde distinct messages remain: errors first, then
             // warnings, then info, each group keeping its original order; e.g. 620 distinct
             // messages keep 500 and add one info noting 120 more.
             return alle.Select((b, i) => new { b, i }).OrderBy(x => Rang(x.b.Schwere)).ThenBy(x => x.i).Take(MaxBefunde)
                 .Select(x => x.b).Concat(new[] {
                     new Befund("IC-REPORT-TRUNCATED", Schwere.Info,
-                        "Weitere " + (roh - MaxBefunde) + " Meldungen wurden nicht angezeigt.")
+                        "Weitere " + (verschiedene - MaxBefunde) + " Meldungen wurden nicht angezeigt.")
                 }).ToList();
         }
 

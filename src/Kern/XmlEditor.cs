@@ -309,8 +309,7 @@ namespace Talrolor.ERechnung.Kern
         private Char DokumentAnfuehrung()
         {
             // With no attribute in the whole file the double quote is used.
-            var alle = Karte.Elemente.SelectMany(e => e.Attribute).FirstOrDefault();
-            return alle?.Anfuehrung ?? '"';
+            return Karte.Elemente.SelectMany(e => e.Attribute).FirstOrDefault()?.Anfuehrung ?? '"';
         }
 
         /// <summary>Entfernt ein Element samt Leerraum nebst einer frei gewordenen Zeile; der bisherige Inhalt steht in der Änderung.</summary>

@@ -113,11 +113,10 @@ namespace Talrolor.ERechnung.Kern
             {
                 string ug = RxZeilenangabe.Replace(e.Message, "").Trim();
                 if (ug == "") ug = "unbekannter Fehler";
-                string ZeileNr = "Die XML-Datei ist beschädigt: " + ug + " (Zeile " + e.LineNumber + ")";
-                string XZCodNr = "IC-XML-INVALID";
+                string meldung = "Die XML-Datei ist beschädigt: " + ug + " (Zeile " + e.LineNumber + ")";
                 // A LineNumber of 0 means the line is unknown, so it becomes null.
-                int? ZeileNi = e.LineNumber > 0 ? e.LineNumber : (int?)null;
-                throw new XmlUngueltig(ZeileNr, XZCodNr, ZeileNi);
+                int? zeile = e.LineNumber > 0 ? e.LineNumber : (int?)null;
+                throw new XmlUngueltig(meldung, "IC-XML-INVALID", zeile);
             }
             finally { Thread.CurrentThread.CurrentUICulture = vor; }
         }

@@ -123,7 +123,7 @@ internal static class Flate
                     1 => links,
                     2 => oberes,
                     3 => (links + oberes) / 2,
-                    4 => AufwendigePraediktion(links, oberes, obenLinks),
+                    4 => Paeth(links, oberes, obenLinks),
                     _ => throw new PdfFehler("Praediktor-Zeilentyp " + filter),
                 };
                 // Addition is modulo 256 through the byte cast, as PNG filters require.
@@ -141,7 +141,7 @@ internal static class Flate
     }
 
     /// <summary>Paeth-Vorhersage: der Nachbar, der der Schätzung links + oben − obenlinks am nächsten liegt.</summary>
-    private static int AufwendigePraediktion(int links, int oberes, int obenLinks)
+    private static int Paeth(int links, int oberes, int obenLinks)
     {
         int schaetzung = links + oberes - obenLinks;
         int abstandLinks = Math.Abs(schaetzung - links);

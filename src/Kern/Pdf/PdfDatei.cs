@@ -96,7 +96,7 @@ namespace Talrolor.ERechnung.Kern.Pdf
             // through Length, an object stream or a reference chain.
             if (!inArbeit.Add(nr)) throw new PdfFehler("Verweiszyklus");
             PdfObjekt o;
-            bool nachGrundErwogen = false;
+            bool nachsuchen = false;
             try
             {
                 if (e.Art == 1)
@@ -108,7 +108,7 @@ namespace Talrolor.ERechnung.Kern.Pdf
                         // During the scan or the chain walk the object is not retried: the scan
                         // would call itself again, or the chain would be replaced halfway through.
                         if (gescannt || imAufbau) throw;
-                        nachGrundErwogen = true;
+                        nachsuchen = true;
                         o = null;
                     }
                 }
@@ -117,7 +117,7 @@ namespace Talrolor.ERechnung.Kern.Pdf
             finally { inArbeit.Remove(nr); }
             // The scan runs only after the inArbeit entry is removed; otherwise the retry below
             // would report its own number as a reference cycle.
-            if (nachGrundErwogen)
+            if (nachsuchen)
             {
                 Scanne();
                 // After Scanne() has run, gescannt is set, so this retry cannot start a second
@@ -418,7 +418,7 @@ namespace Talrolor.ERechnung.Kern.Pdf
             // The object is identified by reference identity in the cache, so only an object that
             // was resolved earlier can be found.
             foreach (KeyValuePair<int, PdfObjekt> kv in cache)
-                if (ReferenceEquals(kv.Value, o) && xref.TryGetValue(kv.Key, out Eintrag nr) && nr.Art != 0)
+                if (ReferenceEquals(kv.Value, o) && xref.TryGetValue(kv.Key, out Eintrag eintrag) && eintrag.Art != 0)
                     return kv.Key;
             return null;
         }
@@ -436,10 +436,10 @@ namespace Talrolor.ERechnung.Kern.Pdf
             // The fields are pushed in reverse so that they pop in array order.
             for (int i = felder.Elemente.Count - 1; i >= 0; i--) zu.Push((felder.Elemente[i], null, 0));
             var gesehen = new HashSet<PdfDict>();
-            int gebudget = MaxFelder;
+            int budget = MaxFelder;
             // Every node popped costs one unit of the budget, duplicates and non-dicts included.
             // The search stops after MaxFelder nodes and answers false.
-            while (zu.Count > 0 && gebudget-- > 0)
+            while (zu.Count > 0 && budget-- > 0)
             {
                 (PdfObjekt ko, string? vererbt, int ktiefe) = zu.Pop();
                 if (Sicher(ko) is not PdfDict k || !gesehen.Add(k)) continue;

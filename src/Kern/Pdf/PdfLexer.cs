@@ -280,11 +280,11 @@ namespace Talrolor.ERechnung.Kern.Pdf
         private PdfObjekt LeseZahlOderRef()
         {
             int start = Pos;
-            bool barzahl = false;
+            bool negativ = false;
             // Several signs are accepted; any '-' makes the value negative.
             while (Pos < d.Length && (d[Pos] == (byte)'+' || d[Pos] == (byte)'-'))
             {
-                if (d[Pos] == (byte)'-') barzahl = true;
+                if (d[Pos] == (byte)'-') negativ = true;
                 Pos++;
             }
             int vorKomma = Pos;
@@ -307,7 +307,7 @@ namespace Talrolor.ERechnung.Kern.Pdf
                 }
             }
             if (ziffern == 0) throw new PdfFehler("Zahl erwartet an " + start);
-            if (barzahl) wert = -wert;
+            if (negativ) wert = -wert;
             if (!ganz) return new PdfZahl(wert, false);
             // Integers over 10^15 are rejected so that the cast to long and the whole-number text
             // stay exact.

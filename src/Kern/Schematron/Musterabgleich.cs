@@ -103,24 +103,24 @@ namespace Talrolor.ERechnung.Kern.Schematron
                     && (n.Art == XPathNodeType.Attribute || n.Art == XPathNodeType.Namespace || n.Art == XPathNodeType.Root))
                 return false;
             if (!Auswerter.Passt(n.Navigator, s.Knotentest, Auswerter.Hauptart(s.Achse))) return false;
-            bool ohnePosition = !Von(s).OhnePosition;
-            if (!ohnePosition && !Praedikate(s.Praedikate, n, k)) return false;
+            bool mitPosition = !Von(s).OhnePosition;
+            if (!mitPosition && !Praedikate(s.Praedikate, n, k)) return false;
 
             switch (s.Achse)
             {
-                case Axis.Self: return (!ohnePosition || Ergibt(s, n, n, k)) && weiter(n);
+                case Axis.Self: return (!mitPosition || Ergibt(s, n, n, k)) && weiter(n);
                 case Axis.Child:
                 case Axis.Attribute:
                 case Axis.Namespace:
                     // For child, attribute and namespace steps the parent is the only possible
                     // context. A node without a parent cannot match.
-                    if (n.Eltern() is Knoten v && (!ohnePosition || Ergibt(s, v, n, k))) return weiter(v);
+                    if (n.Eltern() is Knoten v && (!mitPosition || Ergibt(s, v, n, k))) return weiter(v);
                     return false;
                 default:
                     // For descendant the search starts at the parent, because the context node
                     // itself is excluded. For descendant-or-self it starts at n.
                     for (var vor = s.Achse == Axis.Descendant ? n.Eltern() : n; vor != null; vor = vor.Eltern())
-                        if ((!ohnePosition || Ergibt(s, vor, n, k)) && weiter(vor)) return true;
+                        if ((!mitPosition || Ergibt(s, vor, n, k)) && weiter(vor)) return true;
                     return false;
             }
         }
@@ -232,7 +232,7 @@ namespace Talrolor.ERechnung.Kern.Schematron
                         if (i > 0 && !(s is Schritt) && IstVerankert(s))
                             Fehler("verankerter Teil mitten im Pfad: " + s);
                         // Steps recognised as descendant steps are not checked individually.
-                        if (!(s is Schritt shritt && Auswerter.IstNachfahrenSchritt(shritt))) PruefeForm(s, datei, regel);
+                        if (!(s is Schritt schritt && Auswerter.IstNachfahrenSchritt(schritt))) PruefeForm(s, datei, regel);
                     }
                     break;
                 case Filter f:

@@ -120,13 +120,13 @@ namespace Talrolor.ERechnung.Kern.Schematron
             }
             // Unsupported settings are rejected before any generator-specific reader runs.
             PruefeStandardattribute(wurzel, pfad);
-            string funktionsVersion = wurzel.Descendants(XName.Get("prefLabel", "http://www.w3.org/2004/02/skos/core#")).Select(e => e.Value.Trim()).FirstOrDefault(v => v.StartsWith("SchXslt/", StringComparison.Ordinal));
+            string generatorText = wurzel.Descendants(XName.Get("prefLabel", "http://www.w3.org/2004/02/skos/core#")).Select(e => e.Value.Trim()).FirstOrDefault(v => v.StartsWith("SchXslt/", StringComparison.Ordinal));
             // SchXslt is chosen only when both marks are present: a "SchXslt/" label and the
             // namespace declaration on the root. The label alone falls through to the skeleton
             // check.
-            if (funktionsVersion != null && wurzel.Attributes().Any(a => a.IsNamespaceDeclaration && a.Value == "https://doi.org/10.5281/zenodo.1495494"))
+            if (generatorText != null && wurzel.Attributes().Any(a => a.IsNamespaceDeclaration && a.Value == "https://doi.org/10.5281/zenodo.1495494"))
             {
-                return SchXsltLeser.Lies(dokument, pfad, regelOrdner, funktionsVersion);
+                return SchXsltLeser.Lies(dokument, pfad, regelOrdner, generatorText);
             }
             // The skeleton is recognised only when both templates are present: the full-path mode
             // template and a "/" template that writes schematron-output.

@@ -65,7 +65,7 @@ namespace Talrolor.ERechnung.Kern.Schematron
             if (defaults != 3) throw l.Fehler(wurzel, "erwartet 3 Default-Templates mode=\"#all\", gefunden " + defaults);
             if (rootTemplate == null) throw l.Fehler(wurzel, "Template match=\"root()\" fehlt");
 
-            List<(string Id, string Flag, string Modus)> muster = new List<(string, string, string)>();
+            List<(string Id, string Name, string Modus)> muster = new List<(string, string, string)>();
             HashSet<string> modi = new HashSet<string>(StringComparer.Ordinal);
             foreach (XElement ruf in rootTemplate.Descendants(XsltLesen.Xsl + "call-template"))
             {
@@ -94,14 +94,14 @@ namespace Talrolor.ERechnung.Kern.Schematron
                 if (!modi.Add(modus)) throw l.Fehler(dokument, "Modus " + modus + " doppelt");
                 // Fills in the mode for the patterns of this template only, since those of earlier
                 // templates already had theirs set.
-                for (int i = 0; i < muster.Count; i++) if (muster[i].Modus == "") muster[i] = (muster[i].Id, muster[i].Flag, modus);
+                for (int i = 0; i < muster.Count; i++) if (muster[i].Modus == "") muster[i] = (muster[i].Id, muster[i].Name, modus);
             }
             // Every named template must be reached from the root template; one left over is
             // reported rather than ignored.
             if (templates.Count > 0) throw l.Fehler(templates.Values.First(), "unbenutztes Template " + templates.Keys.First());
 
             Dictionary<string, List<Regel>> regeln2 = new Dictionary<string, List<Regel>>(StringComparer.Ordinal);
-            foreach ((string Id, string Flag, string Modus) m in muster)
+            foreach ((string Id, string Name, string Modus) m in muster)
             {
                 if (regeln2.ContainsKey(m.Id)) throw l.Fehler(rootTemplate, "Muster " + m.Id + " doppelt");
                 regeln2[m.Id] = new List<Regel>();
@@ -121,7 +121,7 @@ namespace Talrolor.ERechnung.Kern.Schematron
                 liste.Add(r);
             }
             // Higher priority first, e.g. rules with 5, 3 and 4 are kept as 5, 4, 3.
-            IReadOnlyList<Muster> alleMuster = muster.Select(m => new Muster(m.Id, m.Flag, m.Modus, Durchlauf.AlleKnoten, regeln2[m.Id].OrderByDescending(r => r.Prioritaet).ToList())).ToList();
+            IReadOnlyList<Muster> alleMuster = muster.Select(m => new Muster(m.Id, m.Name, m.Modus, Durchlauf.AlleKnoten, regeln2[m.Id].OrderByDescending(r => r.Prioritaet).ToList())).ToList();
             List<string> hinweise = new List<string>();
             IReadOnlyList<Funktionsdefinition> funktionen = EigeneFunktionen.Lies(wurzel, l, hinweise);
             return new Regelwerk(l, Generator.SchXslt, generatorText, wurzel, variablen, alleMuster, funktionen, hinweise, regelOrdner);

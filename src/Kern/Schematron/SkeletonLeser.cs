@@ -112,7 +112,7 @@ namespace Talrolor.ERechnung.Kern.Schematron
           throw l.Fehler(aufruf, "Modus " + modus + " doppelt aufgerufen");
         // A sum other than 11 means a default template is missing or duplicated; either way the
         // mode is rejected. For example, two text() templates and one @*|node() give 12.
-        if (!defaults.TryGetValue(modus, out var fehlt) || fehlt != 1 + 10)
+        if (!defaults.TryGetValue(modus, out var summe) || summe != 1 + 10)
           throw l.Fehler(aufruf, "Default-Templates für Modus " + modus + " fehlen");
 
         var regeln = regelTemplates.TryGetValue(modus, out var gefunden)

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using SoXPath = Talrolor.ERechnung.Kern.XPath;
+using KernXPath = Talrolor.ERechnung.Kern.XPath;
 
 namespace Talrolor.ERechnung.Kern.Schematron;
 
@@ -44,7 +44,7 @@ internal sealed class XsltLesen
         {
             // Malformed XML surfaces as the same Ladefehler type as the other load errors, with
             // only the file name, not the full path.
-            throw new SoXPath.Ladefehler($"{Path.GetFileName(pfad)}: kein wohlgeformtes XML ({iex.Message})");
+            throw new KernXPath.Ladefehler($"{Path.GetFileName(pfad)}: kein wohlgeformtes XML ({iex.Message})");
         }
     }
 
@@ -54,7 +54,7 @@ internal sealed class XsltLesen
     /// </summary>
     public static int Zeile(XObject o) => ((IXmlLineInfo)o).LineNumber;
 
-    public SoXPath.Ladefehler Fehler(XObject wo, string text) =>
+    public KernXPath.Ladefehler Fehler(XObject wo, string text) =>
         new($"{Path.GetFileName(Datei)}, Zeile {Zeile(wo)}: {text}");
 
     /// <summary>Anzeige des lexikalischen Namens eines in der Version gelesenen Elements.</summary>
@@ -180,29 +180,29 @@ internal sealed class XsltLesen
         }
     }
 
-    public SoXPath.Ast Ausdruck(string text, XElement bereich, XObject wo)
+    public KernXPath.Ast Ausdruck(string text, XElement bereich, XObject wo)
     {
         // Parser errors are rethrown with file name and the line of the given node, usually the
         // attribute.
-        try { return SoXPath.Parser.Parse(text, (IDictionary<string, string>)Namensraeume(bereich)); }
-        catch (SoXPath.Ladefehler iex) { throw Fehler(wo, iex.Message); }
+        try { return KernXPath.Parser.Parse(text, (IDictionary<string, string>)Namensraeume(bereich)); }
+        catch (KernXPath.Ladefehler iex) { throw Fehler(wo, iex.Message); }
     }
 
-    public SoXPath.Ast Ausdruck(XElement e, string attribut) =>
+    public KernXPath.Ast Ausdruck(XElement e, string attribut) =>
         Ausdruck(Pflicht(e, attribut), e, e.Attribute(attribut)!);
 
-    public SoXPath.Ast Muster(string text, XElement bereich, XObject wo)
+    public KernXPath.Ast Muster(string text, XElement bereich, XObject wo)
     {
-        try { return SoXPath.Parser.ParseMuster(text, (IDictionary<string, string>)Namensraeume(bereich)); }
-        catch (SoXPath.Ladefehler iex) { throw Fehler(wo, iex.Message); }
+        try { return KernXPath.Parser.ParseMuster(text, (IDictionary<string, string>)Namensraeume(bereich)); }
+        catch (KernXPath.Ladefehler iex) { throw Fehler(wo, iex.Message); }
     }
 
-    public SoXPath.Sequenztyp? Typ(XElement e)
+    public KernXPath.Sequenztyp? Typ(XElement e)
     {
         XAttribute? a = e.Attribute("as");
         if (a is null) return null;
-        try { return SoXPath.Parser.ParseSequenztyp(a.Value, (IDictionary<string, string>)Namensraeume(e)); }
-        catch (SoXPath.Ladefehler iex) { throw Fehler(a, iex.Message); }
+        try { return KernXPath.Parser.ParseSequenztyp(a.Value, (IDictionary<string, string>)Namensraeume(e)); }
+        catch (KernXPath.Ladefehler iex) { throw Fehler(a, iex.Message); }
     }
 
     /// <summary>Löst einen lexikalischen Namen aus dem XSLT-Dokument in Qualifizierten Namen auf.</summary>
@@ -235,7 +235,7 @@ internal sealed class XsltLesen
                 throw Fehler(e, $"xsl:param required=\"{erforderlich}\" wird nicht unterstützt");
         }
         XmlQualifiedName name = QName(Pflicht(e, "name"), e, e);
-        SoXPath.Sequenztyp? typ = Typ(e);
+        KernXPath.Sequenztyp? typ = Typ(e);
         XAttribute? sel = e.Attribute("select");
         List<XNode> inhalt = Inhalt(e);
         if (funktionsparameter)
@@ -244,7 +244,7 @@ internal sealed class XsltLesen
             if (sel is not null || inhalt.Count > 0) throw Fehler(e, "Funktionsparameter mit Vorgabewert");
         }
         if (sel is not null && inhalt.Count > 0) throw Fehler(e, "xsl:variable mit select und Inhalt (XTSE0620)");
-        SoXPath.Ast? avt = sel is null ? null : Ausdruck(sel.Value, e, sel);
+        KernXPath.Ast? ausdruck = sel is null ? null : Ausdruck(sel.Value, e, sel);
         IReadOnlyList<TextTeil>? teile = null;
         IReadOnlyList<Anweisung>? rumpf = null;
         if (inhalt.Count > 0)
@@ -254,7 +254,7 @@ internal sealed class XsltLesen
             if (typ is null) teile = Textteile(e);
             else rumpf = Rumpf(e, $"Inhalt von ${name.Name}");
         }
-        return new Variable(name, parameter, typ, (string?)e.Attribute("as"), sel?.Value, avt, teile, rumpf, Zeile(e));
+        return new Variable(name, parameter, typ, (string?)e.Attribute("as"), sel?.Value, ausdruck, teile, rumpf, Zeile(e));
     }
 
     /// <summary>Liest den Textinhalt (xsl:text, xsl:value-of, Literaltext) eines Behälters ein.</summary>

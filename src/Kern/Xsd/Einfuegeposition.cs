@@ -220,13 +220,13 @@ public sealed class Einfuegeposition {
         }
         // Zuerst streng, dann ohne Mindestbelegung: die hinterste
         // Stelle, an der die Folge mit dem Element gültig ist.
-        foreach( bool anderswo in new bool[] { false, true } ) {
+        foreach( bool locker in new bool[] { false, true } ) {
             foreach( int stelle in stellen ) {
                 List<XmlQualifiedName> probe =
                     kinder.ToList();
                 probe.Insert( stelle, neu );
                 if( Inhaltsabgleich.Gueltig(
-                        modell, probe, anderswo ) ) {
+                        modell, probe, locker ) ) {
                     return stelle;
                 }
             }

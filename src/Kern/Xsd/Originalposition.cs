@@ -13,17 +13,17 @@ namespace Talrolor.ERechnung.Kern.Xsd
 		public Originalposition(string xml, int abgeschnitten)
 		{
 			// Index of the last newline inside the cut prefix, or -1 if none.
-			int letzterZeilenvorrueckerUndVorher = -1;
+			int letzterZeilenumbruch = -1;
 			for (var i = 0; i < abgeschnitten; i++)
 			{
 				if (xml[i] == '\n')
 				{
 					zeilenVersatz++;
-					letzterZeilenvorrueckerUndVorher = i;
+					letzterZeilenumbruch = i;
 				}
 			}
 
-			var danach = letzterZeilenvorrueckerUndVorher + 1;
+			var danach = letzterZeilenumbruch + 1;
 			// A byte order mark at the start of that line does not count as a column.
 			if (danach < abgeschnitten && xml[danach] == '\uFEFF')
 			{

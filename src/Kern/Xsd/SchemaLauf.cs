@@ -563,7 +563,7 @@ namespace Talrolor.ERechnung.Kern.Xsd
                     if (k.Eltern != null && k.Eltern.NachInhaltsfehler)
                         return;
                     var erwartet = v.GetExpectedParticles();
-                    var nameAufdeck = k.Ns.Length > 0
+                    var anzeigename = k.Ns.Length > 0
                         ? "{" + Inhaltsmodell.Name(k.QName) + "}"
                         : k.Lokal;
 
@@ -583,7 +583,7 @@ namespace Talrolor.ERechnung.Kern.Xsd
                     }
                     else
                         meldung = erwartet.Length > 0
-                            ? XercesCodes.Meldung("cvc-complex-type.2.4.a", nameAufdeck,
+                            ? XercesCodes.Meldung("cvc-complex-type.2.4.a", anzeigename,
                                                   Inhaltsmodell.Liste(erwartet))
                             : XercesCodes.Meldung("cvc-complex-type.2.4.d", k.Rohname);
                     k.IstUnerwartet = true;
@@ -743,11 +743,11 @@ namespace Talrolor.ERechnung.Kern.Xsd
                     if (aufruf != Aufruf.Element)
                         break;
                     var typ = k.XsiTyp == null ? null : XsiTypAufloesen(k.XsiTyp);
-                    var abgeleitet = DeklarierterTyp(k);
+                    var deklariert = DeklarierterTyp(k);
                     // A type that is abstract and also not derived gets the derivation message
                     // first, then cvc-type.2.
-                    if (typ != null && abgeleitet != null && !ReferenceEquals(typ, abgeleitet) &&
-                        !XmlSchemaType.IsDerivedFrom(typ, abgeleitet, XmlSchemaDerivationMethod.Empty))
+                    if (typ != null && deklariert != null && !ReferenceEquals(typ, deklariert) &&
+                        !XmlSchemaType.IsDerivedFrom(typ, deklariert, XmlSchemaDerivationMethod.Empty))
                         MeldeStart(NichtAbgeleitet(k), k, warnung);
                     meldung = XercesCodes.Meldung("cvc-type.2", k.Rohname);
                     break;
