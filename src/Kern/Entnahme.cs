@@ -266,8 +266,7 @@ namespace Talrolor.ERechnung.Kern
             PdfDict baum = null;
             if (namen != null)
             {
-                var obj = Sicher(pdf, namen.Hole("EmbeddedFiles"));
-                baum = obj as PdfDict;
+                baum = Sicher(pdf, namen.Hole("EmbeddedFiles")) as PdfDict;
             }
             if (baum != null)
             {

@@ -97,12 +97,10 @@ internal static class EigeneFunktionen
       }
       IReadOnlyList<Anweisung> rumpf =
         l.Rumpf(inhalt.Skip(i), anzeige);
-      // Copied into a fixed local so the lambda captures this function's parameters.
-      var parameterFest = parameter;
       funktionen.Add(new Funktionsdefinition(
         anzeige, parameter, rumpf,
         new Funktion(name, argumenttypen, sequenztyp,
-          new Funktionsrumpf((k, a) => Rufe(anzeige, parameterFest, rumpf, k, a))),
+          new Funktionsrumpf((k, a) => Rufe(anzeige, parameter, rumpf, k, a))),
         XsltLesen.Zeile(e)));
     }
     return funktionen;

@@ -226,7 +226,7 @@ namespace Talrolor.ERechnung.Kern.Schematron
             if ((string)b.Attribute("location") != "{schxslt:location(.)}") throw l.Fehler(b, "location=\"" + (string)b.Attribute("location") + "\" statt {schxslt:location(.)}");
             // test starts as null so it can only come from an xsl:attribute child, and the keys
             // also list the only attribute names accepted there.
-            Dictionary<string, string> werte = new Dictionary<string, string>(StringComparer.Ordinal) { ["id"] = (string)b.Attribute("id"), ["flag"] = (string)b.Attribute("flag"), ["role"] = (string)b.Attribute("role"), ["test"] = (string)null };
+            Dictionary<string, string> werte = new Dictionary<string, string>(StringComparer.Ordinal) { ["id"] = (string)b.Attribute("id"), ["flag"] = (string)b.Attribute("flag"), ["role"] = (string)b.Attribute("role"), ["test"] = null };
             foreach (string an in werte.Keys.ToList())
             {
                 // Value templates in braces would be evaluated at run time; only fixed strings are

@@ -49,7 +49,7 @@ public sealed class Einfuegeposition {
     public int? Index( KartenElement eltern, XmlQualifiedName name ) {
         XmlSchemaComplexType typ = this.Typ( eltern );
         return typ == null
-            ? (int?)null
+            ? null
             : Index( typ, Namen( eltern ), name );
     }
 

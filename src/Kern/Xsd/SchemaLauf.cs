@@ -275,7 +275,7 @@ namespace Talrolor.ERechnung.Kern.Xsd
 
         private static void Zaehle(SchemaKnoten eltern, SchemaKnoten k)
         {
-            var p = (eltern.Typ as XmlSchemaComplexType) is XmlSchemaComplexType ct ?
+            var p = eltern.Typ is XmlSchemaComplexType ct ?
                     Inhaltsmodell.Zaehlpartikel(ct, k.QName) : null;
             if (p == null)
             {

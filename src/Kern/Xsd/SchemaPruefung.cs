@@ -290,7 +290,7 @@ namespace Talrolor.ERechnung.Kern.Xsd
             // Walks outward through the enclosing declarations and appends their names innermost
             // first, with no separator. An anonymous type inside element "Rechnung" gives
             // "#AnonType_Rechnung".
-            for (var o = (XmlSchemaObject)typ.Parent; o != null && !(o is XmlSchema); o = o.Parent)
+            for (var o = typ.Parent; o != null && !(o is XmlSchema); o = o.Parent)
             {
                 switch (o)
                 {
