@@ -79,7 +79,7 @@ namespace Talrolor.ERechnung.Kern
           ExceptionDispatchInfo fehler = null;
           var faden = System.Threading.Thread.CurrentThread;
           var arbeiter = new System.Threading.Thread(() =>
-          { EigeneFunktionen.Grenze = 2000;
+          { EigeneFunktionen.Grenze = EigeneFunktionen.MaxTiefeGrosserStapel;
             // The exception is captured so that it is rethrown on the caller with its original
             // stack trace.
             try { ergebnis = aufgabe(); } catch (Exception ex) { fehler = ExceptionDispatchInfo.Capture(ex); }

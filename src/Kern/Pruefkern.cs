@@ -66,7 +66,7 @@ namespace Talrolor.ERechnung.Kern {
             if (!fi.Exists || fi.Length == 0) throw new UngueltigeDatei("Die Datei ist leer.");
             // The limit is 10 MiB, 10485760 bytes; a missing file is reported the same way as an
             // empty one.
-            if (fi.Length > 10485760L) throw new UngueltigeDatei("Die Datei ist größer als 10 MB.");
+            if (fi.Length > Entnahme.MaxDateiBytes) throw new UngueltigeDatei("Die Datei ist größer als 10 MB.");
             return Pruefe(File.ReadAllBytes(pfad), abbruch);
         }
 

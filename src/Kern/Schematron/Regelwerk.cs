@@ -124,7 +124,7 @@ namespace Talrolor.ERechnung.Kern.Schematron
             // SchXslt is chosen only when both marks are present: a "SchXslt/" label and the
             // namespace declaration on the root. The label alone falls through to the skeleton
             // check.
-            if (generatorText != null && wurzel.Attributes().Any(a => a.IsNamespaceDeclaration && a.Value == "https://doi.org/10.5281/zenodo.1495494"))
+            if (generatorText != null && wurzel.Attributes().Any(a => a.IsNamespaceDeclaration && a.Value == XsltLesen.SchXsltNs))
             {
                 return SchXsltLeser.Lies(dokument, pfad, regelOrdner, generatorText);
             }

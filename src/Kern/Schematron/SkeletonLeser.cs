@@ -93,10 +93,10 @@ namespace Talrolor.ERechnung.Kern.Schematron
       var anwendungen = new List<string>();
       // The location templates are not interpreted; they must match a known structure, whose
       // fingerprint prefix is recorded in the applications list.
-      EigeneFunktionen.PruefeNachbau("skeleton:schematron-select-full-path+schematron-get-full-path", "Fundstellen-Templates (schematron-get-full-path)",
+      EigeneFunktionen.PruefeNachbau(EigeneFunktionen.SkeletonPfad, "Fundstellen-Templates (schematron-get-full-path)",
         fundstellenTemplates, l, fundstellenTemplates[0]);
       anwendungen.Add("schematron-select-full-path/schematron-get-full-path (C#, SHA-256 "
-        + EigeneFunktionen.Fingerabdruecke["skeleton:schematron-select-full-path+schematron-get-full-path"].Substring(0, 12) + "…)");
+        + EigeneFunktionen.Fingerabdruecke[EigeneFunktionen.SkeletonPfad].Substring(0, 12) + "…)");
 
       var muster = new List<Muster>();
       // Only apply-templates calls with a mode are pattern calls; calls without a mode inside the
