@@ -207,7 +207,7 @@ namespace Talrolor.ERechnung.Tests
                     Assert.Equal(2, durchlass.Gezaehlt);
                     Assert.True(File.Exists(Path.Combine(ordner, "a (repariert).xml")));
                     Assert.DoesNotContain("Deutschland", File.ReadAllText(Path.Combine(ordner, "b (repariert).xml")));
-                    Assert.Equal("alle repariert", f.Sammelleiste.Text2);
+                    Assert.Equal("alle repariert", f.Sammelleiste.Zaehlertext);
                 }
             }
             finally { Directory.Delete(ordner, true); }

@@ -103,12 +103,12 @@ namespace Talrolor.ERechnung.Programm
         {
             // cbStruct carries the managed marshalled size; Windows uses it to tell which struct
             // version it was given.
-            var datei2 = new WINTRUST_FILE_INFO { cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>(), pcwszFilePath = datei };
+            var dateiInfo = new WINTRUST_FILE_INFO { cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>(), pcwszFilePath = datei };
             var dateiPtr = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_FILE_INFO>());
             var datenPtr = Marshal.AllocHGlobal(Marshal.SizeOf<WINTRUST_DATA>());
             try
             {
-                Marshal.StructureToPtr(datei2, dateiPtr, false);
+                Marshal.StructureToPtr(dateiInfo, dateiPtr, false);
                 var daten = new WINTRUST_DATA
                 {
                     cbStruct = (uint)Marshal.SizeOf<WINTRUST_DATA>(),
@@ -158,16 +158,16 @@ namespace Talrolor.ERechnung.Programm
             if (anbieter == IntPtr.Zero) return null;
             var signer = WTHelperGetProvSignerFromChain(anbieter, 0, false, 0);
             if (signer == IntPtr.Zero) return null;
-            var navigation = Marshal.PtrToStructure<CRYPT_PROVIDER_SGNR>(signer);
+            var signierer = Marshal.PtrToStructure<CRYPT_PROVIDER_SGNR>(signer);
             // An empty chain counts as an unreadable certificate, which Pruefen reports as
             // "Signaturzertifikat nicht lesbar".
-            if (navigation.csCertChain == 0 || navigation.pasCertChain == IntPtr.Zero) return null;
+            if (signierer.csCertChain == 0 || signierer.pasCertChain == IntPtr.Zero) return null;
             // Die Kette beginnt beim signierenden Zertifikat; Aussteller kommen nach.
-            var liste = Marshal.PtrToStructure<CRYPT_PROVIDER_CERT>(navigation.pasCertChain);
-            if (liste.pCert == IntPtr.Zero) return null;
+            var erstesZertifikat = Marshal.PtrToStructure<CRYPT_PROVIDER_CERT>(signierer.pasCertChain);
+            if (erstesZertifikat.pCert == IntPtr.Zero) return null;
             // X509Certificate2 made from a handle takes its own copy of the context, so it stays
             // usable after WinTrust releases its state.
-            try { return new X509Certificate2(liste.pCert); }
+            try { return new X509Certificate2(erstesZertifikat.pCert); }
             catch (System.Security.Cryptography.CryptographicException) { return null; }
         }
 

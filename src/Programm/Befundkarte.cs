@@ -466,9 +466,9 @@ namespace Talrolor.ERechnung.Programm
                 if (zeile.Count == 0) return 0;
                 // x already includes one trailing gap after the last chip. Subtracting it gives
                 // the row width, and half the space left over shifts every chip in that row.
-                int luecke2 = (breite - (x - luecke)) / 2;
+                int versatz = (breite - (x - luecke)) / 2;
                 foreach (int index in zeile)
-                    kacheln[index] = new Rectangle(kacheln[index].X + luecke2, kacheln[index].Y, kacheln[index].Width, kacheln[index].Height);
+                    kacheln[index] = new Rectangle(kacheln[index].X + versatz, kacheln[index].Y, kacheln[index].Width, kacheln[index].Height);
                 zeile.Clear();
                 return 0;
             };

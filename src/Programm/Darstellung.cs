@@ -178,8 +178,8 @@ namespace Talrolor.ERechnung.Programm
                     return e.Hinweis ?? "";
                 }
 
-                string vorigesUrteil = InArbeit(e.Urteil) ? "wird geprüft" : e.Hinweis ?? "";
-                return vorigesUrteil == "" ? e.Name : e.Name + Trenner + vorigesUrteil;
+                string zusatz = InArbeit(e.Urteil) ? "wird geprüft" : e.Hinweis ?? "";
+                return zusatz == "" ? e.Name : e.Name + Trenner + zusatz;
             }
 
             int fehler = Fehler(e);
@@ -245,13 +245,13 @@ namespace Talrolor.ERechnung.Programm
             // Without a repair state only fully automatic errors are counted; once one is known,
             // every error with any repair class counts, including ones that need confirmation or
             // input.
-            int beiVersuch = e.Befunde.Count(b => b.Schwere == Schwere.Fehler
+            int reparierbareFehler = e.Befunde.Count(b => b.Schwere == Schwere.Fehler
                 && (stand == null
                     ? b.Reparatur == Reparatur.Automatisch
                     : b.Reparatur != Reparatur.Keine));
-            if (beiVersuch > 0)
+            if (reparierbareFehler > 0)
             {
-                return Anzahl(beiVersuch, "Fehler", "Fehler") + " reparieren";
+                return Anzahl(reparierbareFehler, "Fehler", "Fehler") + " reparieren";
             }
 
             // Without a repair state the button offers only automatic error repair, never notes or

@@ -102,12 +102,12 @@ namespace Talrolor.ERechnung.Programm
         {
             // A stack with the subfolders pushed in reverse sort order, so they come off in sort
             // order, depth first.
-            var zunZeit = new Stack<string>();
-            zunZeit.Push(start);
-            while (zunZeit.Count > 0 && !a.Gekappt)
+            var offen = new Stack<string>();
+            offen.Push(start);
+            while (offen.Count > 0 && !a.Gekappt)
             {
                 abbruch.ThrowIfCancellationRequested();
-                string ordner = zunZeit.Pop();
+                string ordner = offen.Pop();
 
                 List<string> dateien, unterordner;
                 try
@@ -140,7 +140,7 @@ namespace Talrolor.ERechnung.Programm
                 unterordner.Sort(StringComparer.CurrentCultureIgnoreCase);
                 // Pushed backwards so that the first subfolder in the sort order is taken next.
                 for (int i = unterordner.Count - 1; i >= 0; i--)
-                    zunZeit.Push(unterordner[i]);
+                    offen.Push(unterordner[i]);
             }
         }
 

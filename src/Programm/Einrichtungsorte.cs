@@ -2,7 +2,7 @@ using Microsoft.Win32;
 
 namespace Talrolor.ERechnung.Programm
 {
-    /// <summary>Wohin die Einrichtung das Programm legt und wo die Schalttafel es findet.</summary>
+    /// <summary>Wohin die Einrichtung das Programm legt und wo Apps &amp; Features es findet.</summary>
     internal sealed class Einrichtungsorte
     {
         /// <summary>Basis der Uninstall-Schlüssel.</summary>

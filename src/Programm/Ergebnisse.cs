@@ -204,7 +204,7 @@ namespace Talrolor.ERechnung.Programm
 
         #endregion
 
-        #region ZUGFeRD
+        #region Reparatur
 
         public Reparaturstand? Reparaturstand { get; init; }
 

@@ -405,25 +405,25 @@ static class Kartenbau
         if (land.Count > 0) gruppen.Add(land);
 
         var zeilen = new List<IReadOnlyList<string>>();
-        var zuv = new List<string>();
+        var laufendeZeile = new List<string>();
         // Groups on one line are joined with a comma after their last entry. A group ending in an
         // empty slot (null) instead closes its line, since no comma can attach to null.
         foreach (var zv in gruppen)
         {
-            if (zuv.Count > 0)
+            if (laufendeZeile.Count > 0)
             {
-                int letzter = zuv.Count - 1;
-                if (zuv[letzter] != null)
-                    zuv[letzter] += ",";
+                int letzter = laufendeZeile.Count - 1;
+                if (laufendeZeile[letzter] != null)
+                    laufendeZeile[letzter] += ",";
                 else
                 {
-                    zeilen.Add(zuv);
-                    zuv = new List<string>();
+                    zeilen.Add(laufendeZeile);
+                    laufendeZeile = new List<string>();
                 }
             }
-            zuv.AddRange(zv);
+            laufendeZeile.AddRange(zv);
         }
-        if (zuv.Count > 0) zeilen.Add(zuv);
+        if (laufendeZeile.Count > 0) zeilen.Add(laufendeZeile);
 
         if (p.UstId != null) zeilen.Add(new[] { "USt-IdNr.", Kartenformat.Sauber(p.UstId) });
         if (p.Steuernummer != null) zeilen.Add(new[] { "Steuernummer", Kartenformat.Sauber(p.Steuernummer) });

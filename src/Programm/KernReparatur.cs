@@ -208,11 +208,11 @@ namespace Talrolor.ERechnung.Programm
             {
                 // Adressfelder des Erstellers werden nicht vorbelegt.
                 if (Erstelleradresse.IstAdressfeld(feld.Bt)) continue;
-                Nachtragefeld vernoetigt = (Merkliste.Vorbelegen(new[] { feld.Feld }, merkliste))[0];
+                Nachtragefeld vorbelegtesFeld = (Merkliste.Vorbelegen(new[] { feld.Feld }, merkliste))[0];
                 // Only values that differ from the field's own default are returned, so the form
                 // overrides nothing it already shows.
-                if (vernoetigt.Vorbelegung != null && vernoetigt.Vorbelegung != feld.Feld.Vorbelegung)
-                    vorbelegt[feld.Schluessel] = vernoetigt.Vorbelegung;
+                if (vorbelegtesFeld.Vorbelegung != null && vorbelegtesFeld.Vorbelegung != feld.Feld.Vorbelegung)
+                    vorbelegt[feld.Schluessel] = vorbelegtesFeld.Vorbelegung;
             }
             return vorbelegt;
         }

@@ -144,7 +144,7 @@ namespace Talrolor.ERechnung.Programm
                 // Space width in this font as the difference of two measurements, because
                 // measuring a lone space gives no reliable width.
                 int leerzeichen = Zeichnen.Messen("a a", lauf.Schrift).Width - Zeichnen.Messen("aa", lauf.Schrift).Width;
-                bool von_selbst = lauf.Text.StartsWith(" ", StringComparison.Ordinal);
+                bool beginntMitLeerzeichen = lauf.Text.StartsWith(" ", StringComparison.Ordinal);
 
                 // Bausteine, die allein nicht in eine Zeile passen, wieder in Woerter teilen.
                 var bausteine = new List<string>();
@@ -169,7 +169,7 @@ namespace Talrolor.ERechnung.Programm
                     // A space comes before the word only when the line is not empty and the word
                     // is not the first of its run, the run begins with a space, or a different run
                     // precedes it. Words of the same run are always separated.
-                    bool trennen = zeile.Count > 0 && (i > 0 | von_selbst || lauf != letzter);
+                    bool trennen = zeile.Count > 0 && (i > 0 | beginntMitLeerzeichen || lauf != letzter);
                     int v = x + (trennen ? leerzeichen : 0);
                     // Break only when the line already holds something; this way each line takes
                     // at least one word.

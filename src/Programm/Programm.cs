@@ -118,7 +118,7 @@ namespace Talrolor.ERechnung.Programm
             if (Schalter(args, "/ersetzen", 3))
                 return Aktualisierung.Ersetzen(args);
 
-            // Entfernen aus der Programmverwaltung, ohne das Fenster zu öffnen.
+            // Entfernen aus Apps & Features, ohne das Fenster zu öffnen.
             if (Schalter(args, "/entfernen", 1))
             {
                 // Removal returns 0 whatever the user chooses, so callers cannot tell whether

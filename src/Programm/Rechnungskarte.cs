@@ -407,7 +407,7 @@ namespace Talrolor.ERechnung.Programm
         {
             var hoehe = G.Pxf(6);
             var schritt = G.Pxf(12);
-            var durchmesser = G.Pxf(6);
+            var kreisradius = G.Pxf(6);
             var umriss = new RectangleF(karte.X + 1, karte.Bottom - 1 - hoehe, karte.Width - 2, hoehe);
             using (var weg = Zeichnen.Abgerundet(new RectangleF(karte.X + 1, karte.Y + 1, karte.Width - 2, karte.Height - 2), radius - 1))
             {
@@ -421,14 +421,14 @@ namespace Talrolor.ERechnung.Programm
                 using (var weiss = new SolidBrush(Color.White))
                 {
                     var x = umriss.X + schritt / 2;
-                    // Each circle has a radius of durchmesser and is centred every schritt. The
+                    // Each circle has a radius of kreisradius and is centred every schritt. The
                     // loop runs until a circle's left edge passes the strip, so the last partial
                     // scallop reaches the right edge.
-                    while (x - durchmesser < umriss.Right)
+                    while (x - kreisradius < umriss.Right)
                     {
                         // The circles are centred above the strip. Only their lower arcs, filled
                         // white, cut into the background-coloured strip and form the jagged edge.
-                        g.FillEllipse(weiss, x - durchmesser, umriss.Y - G.Pxf(2) - durchmesser, 2 * durchmesser, 2 * durchmesser);
+                        g.FillEllipse(weiss, x - kreisradius, umriss.Y - G.Pxf(2) - kreisradius, 2 * kreisradius, 2 * kreisradius);
                         x += schritt;
                     }
                 }

@@ -94,10 +94,10 @@ namespace Talrolor.ERechnung.Programm
         /// <summary>Die Textdatei zur reparierten Fassung; eine fremde Datei gleichen Namens wird nicht überschrieben.</summary>
         public static string Textdatei(string repariert)
         {
-            string bis = Path.Combine(Path.GetDirectoryName(repariert) ?? "", Path.GetFileNameWithoutExtension(repariert));
+            string stamm = Path.Combine(Path.GetDirectoryName(repariert) ?? "", Path.GetFileNameWithoutExtension(repariert));
             for (int n = 1; ; n++)
             {
-                string name = bis + (n == 1 ? "" : " (" + n + ")") + ".txt";
+                string name = stamm + (n == 1 ? "" : " (" + n + ")") + ".txt";
                 // A text file of our own may be overwritten; someone else's file with the same
                 // name makes the search move on to "name (2).txt" and beyond.
                 if (!File.Exists(name) || IstEigeneText(name)) return name;

@@ -116,7 +116,7 @@ namespace Talrolor.ERechnung.Programm
         public static Reparaturvorlage Vorlage(string pfad, Planstand s, IReadOnlyDictionary<string, string> gemerkt, string meldung = null, string zwischenstand = null)
         {
             var plan = s.Plan;
-            var hebungen = Zusammen(plan.Vorstufen.Where(v => v.Klasse == Reparaturklasse.Automatisch && Eigen(v)).Concat(plan.Automatisch.Where(Eigen)).Select(Posten));
+            var automatisch = Zusammen(plan.Vorstufen.Where(v => v.Klasse == Reparaturklasse.Automatisch && Eigen(v)).Concat(plan.Automatisch.Where(Eigen)).Select(Posten));
             var vorstufen = s.Vorstufen.Select((v, i) =>
             {
                 // Which text is shown depends only on whether the description mentions XRechnung
@@ -126,7 +126,7 @@ namespace Talrolor.ERechnung.Programm
                     heben ? HebenErklaerung : KennungErklaerung)
                 { Alt = Wert(v.Alt), Neu = Wert(v.Neu) };
             }).ToList();
-            var hebungenBestaetigen = s.Bestaetigen.Select((v, i) =>
+            var bestaetigen = s.Bestaetigen.Select((v, i) =>
             {
                 var zeilen = v.Aenderungen.Select(Feldzeile).ToList();
                 return new Bestaetigungsposten(i, Titel(v.Befund),
@@ -152,7 +152,7 @@ namespace Talrolor.ERechnung.Programm
             {
                 Runde = plan.Runde, Meldung = meldung, Zwischenstand = zwischenstand,
                 SchonErledigt = schonErledigt, Sperrgrund = plan.Sperrgrund,
-                Vorstufen = vorstufen, Automatisch = hebungen, Bestaetigen = hebungenBestaetigen,
+                Vorstufen = vorstufen, Automatisch = automatisch, Bestaetigen = bestaetigen,
                 Felder = Felder(s, gemerkt), Nicht = nicht,
                 Hinweise = plan.Hinweise.Select(Kartenformat.Sauber).ToList(),
                 IstPdf = plan.IstPdf, PdfSigniert = plan.PdfSigniert, NurWarnungen = s.NurWarnungen,

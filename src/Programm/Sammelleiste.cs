@@ -42,7 +42,7 @@ namespace Talrolor.ERechnung.Programm
         public bool Sichtbar { get; private set; }
 
         /// <summary>Der Zähler neben dem Knopf.</summary>
-        public string Text2 => _anzahl > 0
+        public string Zaehlertext => _anzahl > 0
             ? $"{_anzahl} reparierbar"
             : "alle repariert";
 
@@ -65,7 +65,7 @@ namespace Talrolor.ERechnung.Programm
             g.Clear(Farben.Leise);
             var schrift = G.Schrift(11.5f, Gewicht.Normal);
             // The count is centred on the button's height, and the button starts at y 0.
-            Zeichnen.Text(g, Text2, schrift, Farben.Text2, Knopf.Right + G.Px(10f), (Knopf.Height - schrift.Height) / 2);
+            Zeichnen.Text(g, Zaehlertext, schrift, Farben.Text2, Knopf.Right + G.Px(10f), (Knopf.Height - schrift.Height) / 2);
         }
     }
 }

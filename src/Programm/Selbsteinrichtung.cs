@@ -177,8 +177,8 @@ namespace Talrolor.ERechnung.Programm
 
             // Aktualisierung.Kopieren reports failure by returning an Exception, which is rethrown
             // here so the caller's IOException handling applies.
-            var versuche = Aktualisierung.Kopieren(quelle, o.Zieldatei, 3, 300);
-            if (versuche is Exception) throw new IOException("Kopieren in den Programmordner gescheitert", versuche);
+            var fehler = Aktualisierung.Kopieren(quelle, o.Zieldatei, 3, 300);
+            if (fehler is Exception) throw new IOException("Kopieren in den Programmordner gescheitert", fehler);
 
             // Shortcut failures are only logged inside Verknuepfen, so the registry entry is still
             // written without them.

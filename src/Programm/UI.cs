@@ -127,14 +127,14 @@ namespace Talrolor.ERechnung.Programm
             g.SetClip(pfad, CombineMode.Intersect);
             // The alpha is 0 while dragging, which hides the stripes; otherwise 7 of 255 gives a
             // faint watermark. The factor 1.4142 (√2) keeps the width across 45° lines at 10 px.
-            using (var maus = new Pen(Color.FromArgb(_ziehen ? 0 : 7, Farben.IcBlau),
+            using (var streifen = new Pen(Color.FromArgb(_ziehen ? 0 : 7, Farben.IcBlau),
                                       G.Pxf(10f) * 1.4142f))
             {
                 float breit = G.Pxf(20f) * 1.4142f;
                 // Starting one box height to the left and ending one height to the right lets the
                 // diagonal lines cover the corners too.
                 for (float x = r.X - r.Height; x < r.Right + r.Height; x += breit)
-                    g.DrawLine(maus, x, r.Bottom, x + r.Height, r.Y);
+                    g.DrawLine(streifen, x, r.Bottom, x + r.Height, r.Y);
             }
             // Zurückstellen, der Rahmen gehört nicht unter den Clip.
             g.Clip = zuvor;
@@ -154,8 +154,8 @@ namespace Talrolor.ERechnung.Programm
             // This matches the top spacing used in MassAnwenden: border plus 18 px padding.
             int y = r.Y + G.Px(2f) + G.Px(18f);
 
-            float rand = G.Pxf(42f);
-            var kreis = new RectangleF(mitte - rand / 2, y, rand, rand);
+            float durchmesser = G.Pxf(42f);
+            var kreis = new RectangleF(mitte - durchmesser / 2, y, durchmesser, durchmesser);
             using (var fuell = new SolidBrush(_ziehen ? Farben.IcOrange : Farben.IcBlau))
                 g.FillEllipse(fuell, kreis);
             Pfeil(g, kreis);
@@ -524,7 +524,7 @@ namespace Talrolor.ERechnung.Programm
         protected override void OnLayout(LayoutEventArgs levent)
         {
             base.OnLayout(levent);
-            int x = G.Px(8f);
+            int abstand = G.Px(8f);
             if (Rechts)
             {
                 int rx = Width;
@@ -535,7 +535,7 @@ namespace Talrolor.ERechnung.Programm
                     var s = _knoepfe[i].GetPreferredSize(Size.Empty);
                     rx -= s.Width;
                     _knoepfe[i].SetBounds(rx, (Height - s.Height) / 2, s.Width, s.Height);
-                    rx -= x;
+                    rx -= abstand;
                 }
             }
             else
@@ -545,7 +545,7 @@ namespace Talrolor.ERechnung.Programm
                 {
                     var s = k.GetPreferredSize(Size.Empty);
                     k.SetBounds(lx, (Height - s.Height) / 2, s.Width, s.Height);
-                    lx += s.Width + x;
+                    lx += s.Width + abstand;
                 }
             }
         }
