@@ -74,7 +74,7 @@ namespace Talrolor.ERechnung.Programm
             Zeichnen.Flaeche(g, rahmen, eck, Color.White);
             Zeichnen.Rahmen(g, rahmen, eck, Farben.Linie, 1f);
             float kreis = _g.Pxf(20f);
-            Zeichnen.Kantensymbol(g, _zeichen, new RectangleF(rahmen.X + _g.Pxf(13f), rahmen.Y + _g.Pxf(11f), kreis, kreis), _g.Pxf(5f), _ton);
+            Zeichnen.Kantensymbol(g, _zeichen, new RectangleF(rahmen.X + _g.Pxf(13f), rahmen.Y + _g.Pxf(Oben), kreis, kreis), _g.Pxf(5f), _ton);
             // The frame and edge symbol are painted first, and Berechnen then paints the content
             // on top with the same layout that gave Hoehe.
             Berechnen(g, oben);
@@ -146,7 +146,7 @@ namespace Talrolor.ERechnung.Programm
             }
             // The result is measured from oben, so it does not depend on where the card is
             // painted. The 11 px bottom padding matches the top margin Oben.
-            return y + _g.Px(11f) - oben.Y;
+            return y + _g.Px(Oben) - oben.Y;
         }
     }
 

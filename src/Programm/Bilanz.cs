@@ -48,8 +48,7 @@ sealed class Bilanz : Flaeche
             var lagen = Anordnen();
             // Ten scaled pixels below the lowest badge; with no badges the strip collapses to
             // height zero.
-            var hoehe = lagen.Count == 0 ? 0 : lagen.Max(r => r.Bottom) + G.Px(10);
-            Height = hoehe;
+            Height = lagen.Count == 0 ? 0 : lagen.Max(r => r.Bottom) + G.Px(10);
         }
         finally { messt = false; }
     }

@@ -150,9 +150,9 @@ sealed class Changelogansicht : Rollflaeche
             if (tag is not null)
             {
                 // Builds the separator dot followed by two spaces and the date.
-                var linie = $"{' '.ToString().Trim()} · ".Trim() + "  " + tag;
-                Zeichnen.Text(g, linie, datum, Farben.Text2, rechts, y + (hoehe - datum.Height) / 2);
-                rechts += Zeichnen.Messen(linie, datum).Width + G.Px(10);
+                var datumszeile = "·  " + tag;
+                Zeichnen.Text(g, datumszeile, datum, Farben.Text2, rechts, y + (hoehe - datum.Height) / 2);
+                rechts += Zeichnen.Messen(datumszeile, datum).Width + G.Px(10);
             }
             if (chip is not null)
             {

@@ -310,7 +310,7 @@ namespace Talrolor.ERechnung.Programm
             // The three cases give "1 Rechnung wird …", "Keine Rechnung …" and "n Rechnungen
             // werden …". The clause about user input is joined with a comma, or the sentence just
             // ends with a full stop.
-            string voneinander = (automatisch == 1
+            return (automatisch == 1
                 ? "1 Rechnung wird automatisch repariert"
                 : automatisch == 0
                     ? "Keine Rechnung lässt sich automatisch reparieren"
@@ -320,7 +320,6 @@ namespace Talrolor.ERechnung.Programm
                     : ", " + (angaben == 1
                         ? "1 braucht deine Angaben."
                         : angaben + " brauchen deine Angaben."));
-            return voneinander;
         }
 
         /// <summary>

@@ -304,7 +304,7 @@ sealed class Dateiliste : Rollflaeche
             var breiter        = markeBreite + G.Px(4);
             var restlinks = textLinks + breiter;
             var restbreit     = Math.Max(0, textBreit - breiter);
-            Zeichnen.Text(g, " · ".TrimStart() + Darstellung.Metazeile(e), klein, Farben.Text2,
+            Zeichnen.Text(g, "· " + Darstellung.Metazeile(e), klein, Farben.Text2,
                 new Rectangle(restlinks, y + name.Height, restbreit, klein.Height),
                 TextFormatFlags.EndEllipsis);
         }

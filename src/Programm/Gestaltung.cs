@@ -234,10 +234,8 @@ namespace Talrolor.ERechnung.Programm
             foreach (var abschnitt in Hilfetexte.Abschnitte)
             {
                 int kopfY = y, kopfH = titel.Height;
-                string dieTitel = abschnitt.Titel;
-                // Copy title into a local so the closure holds its own value for each section.
                 _bloecke.Add((kopfY, kopfH,
-                    (gg, x, yy) => Zeichnen.Text(gg, dieTitel, titel, Farben.IcBlau, x, yy)));
+                    (gg, x, yy) => Zeichnen.Text(gg, abschnitt.Titel, titel, Farben.IcBlau, x, yy)));
                 y += kopfH + G.Px(6);
 
                 // Legal sections skip bullets and separator line and end with their own 18 px

@@ -486,7 +486,7 @@ namespace Talrolor.ERechnung.Programm
                 Aufloesung a;
                 // The search is capped at 20000 files. A search error is shown as one unreadable
                 // folder, so the status still gives a hint.
-                try { a = Dateisammlung.Aufloesen(liste, null, abbruch, 20000); }
+                try { a = Dateisammlung.Aufloesen(liste, null, abbruch, Dateisammlung.MaxDateien); }
                 catch (OperationCanceledException) { a = null; }
                 catch (Exception e) { Protokoll.Fehler("Ordnersuche gescheitert", e); a = new Aufloesung { UnlesbareOrdner = 1 }; }
                 NachUi(delegate { Aufgeloest(a); });
@@ -517,7 +517,7 @@ namespace Talrolor.ERechnung.Programm
 
                     var alt = _liste.Eintraege[stelle];
                     // Prüfung wiederaufnehmen, erledigte Prüfprotokoll bleiben unverändert.
-                    if (alt.Urteil == Urteil.NichtGeprueft && alt.Hinweis == "Prüfung abgebrochen" && gesehen.Add(Dateisammlung.Schluessel(datei)))
+                    if (alt.Urteil == Urteil.NichtGeprueft && alt.Hinweis == Ergebnisse.HinweisAbgebrochen && gesehen.Add(Dateisammlung.Schluessel(datei)))
                     {
                         Einsetzen(alt.Pfad, Ergebnisse.Wartend(alt.Pfad));
                         erneut.Add(alt.Pfad);
@@ -1631,8 +1631,7 @@ namespace Talrolor.ERechnung.Programm
                 _update.Meldung = Balkentext(f);
                 try
                 {
-                    string exe = t.Result;
-                    a.Starten(exe);
+                    a.Starten(t.Result);
                     Close();
                 }
                 catch (Exception x)

@@ -103,7 +103,7 @@ namespace Talrolor.ERechnung.Programm
         //
         public static IPruefquelle Erzeugen(string regelOrdner) =>
             File.Exists(Path.Combine(regelOrdner, "scenarios.xml"))
-                ? (IPruefquelle)new KernPruefquelle(regelOrdner)
+                ? new KernPruefquelle(regelOrdner)
                 : new OhneRegeln();
 
         public IEnumerable<string> Startpfade { get; } = Array.Empty<string>();

@@ -112,7 +112,7 @@ namespace Talrolor.ERechnung.Programm
             if (!fi.Exists || fi.Length == 0) throw new UngueltigeDatei("Die Datei ist leer.");
             // The limit is 10 * 1024 * 1024 = 10,485,760 bytes; a file of exactly that size is
             // still read.
-            if (fi.Length > 10L * 1024 * 1024) throw new UngueltigeDatei("Die Datei ist größer als 10 MB.");
+            if (fi.Length > Entnahme.MaxDateiBytes) throw new UngueltigeDatei("Die Datei ist größer als 10 MB.");
             return File.ReadAllBytes(pfad);
         }
 
@@ -223,12 +223,12 @@ namespace Talrolor.ERechnung.Programm
             Dictionary<string, string> ergebnis = new Dictionary<string, string>(StringComparer.Ordinal);
             if (s.Ersteller == null && s.Plan.IstReparierbar)
             {
-                string wert = eingaben.Wert("@ersteller");
-                if (string.IsNullOrWhiteSpace(wert)) ergebnis["@ersteller"] = "Bitte trag deine E-Mail-Adresse ein.";
+                string wert = eingaben.Wert(Eingabeposten.Ersteller);
+                if (string.IsNullOrWhiteSpace(wert)) ergebnis[Eingabeposten.Ersteller] = "Bitte trag deine E-Mail-Adresse ein.";
                 else
                 {
                     Eingabeergebnis mail = Eingabepruefung.Email(wert);
-                    if (!mail.Gueltig) ergebnis["@ersteller"] = mail.Fehler ?? "Das ist keine gültige E-Mail-Adresse.";
+                    if (!mail.Gueltig) ergebnis[Eingabeposten.Ersteller] = mail.Fehler ?? "Das ist keine gültige E-Mail-Adresse.";
                 }
             }
             Reparaturantworten antworten = Reparaturbau.Antworten(s, eingaben);
@@ -237,7 +237,7 @@ namespace Talrolor.ERechnung.Programm
                 Angabefeld feld = s.Plan.Angaben.FirstOrDefault(a => a.Schluessel == kv.Key);
                 // Errors on sender address fields are reported under "@ersteller", because those
                 // fields are not shown separately.
-                string schluessel = feld != null && Erstelleradresse.IstAdressfeld(feld.Bt) ? "@ersteller" : kv.Key;
+                string schluessel = feld != null && Erstelleradresse.IstAdressfeld(feld.Bt) ? Eingabeposten.Ersteller : kv.Key;
                 // The first message per key wins, so a missing-address message is not replaced by
                 // a field error.
                 if (!ergebnis.ContainsKey(schluessel))

@@ -115,7 +115,7 @@ namespace Talrolor.ERechnung.Programm
 
             // Zweiter Teil des Austausches: Übernahme der neuen Datei. Einstieg nur mit genau
             // diesem Schalter, damit kein normaler Start aus Versehen zum Ersetzen wird.
-            if (Schalter(args, "/ersetzen", 3))
+            if (Schalter(args, Aktualisierung.SchalterErsetzen, 3))
                 return Aktualisierung.Ersetzen(args);
 
             // Entfernen aus Apps & Features, ohne das Fenster zu öffnen.

@@ -117,9 +117,7 @@ namespace Talrolor.ERechnung.Programm
                         ergebnis = Ergebnisse.NichtPruefbar(pfad);
                     }
 
-                    // Copied so that the closure sent to the UI holds this result.
-                    var fertig = ergebnis;
-                    Melden(() => Fertig?.Invoke(pfad, fertig));
+                    Melden(() => Fertig?.Invoke(pfad, ergebnis));
                 }
             }
             finally

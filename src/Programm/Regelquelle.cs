@@ -34,7 +34,7 @@ namespace Talrolor.ERechnung.Programm
             var ordner = Bereitstellen(zip, wurzel, out var grund);
             // A damaged or unreadable set is still turned into a provider, so the interface can
             // report the problem instead of ending.
-            return ordner == null ? (IPruefquelle)new BeschaedigteRegeln() : KernPruefquelle.Erzeugen(ordner);
+            return ordner == null ? new BeschaedigteRegeln() : KernPruefquelle.Erzeugen(ordner);
         }
 
         /// <summary>Ordner dieses Programms, null mit Grund wenn das Entpacken schiefgeht.</summary>

@@ -661,7 +661,7 @@ namespace Talrolor.ERechnung.Programm
                     // line changes height.
                     e.Geaendert += (s, x) => { if (teil.Meldung.Text.Length > 0) { teil.Meldung.Text = ""; e.Fehler = false; _stapel.Setzen(); } };
                     // Only this key reports its value, and only when the field is left.
-                    if (p.Schluessel == "@ersteller")
+                    if (p.Schluessel == Eingabeposten.Ersteller)
                         e.Verlassen += (s, x) => { if (ErstellerEingetragen != null) ErstellerEingetragen(e.Wert); };
                 }
                 k.Kind(teil.Meldung);
@@ -717,7 +717,7 @@ namespace Talrolor.ERechnung.Programm
                 if (v.kopf != null)
                 {
                     // -1: die Änderung übernehmen; sonst „nichts ändern“.
-                    v.kopf.An = kv.Value == -1;
+                    v.kopf.An = kv.Value == Reparatureingaben.Uebernehmen;
                     continue;
                 }
                 // Die gespeicherte Zahl ist die im Datensatz, die sichtbare Reihenfolge zählt nur die
@@ -759,7 +759,7 @@ namespace Talrolor.ERechnung.Programm
             {
                 // An unchecked single checkbox writes no entry. A missing key therefore means the
                 // change is not applied.
-                if (kv.Value.kopf != null) { if (kv.Value.kopf.An) e.Bestaetigt[kv.Key] = -1; continue; }
+                if (kv.Value.kopf != null) { if (kv.Value.kopf.An) e.Bestaetigt[kv.Key] = Reparatureingaben.Uebernehmen; continue; }
                 List<(Wahlmoeglichkeit a, int i)> repariert = _vorlage.Bestaetigen.First(p => p.Nummer == kv.Key).Alternativen
                     .Select((a, i) => (a, i)).Where(x => x.a.Repariert).ToList();
                 for (int i = 0; i < repariert.Count; i++)

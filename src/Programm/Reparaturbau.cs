@@ -191,7 +191,7 @@ namespace Talrolor.ERechnung.Programm
                     .Where(a => Erstelleradresse.IstAdressfeld(a.Bt) && a.Bt != "BT-34-1")
                     .Select(a => a.Feld.Vorbelegung)
                     .FirstOrDefault(w => w != null && Eingabepruefung.Email(w).Gueltig);
-                liste.Add(new Eingabeposten("@ersteller",
+                liste.Add(new Eingabeposten(Eingabeposten.Ersteller,
                     "Deine E-Mail-Adresse als Ersteller", "Mit dieser Adresse bestätigst du, dass die Rechnung von dir stammt. Sie fehlt in der Rechnung und wird als E-Mail-Adresse des Verkäufers eingetragen.")
                 { Pflicht = true, Vorbelegung = vorbelegung, Muster = "name@firma.de" });
             }
@@ -352,7 +352,7 @@ namespace Talrolor.ERechnung.Programm
                 var v = s.Bestaetigen[paar.Key];
                 // -1 means the proposal itself was accepted, which needs at least one operation; 0
                 // and up picks an alternative. Any other value leaves the finding unanswered.
-                if (paar.Value == -1 && v.Operationen.Count > 0) a.Bestaetige(v);
+                if (paar.Value == Reparatureingaben.Uebernehmen && v.Operationen.Count > 0) a.Bestaetige(v);
                 else if (paar.Value >= 0 && paar.Value < v.Alternativen.Count) a.Waehle(v, v.Alternativen[paar.Value]);
             }
             var ersteller = Ersteller(s, e);
@@ -377,7 +377,7 @@ namespace Talrolor.ERechnung.Programm
             if (s.Ersteller != null) return s.Ersteller;
             // A missing input is checked as an empty string, which is not a valid address, so the
             // result is null.
-            var pruefung = Eingabepruefung.Email(e.Wert("@ersteller") ?? "");
+            var pruefung = Eingabepruefung.Email(e.Wert(Eingabeposten.Ersteller) ?? "");
             return pruefung.Gueltig ? pruefung.Wert : null;
         }
 
